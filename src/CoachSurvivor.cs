@@ -6,6 +6,7 @@ using System;
 using System.Linq;
 using UnityEngine;
 using RoR2BepInExPack.GameAssetPathsBetter;
+using GameAssetPathsBetter = RoR2BepInExPack.GameAssetPathsBetter;
 
 namespace CommandoDrone
 {

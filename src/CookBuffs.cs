@@ -8,7 +8,7 @@ using RoR2.Orbs;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.Rendering;
-using static RoR2BepInExPack.GameAssetPathsBetter;
+using RoR2BepInExPack.GameAssetPathsBetter;
 
 namespace CommandoDrone
 {

@@ -5,6 +5,7 @@ using System.Linq;
 using RoR2;
 using RoR2.ContentManagement;
 using RoR2BepInExPack;
+using GameAssetPathsBetter = RoR2BepInExPack.GameAssetPathsBetter;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Rendering;

@@ -5,7 +5,7 @@ using RoR2;
 using RoR2.Orbs;
 using RoR2BepInExPack;
 using UnityEngine;
-using static RoR2BepInExPack.GameAssetPathsBetter;
+using RoR2BepInExPack.GameAssetPathsBetter;
 
 namespace CommandoDrone;
 
@@ -111,7 +111,7 @@ internal static class Referee
             });
 
         Flag = GalleyProjectiles.Create("CommandoDroneOffsideFlag", "Offside Flag",
-            FlagSize, embedded: false, FlagBlastRadius, cardHitEffect, FlagTumbleDegreesPerSecond);
+            FlagSize, gravity: false, FlagBlastRadius, cardHitEffect, FlagTumbleDegreesPerSecond);
 
         var ramp = PlainRamp();
         var aura = PrefabAPI.InstantiateClone(

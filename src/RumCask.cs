@@ -3,7 +3,7 @@ using RoR2;
 using RoR2.Projectile;
 using RoR2BepInExPack;
 using UnityEngine;
-using static RoR2BepInExPack.GameAssetPathsBetter;
+using RoR2BepInExPack.GameAssetPathsBetter;
 
 namespace CommandoDrone;
 

@@ -6,7 +6,7 @@ using RoR2.Projectile;
 using RoR2BepInExPack;
 using UnityEngine;
 using UnityEngine.Networking;
-using static RoR2BepInExPack.GameAssetPathsBetter;
+using RoR2BepInExPack.GameAssetPathsBetter;
 
 namespace CommandoDrone;
 

@@ -1,6 +1,7 @@
 using EntityStates;
 using EntityStates.Merc;
 using RoR2;
+using RoR2.Audio;
 using UnityEngine;
 
 namespace CommandoDrone.States

@@ -1,3 +1,4 @@
+using RoR2;
 using UnityEngine;
 
 namespace CommandoDrone.States {

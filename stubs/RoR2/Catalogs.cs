@@ -1,0 +1,115 @@
+// Stand-in for RoR2's body, pickup and viewables catalogs (not the real game): indices handed out at the game's load.
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace RoR2;
+
+public enum BodyIndex { None = -1 }
+
+// Bodies are keyed by name; a body not registered at load (a game asset, or a clone named "X(Clone)") gets its
+// index on first look-up, so the prefab and its instances share one index.
+public static class BodyCatalog
+{
+    static readonly List<GameObject> bodyPrefabs = new List<GameObject>();
+    static readonly Dictionary<string, BodyIndex> indexByName = new Dictionary<string, BodyIndex>();
+
+    public static int bodyCount => bodyPrefabs.Count;
+    public static IReadOnlyList<GameObject> allBodyPrefabs => bodyPrefabs;
+
+    // Stand-in only (the game's load builds it).
+    public static void SetBodyPrefabs(IEnumerable<GameObject> prefabs)
+    {
+        bodyPrefabs.Clear();
+        indexByName.Clear();
+        foreach (var prefab in prefabs) Register(prefab);
+    }
+
+    static BodyIndex Register(GameObject prefab)
+    {
+        if (!prefab || !prefab.GetComponent<CharacterBody>()) return BodyIndex.None;
+        var key = StripClone(prefab.name);
+        if (indexByName.TryGetValue(key, out var existing)) return existing;
+        var index = (BodyIndex)bodyPrefabs.Count;
+        bodyPrefabs.Add(prefab);
+        indexByName[key] = index;
+        return index;
+    }
+
+    public static string StripClone(string name)
+    {
+        while (name != null && name.EndsWith("(Clone)")) name = name.Substring(0, name.Length - "(Clone)".Length);
+        return name;
+    }
+
+    public static BodyIndex FindBodyIndex(GameObject bodyObject)
+    {
+        if (!bodyObject) return BodyIndex.None;
+        return indexByName.TryGetValue(StripClone(bodyObject.name), out var index) ? index : Register(bodyObject);
+    }
+
+    public static BodyIndex FindBodyIndex(string bodyName) =>
+        bodyName != null && indexByName.TryGetValue(StripClone(bodyName), out var index) ? index : BodyIndex.None;
+
+    public static GameObject GetBodyPrefab(BodyIndex bodyIndex) =>
+        bodyIndex >= 0 && (int)bodyIndex < bodyPrefabs.Count ? bodyPrefabs[(int)bodyIndex] : null;
+
+    public static CharacterBody GetBodyPrefabBodyComponent(BodyIndex bodyIndex)
+    {
+        var prefab = GetBodyPrefab(bodyIndex);
+        return prefab ? prefab.GetComponent<CharacterBody>() : null;
+    }
+}
+
+public struct PickupIndex : System.IEquatable<PickupIndex>
+{
+    public int value;
+
+    public PickupIndex(int value) { this.value = value; }
+
+    public static readonly PickupIndex none = new PickupIndex(-1);
+    public bool isValid => value >= 0;
+
+    public bool Equals(PickupIndex other) => value == other.value;
+    public override bool Equals(object obj) => obj is PickupIndex other && Equals(other);
+    public override int GetHashCode() => value;
+    public static bool operator ==(PickupIndex a, PickupIndex b) => a.value == b.value;
+    public static bool operator !=(PickupIndex a, PickupIndex b) => a.value != b.value;
+    public override string ToString() => "PickupIndex(" + value + ")";
+}
+
+// Pickups are items first, then drones, in catalog order.
+public static class PickupCatalog
+{
+    public static PickupIndex FindPickupIndex(ItemIndex itemIndex) =>
+        itemIndex >= 0 && (int)itemIndex < ItemCatalog.itemCount ? new PickupIndex((int)itemIndex) : PickupIndex.none;
+
+    public static PickupIndex FindPickupIndex(DroneIndex droneIndex) =>
+        droneIndex >= 0 && (int)droneIndex < DroneCatalog.droneCount ? new PickupIndex(ItemCatalog.itemCount + (int)droneIndex) : PickupIndex.none;
+}
+
+public static class ViewablesCatalog
+{
+    public class Node
+    {
+        public readonly string name;
+        public readonly bool isFolder;
+        public Node parent { get; private set; }
+        public readonly List<Node> children = new List<Node>();
+
+        public Node(string name, bool isFolder, Node parent = null)
+        {
+            this.name = name;
+            this.isFolder = isFolder;
+            SetParent(parent);
+        }
+
+        public string fullName => parent == null ? name : parent.fullName + (parent.isFolder ? "/" : "") + name;
+
+        public void SetParent(Node newParent)
+        {
+            parent?.children.Remove(this);
+            parent = newParent;
+            parent?.children.Add(this);
+        }
+    }
+}

@@ -1,0 +1,8 @@
+// Stand-in placeholder for UnityEngine.UI (not the real engine): the plug-in imports the namespace but uses nothing from it.
+namespace UnityEngine.UI;
+
+public class Image : MonoBehaviour
+{
+    public Sprite sprite;
+    public Color color = Color.white;
+}
