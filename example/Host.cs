@@ -1,6 +1,7 @@
 // The loader's part, as the game and BepInEx do it on the stand-in host: loads the plug-in with its
 // neighbours and runs the game's load, then describes what the plug-in registered.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -51,6 +52,80 @@ public static class Host
         foreach (var variant in Survariants.SurvivorVariantCatalog.SurvivorVariantDefs)
         {
             output.WriteLine($"Variant {variant.DisplayName} of {Text(variant.TargetSurvivor.displayNameToken)}: {Regex.Replace(variant.Description, "<[^>]+>", "")}");
+        }
+    }
+
+    public static SurvivorDef Survivor(string name) => SurvivorCatalog.allSurvivorDefs.First(s => s.name == name || Text(s.displayNameToken) == name);
+
+    /// <summary>The crew pick of that display name among the survivor's Drone1 row.</summary>
+    public static RoR2.Skills.SkillDef Pick(SurvivorDef survivor, string name) =>
+        survivor.bodyPrefab.GetComponent<SkillLocator>().FindSkill("Drone1").skillFamily.variants.First(v => Text(v.skillDef.skillNameToken) == name).skillDef;
+
+    static string Name(CharacterBody body) => body ? $"{Text(body.baseNameToken)}#{body.GetInstanceID() & 0xfff:x3}" : "world";
+
+    /// <summary>Starts a run on the survivor with those crew picks, stands two enemies 15 m ahead, presses
+    /// each skill for a second, waits 3 s more, and prints what happened.</summary>
+    public static void Play(TextWriter output, string survivorName, params string[] pickNames)
+    {
+        var survivor = Survivor(survivorName);
+        var buffs = new Dictionary<(CharacterBody, BuffDef), int>();
+        var states = new Dictionary<EntityStateMachine, Type>();
+        Action<CharacterBody> spawned = body => output.WriteLine($"spawned {Name(body)}");
+        Action<DamageReport> hit = report => output.WriteLine($"hit {Name(report.attackerBody)} -> {Name(report.victimBody)} {report.damageDealt:0.#}");
+        CharacterBody.onBodyStartGlobal += spawned;
+        GlobalEventManager.onServerDamageDealt += hit;
+        try
+        {
+            var master = Run.Begin(survivor, pickNames.Select(name => Pick(survivor, name)).ToArray());
+            var enemy = (GameObject)GameAssets.Load(RoR2BepInExPack.GameAssetPathsBetter.RoR2_Base_Drones.Drone1Body_prefab);
+            Run.SpawnMonster(enemy, new Vector3(-2f, 1f, 15f));
+            Run.SpawnMonster(enemy, new Vector3(2f, 1f, 15f));
+            void Watch()
+            {
+                foreach (var body in CharacterBody.instancesList.ToArray())
+                {
+                    foreach (var buff in BuffCatalog.allBuffDefs)
+                    {
+                        var count = body.GetBuffCount(buff);
+                        buffs.TryGetValue((body, buff), out var had);
+                        if (count > had) output.WriteLine($"buff {Name(body)} {buff.name} x{count}");
+                        buffs[(body, buff)] = count;
+                    }
+                    foreach (var machine in body.GetComponents<EntityStateMachine>())
+                    {
+                        var type = machine.state?.GetType();
+                        if (type != null && (!states.TryGetValue(machine, out var was) || was != type)) output.WriteLine($"state {Name(body)} {machine.customName} {type.Name}");
+                        states[machine] = type;
+                    }
+                }
+            }
+            for (var skill = 0; skill < 5; skill++)
+            {
+                for (var step = 0; step < (skill < 4 ? 50 : 150); step++)
+                {
+                    var input = master.GetBody()?.inputBank;
+                    if (input)
+                    {
+                        input.aimDirection = Vector3.forward;
+                        input.skill1.PushState(skill == 0);
+                        input.skill2.PushState(skill == 1);
+                        input.skill3.PushState(skill == 2);
+                        input.skill4.PushState(skill == 3);
+                    }
+                    World.Step();
+                    Watch();
+                }
+            }
+            foreach (var body in CharacterBody.instancesList)
+            {
+                var held = BuffCatalog.allBuffDefs.Where(body.HasBuff).Select(b => $"{b.name} x{body.GetBuffCount(b)}");
+                output.WriteLine($"{Name(body)}: {body.healthComponent.health:0.#}/{body.healthComponent.fullHealth:0.#} {string.Join(", ", held)}");
+            }
+        }
+        finally
+        {
+            CharacterBody.onBodyStartGlobal -= spawned;
+            GlobalEventManager.onServerDamageDealt -= hit;
         }
     }
 }
