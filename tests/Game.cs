@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Example;
+using RoR2;
+using UnityEngine;
 using Xunit;
 
 namespace CommandoDrone.Tests;
@@ -20,6 +24,46 @@ public sealed class Game
         Directory.CreateDirectory(config);
         File.WriteAllText(Path.Combine(config, CommandoDronePlugin.PluginGUID + ".cfg"), "[General]\nExperimental content = true\n");
         Host.Load(Root);
+        GlobalEventManager.onServerDamageDealt += report => Hits.Add(report);
+    }
+
+    /// <summary>Every hit dealt since the last <see cref="Start"/>.</summary>
+    public static readonly List<DamageReport> Hits = new();
+
+    /// <summary>A new run on the survivor (name or display name) with those crew picks (display names);
+    /// returns the player's body after its first step (so its crew is out).</summary>
+    public static CharacterBody Start(string survivor, params string[] picks)
+    {
+        var def = Host.Survivor(survivor);
+        var master = Run.Begin(def, picks.Select(pick => Host.Pick(def, pick)).ToArray());
+        World.Step();
+        Hits.Clear();
+        return master.GetBody();
+    }
+
+    /// <summary>A monster-team gun drone standing at the spot, facing the origin.</summary>
+    public static CharacterBody Enemy(float x, float z, float y = 1f) =>
+        Run.SpawnMonster((GameObject)GameAssets.Load(RoR2BepInExPack.GameAssetPathsBetter.RoR2_Base_Drones.Drone1Body_prefab), new Vector3(x, y, z));
+
+    /// <summary>Holds the skill's key (1-4) for that long, aiming along <paramref name="aim"/> (default +Z), then releases it.</summary>
+    public static void Press(CharacterBody body, int skill, float seconds, Vector3? aim = null)
+    {
+        for (var t = 0f; t < seconds; t += Time.fixedDeltaTime)
+        {
+            Hold(body, skill, aim);
+            World.Step();
+        }
+        Hold(body, 0, aim);
+    }
+
+    static void Hold(CharacterBody body, int skill, Vector3? aim)
+    {
+        var input = body.inputBank;
+        input.aimDirection = aim ?? Vector3.forward;
+        input.skill1.PushState(skill == 1);
+        input.skill2.PushState(skill == 2);
+        input.skill3.PushState(skill == 3);
+        input.skill4.PushState(skill == 4);
     }
 
     /// <summary>Runs the example in a process of its own, for a load the shared one can't show.</summary>
