@@ -100,7 +100,6 @@ public class EntityState
 
     // No animation in the stand-in.
     public void PlayAnimation(string layerName, string animationStateName, string playbackRateParam, float duration, float transition = 0f) { }
-    public void PlayAnimation(string layerName, string animationStateName) { }
 }
 
 public class BaseState : EntityState

@@ -81,16 +81,10 @@ namespace EntityStates
             Set<Drone.DroneWeapon.Flamethrower>(table, s =>
             {
                 s.flamethrowerEffectPrefab = Prefab(FlamethrowerEffectKey);
-                s.impactEffectPrefab = Prefab(HitSparkKey);
                 s.maxDistance = 20f;
                 s.baseFlamethrowerDuration = 3f;
                 s.tickFrequency = 8f;
                 s.totalDamageCoefficient = 10f;
-                s.force = 20f;
-                s.radius = 1.5f;
-                s.muzzleString = "Muzzle";
-                s.startAttackSoundString = "Play_StandIn_FlameStart";
-                s.endAttackSoundString = "Play_StandIn_FlameEnd";
             });
             return table;
         }
@@ -207,20 +201,22 @@ namespace EntityStates.Drone.DroneWeapon
         public static float force = 1000f;
     }
 
-    // Ticks of flame along the aim over the duration; the values are read in OnEnter, after a subclass set them.
+    // Ticks of flame along the aim over the duration, each igniting by chance. The catalog configures the effect, range,
+    // duration, tick rate and total damage (read in OnEnter, after a subclass set them); the rest are the class's own.
     public class Flamethrower : BaseState
     {
         public GameObject flamethrowerEffectPrefab;
-        public GameObject impactEffectPrefab;
         public float maxDistance;
         public float baseFlamethrowerDuration;
         public float tickFrequency;
         public float totalDamageCoefficient;
-        public float force;
-        public float radius;
+        public GameObject impactEffectPrefab = GameStateValues.Prefab(GameStateValues.HitSparkKey);
+        public float force = 20f;
+        public float radius = 1.5f;
+        public float ignitePercentChance = 50f;
         public string muzzleString = "Muzzle";
-        public string startAttackSoundString;
-        public string endAttackSoundString;
+        public string startAttackSoundString = "Play_StandIn_FlameStart";
+        public string endAttackSoundString = "Play_StandIn_FlameEnd";
 
         public float duration;
         public int tickCount;
@@ -257,6 +253,7 @@ namespace EntityStates.Drone.DroneWeapon
             ticksFired++;
             if (!isAuthority) return;
             var aimRay = GetAimRay();
+            var ignite = Util.CheckRoll(ignitePercentChance, characterBody ? characterBody.master : null);
             new BulletAttack
             {
                 owner = gameObject,
@@ -273,7 +270,7 @@ namespace EntityStates.Drone.DroneWeapon
                 radius = radius,
                 maxDistance = maxDistance,
                 smartCollision = true,
-                damageType = DamageTypeCombo.GenericSecondary,
+                damageType = new DamageTypeCombo(ignite ? DamageType.IgniteOnHit : DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Secondary),
             }.Fire();
         }
 

@@ -99,6 +99,8 @@ public class ProjectileManager : MonoBehaviour
     }
 }
 
+// Like the game's, it brings a TeamFilter with it.
+[RequireComponent(typeof(TeamFilter))]
 public class ProjectileController : MonoBehaviour
 {
     public GameObject owner;
