@@ -78,8 +78,7 @@ public static class Host
         {
             var master = Run.Begin(survivor, pickNames.Select(name => Pick(survivor, name)).ToArray());
             var enemy = (GameObject)GameAssets.Load(RoR2BepInExPack.GameAssetPathsBetter.RoR2_Base_Drones.Drone1Body_prefab);
-            Run.SpawnMonster(enemy, new Vector3(-2f, 1f, 15f));
-            Run.SpawnMonster(enemy, new Vector3(2f, 1f, 15f));
+            var targets = new[] { Run.SpawnMonster(enemy, new Vector3(-2f, 1f, 15f)), Run.SpawnMonster(enemy, new Vector3(2f, 1f, 15f)) };
             void Watch()
             {
                 foreach (var body in CharacterBody.instancesList.ToArray())
@@ -106,7 +105,9 @@ public static class Host
                     var input = master.GetBody()?.inputBank;
                     if (input)
                     {
-                        input.aimDirection = Vector3.forward;
+                        // Aims at the first enemy still standing, as a player would.
+                        var target = targets.FirstOrDefault(t => t && t.healthComponent.alive);
+                        input.aimDirection = target ? target.corePosition - input.aimOrigin : Vector3.forward;
                         input.skill1.PushState(skill == 0);
                         input.skill2.PushState(skill == 1);
                         input.skill3.PushState(skill == 2);

@@ -98,8 +98,8 @@ public static class GameAssets
             CommandoGrenadeGhostKey, 0.4f, speed: 35f, gravity: true, blastRadius: 11f, onWorld: false, onEnemy: true, fuse: 1f, antiGravity: 0.2f),
         [K.RoR2_Base_Toolbot.CryoCanisterBombletsProjectile_prefab] = () => ImpactProjectile("CryoCanisterBombletsProjectile",
             CryoCanisterGhostKey, 0.3f, speed: 20f, gravity: true, blastRadius: 5f, onWorld: true, onEnemy: true),
-        [K.RoR2_Base_Common.MissileProjectile_prefab] = () => ImpactProjectile("MissileProjectile",
-            MissileGhostKey, 0.3f, speed: 50f, gravity: false, blastRadius: 0f, onWorld: true, onEnemy: true),
+        [K.RoR2_Base_Common.MissileProjectile_prefab] = () => Missile(ImpactProjectile("MissileProjectile",
+            MissileGhostKey, 0.3f, speed: 25f, gravity: false, blastRadius: 1f, onWorld: true, onEnemy: true)),
         [GameStateValues.TazerProjectileKey] = () => ImpactProjectile("TazerProjectile",
             TazerGhostKey, 0.3f, speed: 80f, gravity: false, blastRadius: 2f, onWorld: true, onEnemy: true, damageType: DamageType.Shock5s),
         [GameStateValues.TwinRocketProjectileKey] = () => ImpactProjectile("TwinRocketProjectile",
@@ -335,6 +335,7 @@ public static class GameAssets
         death.deathStateMachine = b.bodyMachine;
         death.deathState = new SerializableEntityStateType(typeof(EntityStates.Drone.DeathState));
         death.idleStateMachine = new[] { b.weaponMachine };
+        root.AddComponent<SetStateOnHurt>().targetStateMachine = b.bodyMachine;
         b.skills = root.AddComponent<SkillLocator>();
         return b;
     }
@@ -572,6 +573,13 @@ public static class GameAssets
         explosion.impactRadius = radius;
         explosion.explosionEffect = Load<GameObject>(K.RoR2_Base_Common_VFX.OmniExplosionVFX_prefab);
         if (antiGravity > 0f) root.AddComponent<AntiGravityForce>().antiGravityCoefficient = antiGravity;
+        return root;
+    }
+
+    // Homes in on the nearest enemy once launched.
+    static GameObject Missile(GameObject root)
+    {
+        root.AddComponent<MissileController>().maxVelocity = root.GetComponent<ProjectileSimple>().desiredForwardSpeed;
         return root;
     }
 

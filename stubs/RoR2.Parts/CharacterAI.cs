@@ -46,6 +46,9 @@ public class BaseAI : MonoBehaviour
     public SkillDriverEvaluation skillDriverEvaluation;
     public AISkillDriver[] skillDrivers = new AISkillDriver[0];
     public CharacterMaster master;
+    // Strafing goes one way around the target, turning back every StrafeFlipTime seconds.
+    const float StrafeFlipTime = 3f;
+    float strafeSide = 1f, strafeTimer;
 
     void Awake()
     {
@@ -57,11 +60,141 @@ public class BaseAI : MonoBehaviour
 
     public CharacterBody body => master ? master.GetBody() : null;
 
-    public void SetBaseAIEnabled(bool enabled) { this.enabled = enabled; }
+    public void SetBaseAIEnabled(bool enabled)
+    {
+        this.enabled = enabled;
+        if (enabled) return;
+        skillDriverEvaluation = default;
+        ApplyInputs(null, null);
+    }
 
     void FixedUpdate()
     {
+        var self = body;
+        if (!self || !self.healthComponent || !self.healthComponent.alive) return;
+        // Drivers can be swapped at run time (the plug-in replaces a clone's drivers), so they are read every step.
+        skillDrivers = GetComponents<AISkillDriver>();
+        UpdateLeader();
+        UpdateEnemy(self);
+        skillDriverEvaluation = Evaluate(self);
+        ApplyInputs(self, skillDriverEvaluation.dominantSkillDriver);
+    }
+
+    // The leader is the owner master's current body (a respawned owner is followed too).
+    void UpdateLeader()
+    {
+        var owner = master.minionOwnership ? master.minionOwnership.ownerMaster : null;
+        var ownerBody = owner ? owner.GetBodyObject() : null;
+        if (ownerBody && leader.gameObject != ownerBody) leader.gameObject = ownerBody;
+    }
+
+    // An enemy is kept while attention lasts and it lives; then the nearest living enemy within reach is taken.
+    void UpdateEnemy(CharacterBody self)
+    {
         if (enemyAttention > 0f) enemyAttention -= Time.fixedDeltaTime;
+        if (enemyAttention > 0f && Alive(currentEnemy)) return;
+        var reach = 0f;
+        foreach (var driver in skillDrivers)
+            if (driver.enabled && driver.moveTargetType == AISkillDriver.TargetType.CurrentEnemy) reach = Mathf.Max(reach, driver.maxDistance);
+        CharacterBody nearest = null;
+        var best = reach;
+        var enemies = TeamMask.GetEnemyTeams(self.teamIndex);
+        foreach (var other in CharacterBody.instancesList)
+        {
+            if (!other || other == self || !enemies.HasTeam(other.teamIndex) || !other.healthComponent || !other.healthComponent.alive) continue;
+            var distance = Vector3.Distance(self.corePosition, other.corePosition);
+            if (distance <= best) { best = distance; nearest = other; }
+        }
+        if (nearest) { currentEnemy.gameObject = nearest.gameObject; enemyAttention = enemyAttentionDuration; }
+        else if (!Alive(currentEnemy)) currentEnemy.Reset();
+    }
+
+    static bool Alive(Target target) => target.characterBody && target.healthComponent && target.healthComponent.alive;
+
+    Target TargetOf(AISkillDriver driver) => driver.moveTargetType switch
+    {
+        AISkillDriver.TargetType.CurrentEnemy => currentEnemy,
+        AISkillDriver.TargetType.CurrentLeader => leader,
+        _ => null,
+    };
+
+    static Vector3 PositionOf(Target target) => target.bestHurtBox ? target.bestHurtBox.transform.position : target.characterBody.corePosition;
+
+    // Nothing of the world between the body's core and the target.
+    static bool HasLoS(CharacterBody self, Target target)
+    {
+        var to = PositionOf(target) - self.corePosition;
+        return to.magnitude < 1e-3f || !Physics.Raycast(self.corePosition, to.normalized, to.magnitude, (int)LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
+    }
+
+    // The first driver, in component order, whose target, distance window, sight and skill conditions hold.
+    SkillDriverEvaluation Evaluate(CharacterBody self)
+    {
+        foreach (var driver in skillDrivers)
+        {
+            if (!driver || !driver.enabled) continue;
+            var target = TargetOf(driver);
+            if (target == null || !Alive(target)) continue;
+            var distance = Vector3.Distance(self.corePosition, PositionOf(target));
+            if (distance < driver.minDistance || distance > driver.maxDistance) continue;
+            if (driver.selectionRequiresTargetLoS && !HasLoS(self, target)) continue;
+            if (driver.requireSkillReady)
+            {
+                var skill = self.skillLocator ? self.skillLocator.GetSkill(driver.skillSlot) : null;
+                if (!skill || !skill.IsReady()) continue;
+            }
+            return new SkillDriverEvaluation { dominantSkillDriver = driver, target = target, aimTarget = driver.aimType == AISkillDriver.AimType.AtCurrentEnemy ? currentEnemy : target };
+        }
+        return default;
+    }
+
+    // Writes the driver's move, aim, skill button and sprint into the body's input bank; no driver means idle.
+    void ApplyInputs(CharacterBody self, AISkillDriver driver)
+    {
+        self = self ? self : body;
+        var input = self ? self.inputBank : null;
+        if (!input) return;
+        var move = Vector3.zero;
+        var target = driver ? skillDriverEvaluation.target : null;
+        if (target != null)
+        {
+            var to = PositionOf(target) - self.corePosition;
+            var toward = to.sqrMagnitude > 1e-6f ? to.normalized : Vector3.zero;
+            strafeTimer += Time.fixedDeltaTime;
+            if (strafeTimer >= StrafeFlipTime) { strafeTimer = 0f; strafeSide = -strafeSide; }
+            move = driver.movementType switch
+            {
+                AISkillDriver.MovementType.ChaseMoveTarget => toward,
+                AISkillDriver.MovementType.FleeMoveTarget => -toward,
+                AISkillDriver.MovementType.StrafeMovetarget => Vector3.Cross(Vector3.up, toward).normalized * strafeSide,
+                _ => Vector3.zero,
+            };
+            var aimTarget = skillDriverEvaluation.aimTarget;
+            switch (driver.aimType)
+            {
+                case AISkillDriver.AimType.AtMoveTarget: input.aimDirection = toward; break;
+                case AISkillDriver.AimType.AtCurrentEnemy when aimTarget != null && Alive(aimTarget): input.aimDirection = PositionOf(aimTarget) - self.corePosition; break;
+                case AISkillDriver.AimType.AtCurrentLeader when Alive(leader): input.aimDirection = PositionOf(leader) - self.corePosition; break;
+                case AISkillDriver.AimType.MoveDirection: input.aimDirection = move; break;
+            }
+        }
+        input.moveVector = move;
+        var slot = target != null && (!driver.activationRequiresTargetLoS || HasLoS(self, target)) ? driver.skillSlot : SkillSlot.None;
+        Press(self, ref input.skill1, SkillSlot.Primary, slot);
+        Press(self, ref input.skill2, SkillSlot.Secondary, slot);
+        Press(self, ref input.skill3, SkillSlot.Utility, slot);
+        Press(self, ref input.skill4, SkillSlot.Special, slot);
+        var sprint = driver && target != null && driver.shouldSprint && move != Vector3.zero;
+        input.sprint.PushState(sprint);
+        self.isSprinting = sprint;
+    }
+
+    // Holds the driver's button; a key-press skill whose press was taken is let go for a step so it can fire again.
+    static void Press(CharacterBody self, ref InputBankTest.ButtonState button, SkillSlot mine, SkillSlot wanted)
+    {
+        var skill = self.skillLocator ? self.skillLocator.GetSkill(mine) : null;
+        var down = mine == wanted && !(skill && skill.mustKeyPress && button.down && button.hasPressBeenClaimed);
+        button.PushState(down);
     }
 }
 

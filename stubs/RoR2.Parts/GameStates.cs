@@ -1,4 +1,4 @@
-// Stand-in for the game's own entity states (not the real game): plain value holders, a drone's death fall and a plain flamethrower.
+// Stand-in for the game's own entity states (not the real game): plain value holders, a drone's death fall, the drone gun and a plain flamethrower.
 using System;
 using System.Collections.Generic;
 using RoR2;
@@ -192,6 +192,53 @@ namespace EntityStates.Drone.DroneWeapon
         public static float force = 100f;
         public static GameObject tracerEffectPrefab = GameStateValues.Prefab(GameStateValues.TracerKey);
         public static GameObject hitEffectPrefab = GameStateValues.Prefab(GameStateValues.HitSparkKey);
+
+        // The drone gun: bulletCount shots, durationBetweenShots apart (all due shots catch up in a long step),
+        // leaving when all are out and baseDuration has passed; both scaled by attack speed.
+        public int bulletsFired;
+        float interval, duration;
+
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            interval = durationBetweenShots / attackSpeedStat;
+            duration = baseDuration / attackSpeedStat;
+            if (characterBody) characterBody.SetAimTimer(2f);
+        }
+
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            while (bulletsFired < bulletCount && fixedAge >= bulletsFired * interval) FireBullet();
+            if (isAuthority && bulletsFired >= bulletCount && fixedAge >= duration) outer.SetNextStateToMain();
+        }
+
+        void FireBullet()
+        {
+            bulletsFired++;
+            Util.PlaySound(attackSoundString, gameObject);
+            if (effectPrefab) EffectManager.SimpleMuzzleFlash(effectPrefab, gameObject, "Muzzle", false);
+            if (!isAuthority) return;
+            var aimRay = GetAimRay();
+            new BulletAttack
+            {
+                owner = gameObject,
+                weapon = gameObject,
+                origin = aimRay.origin,
+                aimVector = aimRay.direction,
+                minSpread = minSpread,
+                maxSpread = maxSpread,
+                damage = damageCoefficient * damageStat,
+                force = force,
+                tracerEffectPrefab = tracerEffectPrefab,
+                hitEffectPrefab = hitEffectPrefab,
+                muzzleName = "Muzzle",
+                isCrit = RollCrit(),
+                damageType = DamageTypeCombo.GenericPrimary,
+            }.Fire();
+        }
+
+        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Skill;
     }
 
     public class FireTwinRocket : BaseState
@@ -285,6 +332,30 @@ namespace EntityStates.Drone.DroneWeapon
     }
 }
 
+namespace EntityStates
+{
+    // A shocked body: no moving or acting for shockDuration, then back to its main state.
+    public class ShockState : BaseState
+    {
+        public float shockDuration;
+
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            if (rigidbodyMotor) rigidbodyMotor.moveVector = Vector3.zero;
+        }
+
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (isAuthority && fixedAge >= shockDuration) outer.SetNextStateToMain();
+        }
+
+        // A newer shock (or anything stronger) takes over.
+        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Pain;
+    }
+}
+
 namespace EntityStates.Drone
 {
     // Drops the drone until it hits the world (or the fall times out), then OnImpactServer and the body goes.
@@ -321,8 +392,23 @@ namespace EntityStates.Drone
             var reach = velocity.magnitude * Time.fixedDeltaTime + impactDistance;
             if (Physics.Raycast(transform.position, direction, out var hit, reach, (int)LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 Impact(hit.point);
+            else if (rigid && Touching(rigid, direction, velocity.magnitude * Time.fixedDeltaTime + 0.05f, out var point))
+                Impact(point);
             else if (fixedAge >= maxFallDuration)
                 Impact(transform.position);
+        }
+
+        // The hull itself meets the world (a long hull can land on an end, far from the ray under its centre).
+        static bool Touching(Rigidbody rigid, Vector3 direction, float reach, out Vector3 point)
+        {
+            foreach (var touch in rigid.SweepTestAll(direction, reach, QueryTriggerInteraction.Ignore))
+            {
+                if (touch.collider.gameObject.layer != LayerIndex.world.intVal) continue;
+                point = touch.collider.ClosestPoint(rigid.position);
+                return true;
+            }
+            point = default;
+            return false;
         }
 
         void Impact(Vector3 contactPoint)

@@ -246,6 +246,58 @@ public class ProjectileSimple : MonoBehaviour
     }
 }
 
+// Homing: flies straight on for delayTimer, then turns at turnRate (degrees a second) toward its target, the
+// ProjectileController's or else the nearest live enemy within maxSeekDistance; always at maxVelocity.
+public class MissileController : MonoBehaviour
+{
+    public float maxVelocity = 25f;
+    public float delayTimer = 0.2f;
+    public float turnRate = 720f;
+    public float maxSeekDistance = 100f;
+    public HurtBox target;
+    float timer;
+
+    void Start()
+    {
+        var controller = GetComponent<ProjectileController>();
+        var body = controller && controller.target ? controller.target.GetComponent<CharacterBody>() : null;
+        if (body) target = body.mainHurtBox;
+    }
+
+    void FixedUpdate()
+    {
+        timer += Time.fixedDeltaTime;
+        if (timer >= delayTimer)
+        {
+            if (!target || !target.healthComponent || !target.healthComponent.alive) target = FindTarget();
+            if (target)
+            {
+                var to = target.center - transform.position;
+                var turn = turnRate * Mathf.Deg2Rad * Time.fixedDeltaTime;
+                transform.rotation = Util.QuaternionSafeLookRotation(Vector3.RotateTowards(transform.forward, to.normalized, turn, 0f));
+            }
+        }
+        var rigid = GetComponent<Rigidbody>();
+        if (rigid) rigid.velocity = transform.forward * maxVelocity;
+        else transform.position += transform.forward * (maxVelocity * Time.fixedDeltaTime);
+    }
+
+    HurtBox FindTarget()
+    {
+        var filter = GetComponent<TeamFilter>();
+        var team = filter ? filter.teamIndex : TeamIndex.None;
+        HurtBox best = null;
+        var bestDistance = maxSeekDistance;
+        foreach (var box in HurtBox.Live())
+        {
+            if (!box.healthComponent.alive || !AttackRules.IsHostile(team, box.teamIndex)) continue;
+            var distance = Vector3.Distance(box.center, transform.position);
+            if (distance <= bestDistance) { best = box; bestDistance = distance; }
+        }
+        return best;
+    }
+}
+
 public class ProjectileExplosion : MonoBehaviour
 {
     public float blastRadius;
@@ -398,7 +450,8 @@ public class ProjectileStickOnImpact : MonoBehaviour
         }
         var sphere = GetComponent<SphereCollider>();
         var r = sphere ? sphere.radius : radius;
-        if (ProjectileController.SweepForImpact(gameObject, lastPosition, transform.position, r, !ignoreWorld, !ignoreCharacters, out var impact, out var hurtBox))
+        // Contacts count within Unity's default contact offset (0.01), so a body the physics stopped on a surface sticks there.
+        if (ProjectileController.SweepForImpact(gameObject, lastPosition, transform.position, r + 0.01f, !ignoreWorld, !ignoreCharacters, out var impact, out var hurtBox))
         {
             stuck = true;
             transform.position = impact.estimatedPointOfImpact + impact.estimatedImpactNormal * r;
@@ -485,13 +538,7 @@ public class BoomerangProjectile : MonoBehaviour
             case BoomerangState.Transition:
                 var t = transitionDuration > 0f ? Mathf.Clamp01(stopwatch / transitionDuration) : 1f;
                 SetVelocity(Vector3.Lerp(transform.forward * travelSpeed, toOwner.normalized * travelSpeed, t));
-                if (t >= 1f)
-                {
-                    boomerangState = BoomerangState.FlyBack;
-                    stopwatch = 0f;
-                    canHitWorld = false;
-                    onFlyBack?.Invoke();
-                }
+                if (t >= 1f) FlyBack();
                 break;
             case BoomerangState.FlyBack:
                 if (!owner || toOwner.magnitude <= returnDistance) { Destroy(gameObject); return; }
@@ -506,11 +553,19 @@ public class BoomerangProjectile : MonoBehaviour
         stopwatch = 0f;
     }
 
-    // A wall hit on the way out starts the return.
+    void FlyBack()
+    {
+        boomerangState = BoomerangState.FlyBack;
+        stopwatch = 0f;
+        canHitWorld = false;
+        onFlyBack?.Invoke();
+    }
+
+    // A wall hit before the return sends it straight back (no turn into the wall).
     public void OnProjectileImpact(ProjectileImpactInfo impactInfo)
     {
-        if (!canHitWorld || boomerangState != BoomerangState.FlyOut) return;
+        if (!canHitWorld || boomerangState == BoomerangState.FlyBack) return;
         if (impactSpark) EffectManager.SimpleEffect(impactSpark, impactInfo.estimatedPointOfImpact, Util.QuaternionSafeLookRotation(impactInfo.estimatedImpactNormal), true);
-        BeginTransition();
+        FlyBack();
     }
 }

@@ -30,6 +30,7 @@ public class RoR2Application : MonoBehaviour
         DroneCatalog.SetDroneDefs(droneDefs);
         SurvivorCatalog.SetSurvivorDefs(ContentAddition.survivorDefs);
 
+        foreach (var pair in Language.gameStrings) Language.english.SetStringByToken(pair.Key, pair.Value);
         Language.SetCurrentLanguage(Language.english);
         loadFinished = true;
         onLoad?.Invoke();
@@ -60,6 +61,13 @@ public class Language
     readonly Dictionary<string, string> stringsByToken = new Dictionary<string, string>();
 
     public static Language english { get; } = GetOrCreateLanguage("en");
+    // Stand-in only: the English names of the game's own bodies (the stand-in's assets), put in English by the game's load.
+    public static readonly Dictionary<string, string> gameStrings = new Dictionary<string, string>
+    {
+        ["DRONE_GUNNER_BODY_NAME"] = "Gunner Drone",
+        ["DRONE_HEALING_BODY_NAME"] = "Healing Drone",
+        ["JUNKDRONE_BODY_NAME"] = "Junk Drone",
+    };
     public static Language currentLanguage { get; private set; }
     public static string currentLanguageName => currentLanguage?.name ?? "";
     public static event Action onCurrentLanguageChanged;

@@ -31,6 +31,9 @@ public class CharacterBody : MonoBehaviour
     public const float SprintingSpeedMultiplier = 1.45f;
     // Stand-in number: move speed added per KillMoveSpeed stack.
     public const float KillMoveSpeedPerStack = 0.25f;
+    // Stand-in numbers of the weakened debuff: armor taken off, and the factor on damage and move speed.
+    public const float WeakArmor = 30f;
+    public const float WeakMultiplier = 0.6f;
 
     public BodyFlags bodyFlags;
     public string baseNameToken;
@@ -170,13 +173,14 @@ public class CharacterBody : MonoBehaviour
         maxHealth = Mathf.Max(1f, baseMaxHealth + levelMaxHealth * levels);
         maxShield = Mathf.Max(0f, baseMaxShield + levelMaxShield * levels);
         regen = (baseRegen + levelRegen * levels) * args.regenTotalMult;
-        damage = Mathf.Max(0f, (baseDamage + levelDamage * levels) * (1f + args.damageMultAdd));
+        var weak = HasBuff(RoR2Content.Buffs.Weak);
+        damage = Mathf.Max(0f, (baseDamage + levelDamage * levels) * (1f + args.damageMultAdd) * (weak ? WeakMultiplier : 1f));
         attackSpeed = Mathf.Max(0.01f, (baseAttackSpeed + levelAttackSpeed * levels) * (1f + args.attackSpeedMultAdd));
         crit = baseCrit + levelCrit * levels + args.critAdd;
         critMultiplier = 2f + args.critDamageMultAdd;
-        armor = baseArmor + levelArmor * levels + args.armorAdd;
+        armor = baseArmor + levelArmor * levels + args.armorAdd - (weak ? WeakArmor : 0f);
         var speedMult = 1f + args.moveSpeedMultAdd + KillMoveSpeedPerStack * GetBuffCount(DLC1Content.Buffs.KillMoveSpeed);
-        moveSpeed = Mathf.Max(0f, (baseMoveSpeed + levelMoveSpeed * levels) * speedMult * (_sprinting ? SprintingSpeedMultiplier : 1f));
+        moveSpeed = Mathf.Max(0f, (baseMoveSpeed + levelMoveSpeed * levels) * speedMult * (weak ? WeakMultiplier : 1f) * (_sprinting ? SprintingSpeedMultiplier : 1f));
         acceleration = baseAcceleration;
         foreach (var skill in GetComponents<GenericSkill>()) skill.cooldownScale = args.allSkills.cooldownMultiplier;
         // A raised maximum raises current health by the same amount.

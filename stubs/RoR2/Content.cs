@@ -4,6 +4,15 @@ using UnityEngine;
 
 namespace RoR2;
 
+public static class RoR2Content
+{
+    public static class Buffs
+    {
+        // Weakened: CharacterBody.WeakArmor off armor, damage and move speed times CharacterBody.WeakMultiplier.
+        public static BuffDef Weak = ContentDefs.Buff("bdWeak", canStack: false, isDebuff: true);
+    }
+}
+
 public static class DLC1Content
 {
     public static class Buffs
@@ -65,7 +74,7 @@ public static class ContentDefs
         return def;
     }
 
-    public static IEnumerable<BuffDef> GameBuffs => new[] { DLC1Content.Buffs.KillMoveSpeed, DLC2Content.Buffs.DisableAllSkills };
+    public static IEnumerable<BuffDef> GameBuffs => new[] { RoR2Content.Buffs.Weak, DLC1Content.Buffs.KillMoveSpeed, DLC2Content.Buffs.DisableAllSkills };
 
     public static IEnumerable<ItemDef> GameItems => new[]
     {

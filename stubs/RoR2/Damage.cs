@@ -13,6 +13,7 @@ public enum DamageType : uint
     BypassArmor = 1 << 1,
     Stun1s = 1 << 5,
     IgniteOnHit = 1 << 7,
+    WeakOnHit = 1 << 14,
     DoT = 1 << 20,
     Shock5s = 1 << 24,
 }
@@ -148,6 +149,9 @@ public class SetStateOnHurt : MonoBehaviour, IOnTakeDamageServerReceiver
         if (!self.canBeShocked) return;
         self.lastShockDuration = duration;
         self.shockedUntil = Mathf.Max(self.shockedUntil, Time.fixedTime + duration);
+        // The body's machine is held in a shock state until then.
+        var machine = self.targetStateMachine ? self.targetStateMachine : EntityStateMachine.FindByCustomName(self.gameObject, "Body");
+        if (machine) machine.SetInterruptState(new EntityStates.ShockState { shockDuration = self.shockedUntil - Time.fixedTime }, EntityStates.InterruptPriority.Pain);
     }
 
     public void SetStun(float duration)
@@ -173,6 +177,9 @@ public class GlobalEventManager : MonoBehaviour
 
     public void OnCharacterDeath(DamageReport damageReport) => onCharacterDeathGlobal?.Invoke(damageReport);
 
+    // Stand-in number: seconds of weakness a weak-on-hit hit gives at proc coefficient 1.
+    public const float WeakDuration = 6f;
+
     // On-hit effects carried by the damage type (items are not modelled).
     public void OnHitEnemy(DamageInfo damageInfo, GameObject victim)
     {
@@ -189,6 +196,8 @@ public class GlobalEventManager : MonoBehaviour
             };
             DotController.InflictDot(ref dot);
         }
+        var victimBody = victim.GetComponent<CharacterBody>();
+        if (damageInfo.damageType.HasType(DamageType.WeakOnHit) && victimBody) victimBody.AddTimedBuff(RoR2Content.Buffs.Weak, WeakDuration * damageInfo.procCoefficient);
     }
 
     // Hit-anything effects (items are not modelled).

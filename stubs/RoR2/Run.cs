@@ -19,6 +19,8 @@ public class Run : MonoBehaviour
         instance = new GameObject("Run").AddComponent<Run>();
         var master = NewMaster("PlayerMaster", survivor.bodyPrefab, TeamIndex.Player);
         master.gameObject.AddComponent<PlayerCharacterMasterController>();
+        // A player's master outlives his body (it waits for a respawn).
+        master.destroyOnBodyDeath = false;
         var body = master.SpawnBody(Vector3.up, Quaternion.identity);
         var taken = new System.Collections.Generic.List<GenericSkill>();
         foreach (var pick in picks)

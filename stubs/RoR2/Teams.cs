@@ -35,7 +35,7 @@ public class TeamComponent : MonoBehaviour
     public TeamIndex teamIndex
     {
         get => _teamIndex;
-        set { var listed = Unregister(); _teamIndex = value; if (listed) Register(); }
+        set { Unregister(); _teamIndex = value; if (m_OnEnabled) Register(); }
     }
 
     public CharacterBody body => _body ? _body : (_body = GetComponent<CharacterBody>());
