@@ -463,6 +463,7 @@ namespace CommandoDrone
             foreach (var skill in body.GetComponents<GenericSkill>()) UnityEngine.Object.DestroyImmediate(skill);
             var gunIcon = DroneSurvivor.Load<SkillDef>(GameAssetPathsBetter.RoR2_Base_Drones.Drone1BodyGun_asset).icon;
             skillLocator.primary = DroneSurvivor.AddSkill(body, "Primary", DroneSurvivor.CreateSkillDef("WINGMAN_GUNBURST", typeof(States.FirePlaneBurst), "Weapon", 0f, gunIcon));
+            skillLocator.primary.skillFamily.variants[0].skillDef.interruptPriority = InterruptPriority.Any;
             skillLocator.secondary = DroneSurvivor.AddSkill(body, "Secondary", DroneSurvivor.CreateSkillDef("WINGMAN_TWINROCKETS", typeof(States.FireTwinRockets), "Weapon", 6f, DroneSurvivor.Load<Sprite>(GameAssetPathsBetter.RoR2_Base_Missile.texMissileLauncherIcon_png_texMissileLauncherIcon_)));
             var boostSkill = DroneSurvivor.CreateSkillDef("WINGMAN_AFTERBURNER", typeof(States.Afterburner), "Boost", 10f, gunIcon);
             // The afterburner is not a combat skill, so using it doesn't count as fighting.
