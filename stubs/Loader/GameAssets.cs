@@ -99,7 +99,7 @@ public static class GameAssets
         [K.RoR2_Base_Toolbot.CryoCanisterBombletsProjectile_prefab] = () => ImpactProjectile("CryoCanisterBombletsProjectile",
             CryoCanisterGhostKey, 0.3f, speed: 20f, gravity: true, blastRadius: 5f, onWorld: true, onEnemy: true),
         [K.RoR2_Base_Common.MissileProjectile_prefab] = () => Missile(ImpactProjectile("MissileProjectile",
-            MissileGhostKey, 0.3f, speed: 25f, gravity: false, blastRadius: 1f, onWorld: true, onEnemy: true)),
+            MissileGhostKey, 0.3f, speed: 50f, gravity: false, blastRadius: 1f, onWorld: true, onEnemy: true)),
         [GameStateValues.TazerProjectileKey] = () => ImpactProjectile("TazerProjectile",
             TazerGhostKey, 0.3f, speed: 80f, gravity: false, blastRadius: 2f, onWorld: true, onEnemy: true, damageType: DamageType.Shock5s),
         [GameStateValues.TwinRocketProjectileKey] = () => ImpactProjectile("TwinRocketProjectile",

@@ -1,4 +1,4 @@
-// Stand-in for the game's own entity states (not the real game): plain value holders, a drone's death fall, the drone gun and a plain flamethrower.
+// Stand-in for the game's own entity states (not the real game): plain value holders, a shock, a drone's death fall, the drone gun and a plain flamethrower.
 using System;
 using System.Collections.Generic;
 using RoR2;

@@ -1,4 +1,4 @@
-// Stand-in for the game's RoR2.Projectile (not the real game): plain projectiles that fly, hit, stick, explode and return.
+// Stand-in for the game's RoR2.Projectile (not the real game): plain projectiles that fly, home, hit, stick, explode and return.
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Events;
@@ -251,7 +251,7 @@ public class ProjectileSimple : MonoBehaviour
 public class MissileController : MonoBehaviour
 {
     public float maxVelocity = 25f;
-    public float delayTimer = 0.2f;
+    public float delayTimer = 0.1f;
     public float turnRate = 720f;
     public float maxSeekDistance = 100f;
     public HurtBox target;
@@ -356,7 +356,8 @@ public class ProjectileImpactExplosion : ProjectileExplosion
     void FixedUpdate()
     {
         stopwatch += Time.fixedDeltaTime;
-        if (!hasImpact && ProjectileController.SweepForImpact(gameObject, lastPosition, transform.position, impactRadius, true, true, out var impact, out var hurtBox))
+        // Within Unity's default contact offset (0.01), so one the physics stopped on a surface has hit it.
+        if (!hasImpact && ProjectileController.SweepForImpact(gameObject, lastPosition, transform.position, impactRadius + 0.01f, true, true, out var impact, out var hurtBox))
         {
             if (hurtBox ? detonateOnEnemy || destroyOnEnemy : destroyOnWorld || lifetime <= 0f)
             {
