@@ -352,6 +352,10 @@ public class OverlapAttack
                 damageColorIndex = damageColorIndex,
                 procChainMask = procChainMask,
             }, victim, box.gameObject);
+            // A melee hit's force shoves the victim's rigidbody (an impulse: a heavier body moves less).
+            var rigid = victim.GetComponent<Rigidbody>();
+            var force = forceVector + away * pushAwayForce;
+            if (rigid && force != Vector3.zero) rigid.AddForce(force, ForceMode.Impulse);
             if (hitEffectPrefab) EffectManager.SimpleImpactEffect(hitEffectPrefab, point, away, true);
         }
         return any;
