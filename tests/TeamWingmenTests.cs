@@ -178,17 +178,18 @@ public class TeamWingmenTests
         Steps(0.5f);
         Assert.True(referee.skillLocator.secondary.IsReady());
 
-        // Ten hits taken: red cards for 900% to 4 of the enemies in sight within 40 m, the boss always among them.
-        var boss = Sturdy(-10f, 15f);
-        boss.isChampion = true;
-        var all = Enumerable.Range(0, 6).Select(i => Sturdy(-15f + 6f * i, 25f)).Append(near).Append(boss).ToArray();
+        // Ten hits taken: red cards for 900% to 4 of the enemies in sight within 40 m, the bosses always among them.
+        var bosses = new[] { Sturdy(-10f, 15f), Sturdy(10f, 15f), Sturdy(0f, 30f) };
+        bosses[0].isChampion = true;
+        bosses[1].isBoss = bosses[2].isBoss = true;
+        var all = Enumerable.Range(0, 4).Select(i => Sturdy(-15f + 8f * i, 25f)).Append(near).Concat(bosses).ToArray();
         Game.Hits.Clear();
         for (var i = 0; i < Referee.FoulsForRedCard; i++) Hit(referee, far, 1f);
         // Cards fly 0.3 s to 1.5 s; then skills are off for 8 s.
         Steps(1.6f);
         var booked = all.Where(e => Shares(referee, e).SequenceEqual(new[] { Referee.RedCardDamageCoefficient })).ToArray();
         Assert.Equal(Referee.RedCardTargets, booked.Length);
-        Assert.Contains(boss, booked);
+        Assert.All(bosses, boss => Assert.Contains(boss, booked));
         Steps(Referee.RedCardDisableDuration - 1.4f);
         Assert.All(booked, e => Assert.False(e.skillLocator.primary.IsReady()));
         Steps(1.5f);
