@@ -70,7 +70,6 @@ namespace BepInEx
         public static string GameRootPath { get; private set; } = Directory.GetCurrentDirectory();
         public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
 
         public static void SetGameRoot(string gameRoot) => GameRootPath = Path.GetFullPath(gameRoot);
     }
@@ -347,7 +346,6 @@ namespace BepInEx.Logging
             Console.Error.WriteLine(line);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);

@@ -138,9 +138,6 @@ public static class GameAssets
         return asset;
     }
 
-    /// Stand-in only: every address served.
-    public static IEnumerable<string> AllKeys => builders.Keys;
-
     static T Load<T>(string key) where T : class => Load(key) as T;
 
     // ---- Plain building blocks ----

@@ -34,9 +34,6 @@ public static class R2APIModules
 
 public static class PrefabAPI
 {
-    /// Stand-in only: clones registered as network prefabs, so NetworkServer.Spawn may take their instances.
-    public static readonly List<GameObject> networkedPrefabs = new();
-
     public static GameObject InstantiateClone(this GameObject g, string nameToSet) => InstantiateClone(g, nameToSet, true);
 
     /// A new, independent, dormant prefab copy of the hierarchy; the source is left untouched.
@@ -47,12 +44,9 @@ public static class PrefabAPI
         if (networked)
         {
             if (!clone.GetComponent<NetworkIdentity>()) clone.AddComponent<NetworkIdentity>();
-            networkedPrefabs.Add(clone);
         }
         return clone;
     }
-
-    public static bool IsPrefabHashed(GameObject prefab) => networkedPrefabs.Contains(prefab);
 }
 
 public static class LanguageAPI

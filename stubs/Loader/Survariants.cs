@@ -35,7 +35,4 @@ public static class SurvivorVariantCatalog
         }
         if (!SurvivorVariantDefs.Contains(def)) SurvivorVariantDefs.Add(def);
     }
-
-    /// Stand-in only: the variants offered under a survivor in character select.
-    public static List<SurvivorVariantDef> GetVariants(SurvivorDef target) => SurvivorVariantDefs.FindAll(v => v.TargetSurvivor == target);
 }

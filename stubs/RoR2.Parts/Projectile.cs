@@ -120,8 +120,6 @@ public class ProjectileController : MonoBehaviour
         set => owner = value;
     }
 
-    public TeamFilter teamFilter => GetComponent<TeamFilter>();
-
     // The ghost comes from the address when it has one, else from ghostPrefab, and follows this projectile.
     void Start()
     {
@@ -380,7 +378,6 @@ public class ProjectileImpactExplosion : ProjectileExplosion
 public class ProjectileOverlapAttack : MonoBehaviour
 {
     public float damageCoefficient = 1f;
-    public float overlapProcCoefficient = 1f;
     public GameObject impactEffect;
     public Vector3 forceVector;
     public float resetInterval = -1f;

@@ -69,7 +69,6 @@ public class Language
         ["JUNKDRONE_BODY_NAME"] = "Junk Drone",
     };
     public static Language currentLanguage { get; private set; }
-    public static string currentLanguageName => currentLanguage?.name ?? "";
     public static event Action onCurrentLanguageChanged;
 
     public Language(string name) { this.name = name; }
@@ -105,8 +104,6 @@ public class Language
     }
 
     public static string GetString(string token) => (currentLanguage ?? english).GetLocalizedStringByToken(token);
-
-    public static string GetStringFormatted(string token, params object[] args) => string.Format(GetString(token), args);
 }
 
 public class UserProfile
@@ -132,6 +129,4 @@ public static class LocalUserManager
     static readonly List<LocalUser> localUsersList = new List<LocalUser> { new LocalUser() };
 
     public static readonly ReadOnlyCollection<LocalUser> readOnlyLocalUsersList = localUsersList.AsReadOnly();
-
-    public static LocalUser GetFirstLocalUser() => localUsersList.Count > 0 ? localUsersList[0] : null;
 }

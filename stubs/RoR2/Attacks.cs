@@ -372,8 +372,6 @@ public class OverlapAttack
         point = default;
         return false;
     }
-
-    public void ResetIgnoredHealthComponents() => ignoredHealthComponentList.Clear();
 }
 
 // Finds hurt boxes by team, distance, angle and line of sight, then sorts them.
@@ -394,10 +392,7 @@ public class BullseyeSearch
     public QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal;
     public SortMode sortMode = SortMode.Distance;
 
-    readonly List<GameObject> filteredOut = new List<GameObject>();
     List<(HurtBox box, float distance, float angle)> candidates = new List<(HurtBox, float, float)>();
-
-    public void FilterOutGameObject(GameObject gameObject) { if (gameObject) filteredOut.Add(gameObject); }
 
     public void RefreshCandidates()
     {
@@ -408,7 +403,6 @@ public class BullseyeSearch
             if (!teamMaskFilter.HasTeam(box.teamIndex)) continue;
             var body = box.healthComponent.body;
             if (viewer && body == viewer) continue;
-            if (body && filteredOut.Contains(body.gameObject)) continue;
             var point = box.center;
             var offset = point - searchOrigin;
             var distance = offset.magnitude;

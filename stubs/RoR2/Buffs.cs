@@ -13,15 +13,12 @@ public class BuffDef : ScriptableObject
     public Color buffColor = Color.white;
     public bool canStack;
     public bool isDebuff;
-    public bool isCooldown;
-    public bool isHidden;
 }
 
 public static class BuffCatalog
 {
     static BuffDef[] buffDefs = new BuffDef[0];
 
-    public static int buffCount => buffDefs.Length;
     public static IReadOnlyList<BuffDef> allBuffDefs => buffDefs;
 
     // Stand-in only (the game's load builds it): gives each def its index in order.
@@ -31,14 +28,5 @@ public static class BuffCatalog
         foreach (var def in defs) if (def && !list.Contains(def)) list.Add(def);
         buffDefs = list.ToArray();
         for (var i = 0; i < buffDefs.Length; i++) buffDefs[i].buffIndex = (BuffIndex)i;
-    }
-
-    public static BuffDef GetBuffDef(BuffIndex buffIndex) =>
-        buffIndex >= 0 && (int)buffIndex < buffDefs.Length ? buffDefs[(int)buffIndex] : null;
-
-    public static BuffIndex FindBuffIndex(string buffName)
-    {
-        foreach (var def in buffDefs) if (def.name == buffName) return def.buffIndex;
-        return BuffIndex.None;
     }
 }

@@ -13,9 +13,6 @@ public static class BodyCatalog
     static readonly List<GameObject> bodyPrefabs = new List<GameObject>();
     static readonly Dictionary<string, BodyIndex> indexByName = new Dictionary<string, BodyIndex>();
 
-    public static int bodyCount => bodyPrefabs.Count;
-    public static IReadOnlyList<GameObject> allBodyPrefabs => bodyPrefabs;
-
     // Stand-in only (the game's load builds it).
     public static void SetBodyPrefabs(IEnumerable<GameObject> prefabs)
     {
@@ -52,12 +49,6 @@ public static class BodyCatalog
 
     public static GameObject GetBodyPrefab(BodyIndex bodyIndex) =>
         bodyIndex >= 0 && (int)bodyIndex < bodyPrefabs.Count ? bodyPrefabs[(int)bodyIndex] : null;
-
-    public static CharacterBody GetBodyPrefabBodyComponent(BodyIndex bodyIndex)
-    {
-        var prefab = GetBodyPrefab(bodyIndex);
-        return prefab ? prefab.GetComponent<CharacterBody>() : null;
-    }
 }
 
 public struct PickupIndex : System.IEquatable<PickupIndex>

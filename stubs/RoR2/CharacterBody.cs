@@ -78,7 +78,6 @@ public class CharacterBody : MonoBehaviour
     bool _sprinting;
 
     public CharacterMaster master { get => _master; set => _master = value; }
-    public GameObject masterObject { get => _master ? _master.gameObject : null; set => _master = value ? value.GetComponent<CharacterMaster>() : null; }
     public HealthComponent healthComponent => _health ? _health : (_health = GetComponent<HealthComponent>());
     public TeamComponent teamComponent => _team ? _team : (_team = GetComponent<TeamComponent>());
     public SkillLocator skillLocator => _skills ? _skills : (_skills = GetComponent<SkillLocator>());

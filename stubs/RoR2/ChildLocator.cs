@@ -24,10 +24,4 @@ public class ChildLocator : MonoBehaviour
     public Transform FindChild(int childIndex) =>
         transformPairs != null && childIndex >= 0 && childIndex < transformPairs.Length && transformPairs[childIndex].transform
             ? transformPairs[childIndex].transform : null;
-
-    public GameObject FindChildGameObject(string childName)
-    {
-        var child = FindChild(childName);
-        return child ? child.gameObject : null;
-    }
 }

@@ -129,7 +129,6 @@ public class SetStateOnHurt : MonoBehaviour, IOnTakeDamageServerReceiver
     public float lastStunDuration;
 
     public bool isShocked => Time.fixedTime < shockedUntil;
-    public bool isStunned => Time.fixedTime < stunnedUntil;
 
     public void OnTakeDamageServer(DamageReport damageReport) =>
         On.RoR2.SetStateOnHurt.RunOnTakeDamageServer(this, damageReport, OnTakeDamageServerOriginal);

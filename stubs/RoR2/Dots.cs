@@ -53,8 +53,6 @@ public class DotController : MonoBehaviour
         });
     }
 
-    public bool HasDotActive(DotIndex dotIndex) => dotStackList.Exists(s => s.dotIndex == dotIndex);
-
     void FixedUpdate()
     {
         if (dotStackList.Count == 0) return;

@@ -39,15 +39,6 @@ public static class DroneCatalog
         for (var i = 0; i < droneDefs.Length; i++) droneDefs[i].droneIndex = (DroneIndex)i;
     }
 
-    public static DroneDef GetDroneDef(DroneIndex droneIndex) =>
-        droneIndex >= 0 && (int)droneIndex < droneDefs.Length ? droneDefs[(int)droneIndex] : null;
-
-    public static DroneIndex FindDroneIndex(string droneName)
-    {
-        foreach (var def in droneDefs) if (def.name == droneName) return def.droneIndex;
-        return DroneIndex.None;
-    }
-
     // The drone whose bodyPrefab is this body (by body index).
     public static DroneIndex GetDroneIndexFromBodyIndex(BodyIndex bodyIndex)
     {

@@ -11,18 +11,13 @@ public class EffectData
     public Color color = Color.white;
     public Vector3 start;
     public float genericFloat;
-    public uint genericUInt;
-    public bool genericBool;
     public GameObject rootObject;
     public short modelChildIndex = -1;
     public HurtBox hurtBox;
-    public GameObject networkedObject;
 
     public void SetHurtBoxReference(HurtBox hurtBox) => this.hurtBox = hurtBox;
     public void SetHurtBoxReference(GameObject gameObject) => hurtBox = gameObject ? gameObject.GetComponentInChildren<HurtBox>() : null;
     public HurtBox ResolveHurtBoxReference() => hurtBox ? hurtBox : null;
-    public void SetNetworkedObjectReference(GameObject gameObject) => networkedObject = gameObject;
-    public GameObject ResolveNetworkedObjectReference() => networkedObject ? networkedObject : null;
 
     public EffectData Clone() => (EffectData)MemberwiseClone();
 }
@@ -71,7 +66,6 @@ public class EffectComponent : MonoBehaviour
     public bool applyScale = true;
     public bool parentToReferencedTransform = true;
     public bool positionAtReferencedTransform = true;
-    public string soundName;
 
     // Follows the muzzle it was spawned at, when asked to.
     void Start()
@@ -90,10 +84,8 @@ public class EffectComponent : MonoBehaviour
 public class VFXAttributes : MonoBehaviour
 {
     public enum VFXPriority { Low, Medium, Always }
-    public enum VFXIntensity { Low, Medium, High }
 
     public VFXPriority vfxPriority;
-    public VFXIntensity vfxIntensity;
 }
 
 public class DestroyOnTimer : MonoBehaviour

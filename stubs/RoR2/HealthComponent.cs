@@ -20,7 +20,6 @@ public class HealthComponent : MonoBehaviour
     public float fullShield => body ? body.maxShield : 0f;
     public float fullCombinedHealth => fullHealth + fullShield;
     public float combinedHealth => health + shield;
-    public float combinedHealthFraction => fullCombinedHealth > 0f ? combinedHealth / fullCombinedHealth : 0f;
     public float Networkhealth { get => health; set => health = value; }
 
     // Fills health and shield to full (done by CharacterBody at its first start).

@@ -17,9 +17,7 @@ public class ItemDef : ScriptableObject
     public ItemTier tier = ItemTier.NoTier;
     public ItemTag[] tags = new ItemTag[0];
     public string nameToken;
-    public string pickupToken;
     public string descriptionToken;
-    public Sprite pickupIconSprite;
     public bool hidden;
 
     public bool ContainsTag(ItemTag value) => tags != null && Array.IndexOf(tags, value) >= 0;
@@ -32,7 +30,6 @@ public static class ItemCatalog
 
     public static int itemCount => itemDefs.Length;
     public static IEnumerable<ItemIndex> allItems => indices;
-    public static IReadOnlyList<ItemDef> allItemDefs => itemDefs;
 
     // Stand-in only (the game's load builds it): gives each def its index in order.
     public static void SetItemDefs(IEnumerable<ItemDef> defs)
@@ -46,12 +43,6 @@ public static class ItemCatalog
 
     public static ItemDef GetItemDef(ItemIndex itemIndex) =>
         itemIndex >= 0 && (int)itemIndex < itemDefs.Length ? itemDefs[(int)itemIndex] : null;
-
-    public static ItemIndex FindItemIndex(string itemName)
-    {
-        foreach (var def in itemDefs) if (def.name == itemName) return def.itemIndex;
-        return ItemIndex.None;
-    }
 }
 
 // Permanent and temporary item stacks of a master; onInventoryChanged fires after each change.
@@ -69,8 +60,6 @@ public class Inventory : MonoBehaviour
 
     public void GiveItemPermanent(ItemIndex itemIndex, int count = 1) => Change(permanentStacks, itemIndex, count);
     public void RemoveItemPermanent(ItemIndex itemIndex, int count = 1) => Change(permanentStacks, itemIndex, -count);
-    public void GiveItemTemp(ItemIndex itemIndex, int count = 1) => Change(temporaryStacks, itemIndex, count);
-    public void RemoveItemTemp(ItemIndex itemIndex, int count = 1) => Change(temporaryStacks, itemIndex, -count);
 
     void Change(Dictionary<ItemIndex, int> stacks, ItemIndex itemIndex, int delta)
     {

@@ -90,5 +90,4 @@ public class HuntressTracker : MonoBehaviour
 public class NetworkSoundEventDef : ScriptableObject
 {
     public NetworkSoundEventIndex index = NetworkSoundEventIndex.Invalid;
-    public string eventName;
 }

@@ -8,17 +8,12 @@ public class InputBankTest : MonoBehaviour
     public struct ButtonState
     {
         public bool down;
-        public bool wasDown;
         public bool hasPressBeenClaimed;
-
-        public bool justPressed => down && !wasDown;
-        public bool justReleased => !down && wasDown;
 
         // A new frame's button value; a release frees the press to be claimed again.
         public void PushState(bool newState)
         {
             hasPressBeenClaimed &= newState;
-            wasDown = down;
             down = newState;
         }
     }
@@ -26,7 +21,7 @@ public class InputBankTest : MonoBehaviour
     Vector3 _aimDirection = Vector3.forward;
     public Vector3 moveVector;
     public Transform aimOriginTransform;
-    public ButtonState skill1, skill2, skill3, skill4, jump, sprint, rawSprintInput, interact, activateEquipment, ping;
+    public ButtonState skill1, skill2, skill3, skill4, jump, sprint, rawSprintInput, interact, activateEquipment;
 
     // Kept unit length; a zero vector leaves the aim as it was.
     public Vector3 aimDirection
@@ -54,7 +49,6 @@ public class RigidbodyMotor : MonoBehaviour
     public Rigidbody rigid;
     public Vector3 moveVector;
     public bool canTakeImpactDamage = true;
-    public Vector3 centerOfMassOffset;
 
     void Awake()
     {

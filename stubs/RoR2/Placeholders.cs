@@ -4,10 +4,7 @@ using UnityEngine;
 namespace RoR2.Hologram
 {
     // Shows the price hologram of a purchasable (nothing is drawn here).
-    public class HologramProjector : MonoBehaviour
-    {
-        public float displayDistance = 15f;
-    }
+    public class HologramProjector : MonoBehaviour { }
 }
 
 namespace RoR2.UI

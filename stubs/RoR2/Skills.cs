@@ -99,8 +99,6 @@ public class GenericSkill : MonoBehaviour
 
     public void DeductStock(int count) => stock = Mathf.Max(0, stock - count);
 
-    public void AddOneStock() => stock = Mathf.Min(stock + 1, maxStock);
-
     public void Reset()
     {
         stock = maxStock;
@@ -132,7 +130,6 @@ public class SkillLocator : MonoBehaviour
         public bool enabled;
         public string skillNameToken;
         public string skillDescriptionToken;
-        public string keywordToken;
         public Sprite icon;
     }
 
@@ -158,13 +155,4 @@ public class SkillLocator : MonoBehaviour
         SkillSlot.Special => special,
         _ => null,
     };
-
-    public SkillSlot FindSkillSlot(GenericSkill skill) =>
-        !skill ? SkillSlot.None : skill == primary ? SkillSlot.Primary : skill == secondary ? SkillSlot.Secondary
-        : skill == utility ? SkillSlot.Utility : skill == special ? SkillSlot.Special : SkillSlot.None;
-
-    public void ResetSkills()
-    {
-        foreach (var skill in GetComponents<GenericSkill>()) skill.Reset();
-    }
 }

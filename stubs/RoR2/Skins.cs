@@ -10,9 +10,6 @@ public class ModelLocator : MonoBehaviour
 {
     public Transform modelTransform;
     public Transform modelBaseTransform;
-    public bool autoUpdateModelTransform = true;
-    public bool dontDetatchFromParent;
-    public bool noCorpse;
 }
 
 public class ItemDisplayRuleSet : ScriptableObject { }
@@ -25,8 +22,6 @@ public class CharacterModel : MonoBehaviour
         public Renderer renderer;
         public Material defaultMaterial;
         public ShadowCastingMode defaultShadowCastingMode;
-        public bool ignoreOverlays;
-        public bool hideOnDeath;
     }
 
     public RendererInfo[] baseRendererInfos = new RendererInfo[0];

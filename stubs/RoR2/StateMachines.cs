@@ -75,8 +75,6 @@ public class EntityStateMachine : MonoBehaviour
 
     public bool HasPendingState() => nextState != null;
 
-    public bool IsInMainState() => state != null && state.GetType() == mainStateType.stateType;
-
     // The (pending, else current) state's minimum priority must not exceed the given one.
     public bool CanInterruptState(InterruptPriority interruptPriority)
     {

@@ -49,17 +49,9 @@ public struct LayerIndex
     public LayerIndex(int intVal) { this.intVal = intVal; }
 
     public LayerMask mask => intVal >= 0 ? (LayerMask)(1 << intVal) : (LayerMask)0;
-    public LayerMask collisionMask => mask;
 
     // Layer numbers are the stand-in's own, except world = 11 (the ground) and hurt boxes on entityPrecise.
-    public static readonly LayerIndex defaultLayer = new LayerIndex(0);
-    public static readonly LayerIndex ignoreRaycast = new LayerIndex(2);
-    public static readonly LayerIndex playerBody = new LayerIndex(8);
-    public static readonly LayerIndex enemyBody = new LayerIndex(9);
-    public static readonly LayerIndex pickups = new LayerIndex(10);
     public static readonly LayerIndex world = new LayerIndex(11);
-    public static readonly LayerIndex debris = new LayerIndex(12);
-    public static readonly LayerIndex noCollision = new LayerIndex(13);
     public static readonly LayerIndex projectile = new LayerIndex(14);
     public static readonly LayerIndex entityPrecise = new LayerIndex(22);
     public static readonly LayerIndex fakeActor = new LayerIndex(23);
@@ -72,7 +64,6 @@ public struct LayerIndex
     {
         // What bullets and aim rays stop on: terrain and hurt boxes.
         public static readonly LayerMask bullet = (1 << 11) | (1 << 22);
-        public static readonly LayerMask characterBodies = (1 << 8) | (1 << 9) | (1 << 23) | (1 << 24);
     }
 }
 

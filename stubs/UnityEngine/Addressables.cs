@@ -25,9 +25,6 @@ public class AssetReference
 
     public AssetReference() { }
     public AssetReference(string guid) { AssetGUID = guid; }
-
-    public virtual object RuntimeKey => AssetGUID;
-    public virtual bool RuntimeKeyIsValid() => !string.IsNullOrEmpty(AssetGUID);
 }
 
 public class AssetReferenceT<TObject> : AssetReference where TObject : Object

@@ -13,7 +13,6 @@ public struct AsyncOperationHandle<TObject>
 
     public TObject Result { get; }
     public AsyncOperationStatus Status { get; }
-    public bool IsDone => true;
 
     public TObject WaitForCompletion() => Result;
 }

@@ -39,10 +39,6 @@ public abstract class Collider : Component
     // Spheres that together stand in for this shape when it moves (rigidbody sweeps).
     internal virtual void SweepSpheres(List<(Vector3 center, float radius)> into) => into.Add((transform.position, 0f));
 
-    // Overlap with an oriented box (center, half extents, rotation).
-    internal virtual bool OverlapsBox(Vector3 center, Vector3 half, Quaternion rotation) =>
-        Geometry.PointBoxDistance(Quaternion.Inverse(rotation) * (transform.position - center), half) <= 0f;
-
     // The point of the collider closest to position (position itself when inside).
     public Vector3 ClosestPoint(Vector3 position)
     {
@@ -78,9 +74,6 @@ public class SphereCollider : Collider
         Geometry.RaySphere(origin, dir, WorldCenter, WorldRadius + inflate, out t, out normal);
 
     internal override void SweepSpheres(List<(Vector3 center, float radius)> into) => into.Add((WorldCenter, WorldRadius));
-
-    internal override bool OverlapsBox(Vector3 c, Vector3 half, Quaternion rotation) =>
-        Geometry.PointBoxDistance(Quaternion.Inverse(rotation) * (WorldCenter - c), half) <= WorldRadius;
 }
 
 public class CapsuleCollider : Collider
@@ -134,13 +127,6 @@ public class CapsuleCollider : Collider
             count = 1;
         for (int i = 0; i < count; i++)
             into.Add((count == 1 ? a : Vector3.Lerp(a, b, i / (float)(count - 1)), r));
-    }
-
-    internal override bool OverlapsBox(Vector3 c, Vector3 half, Quaternion rotation)
-    {
-        WorldShape(out Vector3 a, out Vector3 b, out float r);
-        Quaternion inv = Quaternion.Inverse(rotation);
-        return Geometry.SegmentBoxDistance(inv * (a - c), inv * (b - c), half) <= r;
     }
 }
 
@@ -201,7 +187,4 @@ public class BoxCollider : Collider
             }
         }
     }
-
-    internal override bool OverlapsBox(Vector3 c, Vector3 half, Quaternion rotation) =>
-        Geometry.BoxesOverlap(WorldCenter, WorldHalf, transform.rotation, c, half, rotation);
 }

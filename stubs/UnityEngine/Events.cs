@@ -15,10 +15,6 @@ public class UnityEvent
             m_Listeners.Add(call);
     }
 
-    public void RemoveListener(UnityAction call) => m_Listeners.Remove(call);
-
-    public void RemoveAllListeners() => m_Listeners.Clear();
-
     // Calls the listeners in the order they were added.
     public void Invoke()
     {

@@ -30,7 +30,6 @@ public sealed class GameObject : Object
     public Transform transform => m_Transform;
     public GameObject gameObject => this;
     public int layer { get; set; }
-    public bool activeSelf => m_ActiveSelf;
 
     public bool activeInHierarchy
     {
@@ -255,8 +254,6 @@ public class Behaviour : Component
             World.Sync(this);
         }
     }
-
-    public bool isActiveAndEnabled => m_Enabled && m_GameObject != null && m_GameObject.activeInHierarchy;
 }
 
 // Messages (Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnDisable, OnDestroy) are found by name.

@@ -147,14 +147,6 @@ internal static class Geometry
         return t < float.PositiveInfinity;
     }
 
-    // Signed distance from p to the box at the origin with half extents h (negative inside).
-    internal static float PointBoxDistance(Vector3 p, Vector3 h)
-    {
-        Vector3 q = new(Math.Abs(p.x) - h.x, Math.Abs(p.y) - h.y, Math.Abs(p.z) - h.z);
-        Vector3 outside = Vector3.Max(q, Vector3.zero);
-        return outside.magnitude + Math.Min(Math.Max(q.x, Math.Max(q.y, q.z)), 0f);
-    }
-
     // Signed distance and outward normal of the box at the origin (normal of the nearest face when inside).
     internal static float BoxSeparation(Vector3 p, Vector3 h, out Vector3 normal)
     {
@@ -180,51 +172,5 @@ internal static class Geometry
         normal = Vector3.zero;
         normal[axis] = p[axis] < 0f ? -1f : 1f;
         return best;
-    }
-
-    // Least distance from segment a-b to the box (the distance is convex along the segment).
-    internal static float SegmentBoxDistance(Vector3 a, Vector3 b, Vector3 h)
-    {
-        float lo = 0f, hi = 1f;
-        for (int i = 0; i < 40; i++)
-        {
-            float m1 = lo + (hi - lo) / 3f, m2 = hi - (hi - lo) / 3f;
-            if (PointBoxDistance(Vector3.LerpUnclamped(a, b, m1), h) < PointBoxDistance(Vector3.LerpUnclamped(a, b, m2), h))
-                hi = m2;
-            else
-                lo = m1;
-        }
-        return Math.Min(PointBoxDistance(Vector3.LerpUnclamped(a, b, (lo + hi) / 2f), h), Math.Min(PointBoxDistance(a, h), PointBoxDistance(b, h)));
-    }
-
-    // Separating-axis test between two oriented boxes.
-    internal static bool BoxesOverlap(Vector3 ca, Vector3 ha, Quaternion qa, Vector3 cb, Vector3 hb, Quaternion qb)
-    {
-        Vector3[] a = { qa * Vector3.right, qa * Vector3.up, qa * Vector3.forward };
-        Vector3[] b = { qb * Vector3.right, qb * Vector3.up, qb * Vector3.forward };
-        Vector3 between = cb - ca;
-        bool Separated(Vector3 axis)
-        {
-            if (axis.sqrMagnitude < 1e-10f)
-                return false;
-            float ra = 0f, rb = 0f;
-            for (int i = 0; i < 3; i++)
-            {
-                ra += ha[i] * Math.Abs(Vector3.Dot(a[i], axis));
-                rb += hb[i] * Math.Abs(Vector3.Dot(b[i], axis));
-            }
-            return Math.Abs(Vector3.Dot(between, axis)) > ra + rb;
-        }
-        for (int i = 0; i < 3; i++)
-        {
-            if (Separated(a[i]) || Separated(b[i]))
-                return false;
-            for (int j = 0; j < 3; j++)
-            {
-                if (Separated(Vector3.Cross(a[i], b[j])))
-                    return false;
-            }
-        }
-        return true;
     }
 }

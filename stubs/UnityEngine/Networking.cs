@@ -22,6 +22,4 @@ public static class NetworkServer
 public sealed class NetworkIdentity : MonoBehaviour
 {
     public bool localPlayerAuthority { get; set; }
-    public bool isServer => NetworkServer.active;
-    public bool hasAuthority => true;
 }

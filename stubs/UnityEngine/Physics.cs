@@ -53,16 +53,6 @@ public static class Physics
             s_Ignored.Remove(Pair(collider1, collider2));
     }
 
-    public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => s_Ignored.Contains(Pair(collider1, collider2));
-
-    // The layer collision matrix: which layer pairs never touch (for moving bodies and sweeps).
-    private static readonly bool[,] s_IgnoredLayers = new bool[32, 32];
-
-    public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) =>
-        s_IgnoredLayers[layer1, layer2] = s_IgnoredLayers[layer2, layer1] = ignore;
-
-    public static bool GetIgnoreLayerCollision(int layer1, int layer2) => s_IgnoredLayers[layer1, layer2];
-
     private static bool Accepts(Collider c, int mask, QueryTriggerInteraction q) =>
         c.InScene && (mask & (1 << c.gameObject.layer)) != 0
         && (!c.isTrigger || q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers));
@@ -113,10 +103,6 @@ public static class Physics
         int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
         Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
-    public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
-        int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false).ToArray();
-
     // The nearest hit; colliders the sphere already overlaps at the start are not reported.
     public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
         int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
@@ -126,14 +112,6 @@ public static class Physics
     public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Mathf.Infinity,
         int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
         Cast(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
-
-    public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-        QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        World.s_Colliders.ToArray().Where(c => Accepts(c, layerMask, queryTriggerInteraction) && c.Separation(position, out _) <= radius).ToArray();
-
-    public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers,
-        QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        World.s_Colliders.ToArray().Where(c => Accepts(c, layerMask, queryTriggerInteraction) && c.OverlapsBox(center, halfExtents, orientation)).ToArray();
 
     // A moving body's stand-in spheres, each with the collider it comes from.
     private static List<(Collider own, Vector3 center, float radius)> Proxies(Collider[] own)
@@ -173,7 +151,7 @@ public static class Physics
                 continue;
             foreach ((Collider mine, Vector3 center, float radius) in proxies)
             {
-                if (s_Ignored.Contains(Pair(mine, other)) || s_IgnoredLayers[mine.gameObject.layer, other.gameObject.layer])
+                if (s_Ignored.Contains(Pair(mine, other)))
                     continue;
                 var contact = new Contact { other = other };
                 float separation = other.Separation(center, out Vector3 n);
@@ -221,9 +199,6 @@ public static class Physics
             if (!Object.Alive(body) || !body.gameObject.IsLive)
                 continue;
             Transform t = body.transform;
-            if (body.m_MovePosition.HasValue)
-                t.position = body.m_MovePosition.Value;
-            body.m_MovePosition = null;
             if (body.m_MoveRotation.HasValue)
                 t.rotation = body.m_MoveRotation.Value;
             else if (!body.isKinematic && body.angularVelocity.sqrMagnitude > 1e-12f)
@@ -293,7 +268,6 @@ public static class Physics
 
 public class Rigidbody : Component
 {
-    internal Vector3? m_MovePosition;
     internal Quaternion? m_MoveRotation;
 
     public Vector3 velocity { get; set; }
@@ -311,7 +285,6 @@ public class Rigidbody : Component
     public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
     // Applied on the next physics step.
-    public void MovePosition(Vector3 position) => m_MovePosition = position;
     public void MoveRotation(Quaternion rot) => m_MoveRotation = rot;
 
     public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
@@ -336,11 +309,4 @@ public class Rigidbody : Component
     public RaycastHit[] SweepTestAll(Vector3 direction, float maxDistance = Mathf.Infinity,
         QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
         Physics.SweepTestAll(this, direction, maxDistance, queryTriggerInteraction);
-
-    public bool SweepTest(Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-        QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-    {
-        hitInfo = SweepTestAll(direction, maxDistance, queryTriggerInteraction).Where(h => h.distance > 0f).OrderBy(h => h.distance).FirstOrDefault();
-        return hitInfo.collider;
-    }
 }

@@ -11,13 +11,6 @@ public abstract class Renderer : Component
 
     public bool enabled { get => m_Enabled; set => m_Enabled = value; }
     public Material sharedMaterial { get; set; }
-    public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
-
-    public Material[] sharedMaterials
-    {
-        get => sharedMaterial ? new[] { sharedMaterial } : new Material[0];
-        set => sharedMaterial = value != null && value.Length > 0 ? value[0] : null;
-    }
 
     // This renderer's own copy of its shared material, made on first use.
     public Material material
@@ -140,7 +133,6 @@ public class Material : Object
 
     public Color GetColor(string name) => m_Values.TryGetValue(name, out object v) && v is Color c ? c : Color.white;
     public Texture GetTexture(string name) => m_Values.TryGetValue(name, out object v) ? v as Texture : null;
-    public float GetFloat(string name) => m_Values.TryGetValue(name, out object v) && v is float f ? f : 0f;
 }
 
 public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
@@ -158,7 +150,6 @@ public class Texture2D : Texture
 {
     private static Texture2D s_White, s_Black;
     private Color[] m_Pixels;
-    private bool m_Applied;
 
     public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
@@ -186,22 +177,14 @@ public class Texture2D : Texture
 
     private Color[] Pixels => m_Pixels ??= new Color[Math.Max(0, width * height)];
 
-    // The CPU copy; Apply marks it uploaded.
+    // The CPU copy.
     public void SetPixel(int x, int y, Color color)
     {
         if (x >= 0 && y >= 0 && x < width && y < height)
-        {
             Pixels[y * width + x] = color;
-            m_Applied = false;
-        }
     }
 
-    public Color GetPixel(int x, int y) =>
-        width > 0 && height > 0 ? Pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)] : Color.clear;
-
-    public void Apply() => m_Applied = true;
-
-    public bool isApplied => m_Applied;
+    public void Apply() { }
 }
 
 public class Sprite : Object
@@ -230,7 +213,6 @@ public class Sprite : Object
 public class Light : Behaviour
 {
     public Color color { get; set; } = Color.white;
-    public float intensity { get; set; } = 1f;
     public float range { get; set; } = 10f;
 }
 

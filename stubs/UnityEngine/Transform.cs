@@ -17,7 +17,6 @@ public class Transform : Component, IEnumerable
     public Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
     public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value.normalized; }
     public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
-    public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => m_LocalRotation = Quaternion.Euler(value); }
 
     public Vector3 position
     {
@@ -56,9 +55,6 @@ public class Transform : Component, IEnumerable
             return t;
         }
     }
-
-    public int childCount => m_Children.Count;
-    public Transform GetChild(int index) => m_Children[index];
 
     public bool IsChildOf(Transform other)
     {
@@ -146,7 +142,6 @@ public class Transform : Component, IEnumerable
     }
 
     // Rotation only, no scale.
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
     public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
     private static Vector3 Divide0(Vector3 a, Vector3 b) => new(b.x != 0f ? a.x / b.x : 0f, b.y != 0f ? a.y / b.y : 0f, b.z != 0f ? a.z / b.z : 0f);

@@ -14,10 +14,7 @@ public struct Color : IEquatable<Color>
     public static Color black => new(0f, 0f, 0f, 1f);
     public static Color clear => new(0f, 0f, 0f, 0f);
     public static Color red => new(1f, 0f, 0f, 1f);
-    public static Color green => new(0f, 1f, 0f, 1f);
-    public static Color blue => new(0f, 0f, 1f, 1f);
     public static Color yellow => new(1f, 0.92156863f, 0.015686275f, 1f);
-    public static Color gray => new(0.5f, 0.5f, 0.5f, 1f);
 
     public static Color Lerp(Color a, Color b, float t)
     {
@@ -77,18 +74,10 @@ public struct Bounds
         Encapsulate(bounds.max);
     }
 
-    public void Expand(float amount) => m_Extents += Vector3.one * (amount * 0.5f);
-
     public bool Contains(Vector3 p)
     {
         Vector3 lo = min, hi = max;
         return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z;
-    }
-
-    public bool Intersects(Bounds o)
-    {
-        Vector3 lo = min, hi = max, olo = o.min, ohi = o.max;
-        return lo.x <= ohi.x && hi.x >= olo.x && lo.y <= ohi.y && hi.y >= olo.y && lo.z <= ohi.z && hi.z >= olo.z;
     }
 
     public Vector3 ClosestPoint(Vector3 p) => Vector3.Min(Vector3.Max(p, min), max);

@@ -86,8 +86,6 @@ public static class World
         return go;
     }
 
-    public static bool IsPrefab(GameObject go) => go != null && go.IsDormant;
-
     // A dormant copy of an object (no messages run at all), marked as a prefab: for PrefabAPI-like clones.
     public static GameObject ClonePrefab(GameObject original, string name)
     {
