@@ -1,4 +1,14 @@
 // Stand-in for MonoMod HookGen's `On.` classes (not the real detours): events whose subscribers wrap the game method.
+/// Stand-in only: wraps `original` in each subscriber of a hook event, the last subscribed outermost.
+internal static class HookChain
+{
+    public static TOrig Wrap<THook, TOrig>(THook hooks, TOrig original, System.Func<THook, TOrig, TOrig> wrap) where THook : System.Delegate
+    {
+        foreach (THook hook in hooks?.GetInvocationList() ?? new System.Delegate[0]) original = wrap(hook, original);
+        return original;
+    }
+}
+
 namespace On.RoR2
 {
     public static class HealthComponent
@@ -14,25 +24,13 @@ namespace On.RoR2
         /// Stand-in only: runs the hooks (last subscribed outermost), the innermost `orig` being `original`.
         public static void RunTakeDamageProcess(global::RoR2.HealthComponent self, global::RoR2.DamageInfo damageInfo, orig_TakeDamageProcess original)
         {
-            var next = original;
-            foreach (hook_TakeDamageProcess hook in TakeDamageProcess?.GetInvocationList() ?? new System.Delegate[0])
-            {
-                var inner = next;
-                next = (s, d) => hook(inner, s, d);
-            }
-            next(self, damageInfo);
+            global::HookChain.Wrap(TakeDamageProcess, original, (hook, inner) => (s, d) => hook(inner, s, d))(self, damageInfo);
         }
 
         /// Stand-in only: as RunTakeDamageProcess, for Heal.
         public static float RunHeal(global::RoR2.HealthComponent self, float amount, global::RoR2.ProcChainMask procChainMask, bool nonRegen, orig_Heal original)
         {
-            var next = original;
-            foreach (hook_Heal hook in Heal?.GetInvocationList() ?? new System.Delegate[0])
-            {
-                var inner = next;
-                next = (s, a, p, n) => hook(inner, s, a, p, n);
-            }
-            return next(self, amount, procChainMask, nonRegen);
+            return global::HookChain.Wrap(Heal, original, (hook, inner) => (s, a, p, n) => hook(inner, s, a, p, n))(self, amount, procChainMask, nonRegen);
         }
     }
 
@@ -49,25 +47,13 @@ namespace On.RoR2
         /// Stand-in only: runs the hooks (last subscribed outermost), the innermost `orig` being `original`.
         public static void RunOnTakeDamageServer(global::RoR2.SetStateOnHurt self, global::RoR2.DamageReport damageReport, orig_OnTakeDamageServer original)
         {
-            var next = original;
-            foreach (hook_OnTakeDamageServer hook in OnTakeDamageServer?.GetInvocationList() ?? new System.Delegate[0])
-            {
-                var inner = next;
-                next = (s, r) => hook(inner, s, r);
-            }
-            next(self, damageReport);
+            global::HookChain.Wrap(OnTakeDamageServer, original, (hook, inner) => (s, r) => hook(inner, s, r))(self, damageReport);
         }
 
         /// Stand-in only: as RunOnTakeDamageServer, for SetShock.
         public static void RunSetShock(global::RoR2.SetStateOnHurt self, float duration, orig_SetShock original)
         {
-            var next = original;
-            foreach (hook_SetShock hook in SetShock?.GetInvocationList() ?? new System.Delegate[0])
-            {
-                var inner = next;
-                next = (s, d) => hook(inner, s, d);
-            }
-            next(self, duration);
+            global::HookChain.Wrap(SetShock, original, (hook, inner) => (s, d) => hook(inner, s, d))(self, duration);
         }
     }
 }
@@ -83,13 +69,7 @@ namespace On.EntityStates.Drone
         /// Stand-in only: runs the hooks (last subscribed outermost), the innermost `orig` being `original`.
         public static void RunOnImpactServer(global::EntityStates.Drone.DeathState self, UnityEngine.Vector3 contactPoint, orig_OnImpactServer original)
         {
-            var next = original;
-            foreach (hook_OnImpactServer hook in OnImpactServer?.GetInvocationList() ?? new System.Delegate[0])
-            {
-                var inner = next;
-                next = (s, p) => hook(inner, s, p);
-            }
-            next(self, contactPoint);
+            global::HookChain.Wrap(OnImpactServer, original, (hook, inner) => (s, p) => hook(inner, s, p))(self, contactPoint);
         }
     }
 }
