@@ -10,11 +10,6 @@ namespace CommandoDrone.Tests;
 [Collection("game")]
 public class AiTests
 {
-    static void Run(float seconds)
-    {
-        for (var t = 0f; t < seconds; t += Time.fixedDeltaTime) World.Step();
-    }
-
     // The crew drone of the player whose master has a driver of that name.
     static CharacterBody Drone(CharacterBody player, string driver) => CharacterMaster.instancesList
         .Where(m => m.minionOwnership && m.minionOwnership.ownerMaster == player.master)
@@ -38,12 +33,12 @@ public class AiTests
         // The owner goes 50 m off: beyond the idle leash, so the crew chases him.
         Put(player, new Vector3(0f, 1f, 50f));
         var before = crew.Select(d => Vector3.Distance(d.corePosition, player.corePosition)).ToArray();
-        Run(3f);
+        Game.Steps(3f);
         for (var i = 0; i < crew.Length; i++)
             Assert.True(Vector3.Distance(crew[i].corePosition, player.corePosition) < before[i] - 20f, $"drone {i} did not follow");
 
         var enemy = Game.Enemy(0f, 70f, 3f);
-        Run(4f);
+        Game.Steps(4f);
         foreach (var drone in crew)
             Assert.Contains(Game.Hits, h => h.attackerBody == drone && h.victimBody == enemy);
     }
@@ -58,7 +53,7 @@ public class AiTests
         var enemy = Game.Enemy(at.x, at.z + 20f, at.y);
         World.Step();
         Assert.Equal("Snipe", Dominant(sniper));
-        Run(0.5f);
+        Game.Steps(0.5f);
         // Snipe now waits on its cooldown: the drivers after it take over, by distance window.
         Assert.False(sniper.skillLocator.secondary.IsReady());
         Assert.Equal("StrafeEnemyGun", Dominant(sniper));
@@ -87,9 +82,9 @@ public class AiTests
         Assert.Same(near, ai.currentEnemy.characterBody);
         // The far one taunts for 1 s: the drone keeps it though the other is nearer, then goes back.
         Referee.Taunt(far, 100f, 1f);
-        Run(0.8f);
+        Game.Steps(0.8f);
         Assert.Same(far, ai.currentEnemy.characterBody);
-        Run(0.4f);
+        Game.Steps(0.4f);
         Assert.Same(near, ai.currentEnemy.characterBody);
     }
 }

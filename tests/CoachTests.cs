@@ -16,18 +16,8 @@ public class CoachTests
 {
     const float Toss = BoardBash.DamageCoefficient, Big = Toss * BoardBash.FinisherMultiplier;
 
-    // A hit's damage as a share of the attacker's damage stat, the crit taken out.
-    static float Share(DamageReport hit) =>
-        hit.damageInfo.damage / hit.attackerBody.damage / (hit.damageInfo.crit ? hit.attackerBody.critMultiplier : 1f);
-
-    static float[] Shares(CharacterBody attacker, CharacterBody victim) => Game.Hits
-        .Where(h => h.attackerBody == attacker && h.victimBody == victim).Select(h => (float)System.Math.Round(Share(h), 3)).ToArray();
-
     static BoomerangProjectile Board() =>
         World.SceneObjects.Select(o => o.GetComponent<BoomerangProjectile>()).FirstOrDefault(b => b);
-
-    static CharacterBody Crew(CharacterBody coach, string name) =>
-        CharacterBody.instancesList.First(b => b != coach && b.teamIndex == coach.teamIndex && Host.Text(b.baseNameToken) == name);
 
     // The crew's AI switched off, so only the Coach hits.
     static CharacterBody Benched(CharacterBody coach)
@@ -57,8 +47,8 @@ public class CoachTests
         }
         Assert.False(board, "the board comes back to the Coach and is gone");
         Assert.InRange(reach, BoardBash.Range, BoardBash.Range + 3f);
-        Assert.Equal(new[] { Toss, Toss }, Shares(coach, near));
-        Assert.Equal(new[] { Toss, Toss }, Shares(coach, far));
+        Assert.Equal(new[] { Toss, Toss }, Game.Shares(coach, near));
+        Assert.Equal(new[] { Toss, Toss }, Game.Shares(coach, far));
     }
 
     [Fact]
@@ -75,7 +65,7 @@ public class CoachTests
         for (var i = 0; i < 150 && board; i++, World.Step()) reach = Mathf.Max(reach, board.transform.position.z);
         Assert.False(board);
         Assert.InRange(reach, 11f, 11.5f);
-        Assert.Equal(new[] { Toss, Toss }, Shares(coach, enemy));
+        Assert.Equal(new[] { Toss, Toss }, Game.Shares(coach, enemy));
     }
 
     [Fact]
@@ -93,7 +83,7 @@ public class CoachTests
         }
         World.Run(1.5f);
         Assert.Equal(new[] { false, false, true, false }, big);
-        Assert.Equal(new[] { Toss, Toss, Toss, Toss, Big, Big, Toss, Toss }, Shares(coach, enemy));
+        Assert.Equal(new[] { Toss, Toss, Toss, Toss, Big, Big, Toss, Toss }, Game.Shares(coach, enemy));
     }
 
     [Fact]
@@ -114,7 +104,7 @@ public class CoachTests
     public void ComplainToTheRef_YellowCardsTheTrackedEnemy_ThrownByTheReferee()
     {
         var coach = Benched(Game.Start("CoachHatTrick", "Referee Drone", "Soccer Drones"));
-        var referee = Crew(coach, WingmenPassive.RefereeName);
+        var referee = Game.Crew(coach, WingmenPassive.RefereeName);
         var enemy = Game.Enemy(0f, 30f);
         // Aimed 90 degrees away: nothing tracked, nothing thrown.
         Game.Press(coach, 2, 0.3f, Vector3.right);
@@ -131,7 +121,7 @@ public class CoachTests
         World.Run(2f);
         var card = Assert.Single(Game.Hits);
         Assert.Same(coach, card.attackerBody);
-        Assert.Equal(ComplainToRef.DamageCoefficient, Share(card), 3);
+        Assert.Equal(ComplainToRef.DamageCoefficient, Game.Share(card), 3);
         Assert.Equal(Referee.YellowCardHits, enemy.GetBuffCount(Referee.YellowCardDebuff));
 
         // The next 3 hits land doubled, the 4th as dealt.
@@ -169,7 +159,7 @@ public class CoachTests
         Assert.True(coach.transform.position.z > enemy.transform.position.z + 2f, "the Coach ends past the enemy");
         var hit = Assert.Single(Game.Hits);
         Assert.Same(enemy, hit.victimBody);
-        Assert.Equal(HardTackle.TackleDamageCoefficient, Share(hit), 3);
+        Assert.Equal(HardTackle.TackleDamageCoefficient, Game.Share(hit), 3);
     }
 
     [Fact]
@@ -180,8 +170,8 @@ public class CoachTests
         var special = coach.skillLocator.special;
         var offensiveIcon = special.icon;
         var team = CharacterBody.instancesList.Where(b => b.teamIndex == coach.teamIndex).ToArray();
-        var soccer = Crew(coach, WingmenPassive.DronaldoName);
-        var referee = Crew(coach, WingmenPassive.RefereeName);
+        var soccer = Game.Crew(coach, WingmenPassive.DronaldoName);
+        var referee = Game.Crew(coach, WingmenPassive.RefereeName);
         Assert.Equal(4, team.Length);
 
         Game.Press(coach, 4, 0.1f);
@@ -237,7 +227,7 @@ public class CoachTests
     public void TacticalSwitch_RefereeKeptOnHisLeash()
     {
         var coach = Game.Start("CoachHatTrick", "Referee Drone", "Soccer Drones");
-        var referee = Crew(coach, WingmenPassive.RefereeName);
+        var referee = Game.Crew(coach, WingmenPassive.RefereeName);
         var leash = Driver(referee, "LeashToLeader").minDistance;
         var chase = Driver(referee, "ChaseEnemy").maxDistance;
         Game.Press(coach, 4, 0.1f);

@@ -18,22 +18,6 @@ public class CrewKitTests
 {
     static CharacterBody Start() => Game.Start("CaptainArghHat", "Cook Hector", "The Scallywag Twins");
 
-    static CharacterBody Member(CharacterBody owner, string name) => owner.GetMinionBodies().First(b => Host.Text(b.baseNameToken) == name);
-
-    // An enemy that takes every hit without dying.
-    static CharacterBody Tough(CharacterBody body)
-    {
-        body.baseMaxHealth = 1e6f;
-        body.RecalculateStats();
-        body.healthComponent.ResetHealth();
-        return body;
-    }
-
-    static void Run(float seconds, Action each = null)
-    {
-        for (var t = 0f; t < seconds; t += Time.fixedDeltaTime) { World.Step(); each?.Invoke(); }
-    }
-
     static float Const(Type type, string name) => Convert.ToSingle(type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetRawConstantValue());
 
     static DamageReport[] HitsBy(CharacterBody attacker) => Game.Hits.Where(h => h.attackerBody == attacker).ToArray();
@@ -66,7 +50,7 @@ public class CrewKitTests
         var machine = EntityStateMachine.FindByCustomName(cook.gameObject, "Cook");
         var last = machine.state;
         var times = new List<float>();
-        Run(seconds, () =>
+        Game.Steps(seconds, () =>
         {
             if (machine.state != last && machine.state is CookUp) times.Add(Time.fixedTime);
             last = machine.state;
@@ -79,11 +63,11 @@ public class CrewKitTests
     public void Job24_CookLobsWeakeningRumCasksAndServesEachAllyADishEvery18Seconds()
     {
         var owner = Start();
-        var cook = Member(owner, "Cook Hector");
+        var cook = Game.Crew(owner, "Cook Hector");
         var allies = owner.GetMinionBodies().Where(b => b != cook).Append(owner).ToArray();
-        var near = Tough(Game.Enemy(0f, 25f));
-        var beside = Tough(Game.Enemy(4f, 25f));
-        Tough(Game.Enemy(0f, 40f));
+        var near = Game.Sturdy(Game.Enemy(0f, 25f));
+        var beside = Game.Sturdy(Game.Enemy(4f, 25f));
+        Game.Sturdy(Game.Enemy(0f, 40f));
         DamageReport[] burst = null;
         var serves = Serves(cook, 18.5f, () => burst ??= HitsBy(cook) is { Length: > 0 } hits ? hits : null);
 
@@ -97,7 +81,7 @@ public class CrewKitTests
         // ...and gave each ally a different dish, showing in its stats (or health).
         foreach (var ally in allies) ally.healthComponent.health = 0.3f * ally.healthComponent.fullHealth;
         var before = allies.ToDictionary(a => a, Of);
-        Run(2.1f);
+        Game.Steps(2.1f);
         Assert.Equal(allies.Length, allies.Select(a => Served(a, before[a])).Distinct().Count());
     }
 
@@ -118,18 +102,18 @@ public class CrewKitTests
     public void DishesWrapPastSevenAllies()
     {
         var owner = Start();
-        var cook = Member(owner, "Cook Hector");
+        var cook = Game.Crew(owner, "Cook Hector");
         // Six more allies beside the captain make nine with him and the twins.
         for (var i = 0; i < 6; i++) Game.Enemy(-6f + 2f * i, -3f).teamComponent.teamIndex = TeamIndex.Player;
         var allies = TeamComponent.GetTeamMembers(TeamIndex.Player).Select(t => t.body).Where(b => b != cook).ToArray();
         Assert.Equal(9, allies.Length);
 
         // The first serve's buffs are gone by the next serve, 18 s on.
-        Run(CookUp.Cooldown - 0.5f);
+        Game.Steps(CookUp.Cooldown - 0.5f);
         Assert.DoesNotContain(allies, a => CookBuffs.Dishes.Any(d => d.buff && a.HasBuff(d.buff)));
         foreach (var ally in allies) ally.healthComponent.health = 0.3f * ally.healthComponent.fullHealth;
         var before = allies.ToDictionary(a => a, Of);
-        Run(2.6f);
+        Game.Steps(2.6f);
 
         // Every dish served, two of them twice.
         var dishes = allies.Select(a => Served(a, before[a])).ToArray();
@@ -141,7 +125,7 @@ public class CrewKitTests
     public void PepperIgnitesOnHitButNotOnDamageOverTime()
     {
         var owner = Start();
-        var enemy = Tough(Game.Enemy(0f, 10f));
+        var enemy = Game.Sturdy(Game.Enemy(0f, 10f));
         var pepper = CookBuffs.Dishes.First(d => d.name == "Pepper").buff;
         owner.AddTimedBuff(pepper, CookBuffs.BuffDuration);
         IEnumerable<DotController.DotStack> Burns() => enemy.GetComponent<DotController>().dotStackList.Where(s => s.attackerObject == owner.gameObject);
@@ -151,12 +135,12 @@ public class CrewKitTests
         var shot = Assert.Single(HitsBy(owner));
         Assert.Equal(DotController.DotIndex.Burn, Assert.Single(Burns()).dotIndex);
         // ...and the burn ticks, carrying a DoT index, light no more stacks, proc coefficient or not.
-        Run(1f);
+        Game.Steps(1f);
         Assert.Contains(HitsBy(owner), h => h.damageInfo.dotIndex == DotController.DotIndex.Burn);
         enemy.healthComponent.TakeDamage(new DamageInfo { attacker = owner.gameObject, damage = 1f, position = enemy.corePosition, procCoefficient = 1f, dotIndex = DotController.DotIndex.Burn });
         Assert.Single(Burns());
         // It burns out after 4 s x the shot's proc coefficient.
-        Run(4f * shot.damageInfo.procCoefficient - 1f);
+        Game.Steps(4f * shot.damageInfo.procCoefficient - 1f);
         Assert.Empty(Burns());
     }
 
@@ -167,7 +151,7 @@ public class CrewKitTests
     public void AutoServeWaits10SecondsAfterARealServeOnlyAndNeedsAlliesNear()
     {
         var owner = Start();
-        var cook = Member(owner, "Cook Hector");
+        var cook = Game.Crew(owner, "Cook Hector");
         var skill = cook.skillLocator.secondary;
         var machine = EntityStateMachine.FindByCustomName(cook.gameObject, "Cook");
         var first = Time.fixedTime;
@@ -193,12 +177,12 @@ public class CrewKitTests
     [Fact]
     public void Job25_SamFiresEightPelletsOf100PercentAndIsKickedBack()
     {
-        var sam = Member(Start(), "Scallywag Sam");
-        Tough(Game.Enemy(0f, 20f));
+        var sam = Game.Crew(Start(), "Scallywag Sam");
+        Game.Sturdy(Game.Enemy(0f, 20f));
         var machine = EntityStateMachine.FindByCustomName(sam.gameObject, "Weapon");
         var shots = new List<(DamageReport[] pellets, Vector3 kick, Vector3 aim)>();
         var last = machine.state;
-        Run(4f, () =>
+        Game.Steps(4f, () =>
         {
             if (machine.state != last && machine.state is FireBlunderbuss)
                 shots.Add((HitsBy(sam).Where(h => h.damageInfo.dotIndex == DotController.DotIndex.None).ToArray(), sam.GetComponent<Rigidbody>().velocity, sam.inputBank.aimDirection));
@@ -218,14 +202,14 @@ public class CrewKitTests
     [Fact]
     public void BlunderbussPelletsFallOffAndReachNoFurtherThan40Metres()
     {
-        var sam = Member(Start(), "Scallywag Sam");
+        var sam = Game.Crew(Start(), "Scallywag Sam");
         sam.master.GetComponent<BaseAI>().enabled = false;
         // A target wide enough to catch the whole spread.
-        var wall = Tough(Game.Enemy(0f, 0f));
+        var wall = Game.Sturdy(Game.Enemy(0f, 0f));
         wall.transform.localScale = Vector3.one * 20f;
         DamageReport[] Pellets(float distance)
         {
-            Run(2f);
+            Game.Steps(2f);
             // Its near face that far ahead.
             wall.transform.position = sam.corePosition;
             wall.transform.position += Vector3.forward * (sam.corePosition.z + distance - wall.GetComponent<Collider>().bounds.min.z);
@@ -243,11 +227,11 @@ public class CrewKitTests
     [Fact]
     public void Job26_WillLungesAndCutsFor300Percent()
     {
-        var will = Member(Start(), "Scallywag Will");
-        var enemy = Tough(Game.Enemy(0f, 20f));
+        var will = Game.Crew(Start(), "Scallywag Will");
+        var enemy = Game.Sturdy(Game.Enemy(0f, 20f));
         DamageReport cut = null;
         Vector3 lunge = default, aim = default;
-        Run(3f, () =>
+        Game.Steps(3f, () =>
         {
             if (cut != null) return;
             cut = HitsBy(will).FirstOrDefault(h => h.victimBody == enemy);

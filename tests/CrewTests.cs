@@ -21,11 +21,6 @@ public class CrewTests
 
     static int Count(CharacterBody drone, ItemDef item) => drone.master.inventory.GetItemCountPermanent(item.itemIndex);
 
-    static void Run(float seconds)
-    {
-        for (var t = 0f; t < seconds; t += Time.fixedDeltaTime) World.Step();
-    }
-
     // Kills the drone with an enemy's hit and steps until its master's body changes (the wreck).
     static CharacterBody Crash(CharacterBody drone)
     {
@@ -92,10 +87,10 @@ public class CrewTests
         Assert.False(AIOn(wreck));
 
         // Repaired to full over 30 s, then the flying drone 1 m above the wreck.
-        Run(29f);
+        Game.Steps(29f);
         Assert.Same(wreck, drone.master.GetBody());
         Assert.InRange(wreck.healthComponent.health, 0.9f * wreck.healthComponent.fullHealth, wreck.healthComponent.fullHealth - 1f);
-        Run(1.5f);
+        Game.Steps(1.5f);
         var repaired = drone.master.GetBody();
         Assert.Equal(live, repaired.bodyIndex);
         Assert.Equal(wreck.transform.position + Vector3.up, repaired.transform.position);
@@ -162,9 +157,9 @@ public class CrewTests
         // A wreck whose body is gone comes back, flying, at the owner after 30 s.
         var wreck = Crash(crew[1]);
         UnityEngine.Object.Destroy(wreck.gameObject);
-        Run(29.5f);
+        Game.Steps(29.5f);
         Assert.False(crew[1].master.GetBody());
-        Run(1f);
+        Game.Steps(1f);
         Assert.Equal(live[1], crew[1].master.GetBody().bodyIndex);
         Assert.True(AIOn(crew[1].master.GetBody()));
     }
@@ -175,7 +170,7 @@ public class CrewTests
         var owner = Game.Start("CoachHatTrick", "Soccer Drones", "Referee Drone");
         var masters = Crew(owner).Select(d => d.master).ToArray();
         owner.healthComponent.Suicide();
-        Run(1f);
+        Game.Steps(1f);
         Assert.All(masters, m => Assert.True(m && m.GetBody()));
         UnityEngine.Object.Destroy(owner.master.gameObject);
         World.Step();

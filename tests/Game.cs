@@ -66,6 +66,36 @@ public sealed class Game
         input.skill4.PushState(skill == 4);
     }
 
+    /// <summary>Steps the world for that long, calling <paramref name="each"/> after every step.</summary>
+    public static void Steps(float seconds, Action each = null)
+    {
+        for (var t = 0f; t < seconds; t += Time.fixedDeltaTime) { World.Step(); each?.Invoke(); }
+    }
+
+    /// <summary>Gives the body that much max health (default a million), at full health; returns it.</summary>
+    public static CharacterBody Sturdy(CharacterBody body, float health = 1e6f)
+    {
+        body.baseMaxHealth = health;
+        body.RecalculateStats();
+        body.healthComponent.ResetHealth();
+        return body;
+    }
+
+    /// <summary>The owner's crew drone with that display name.</summary>
+    public static CharacterBody Crew(CharacterBody owner, string displayName) =>
+        owner.GetMinionBodies().First(b => Host.Text(b.baseNameToken) == displayName);
+
+    /// <summary>A hit's damage as a share of the attacker's damage stat, the crit taken out.</summary>
+    public static float Share(DamageReport hit) =>
+        hit.damageInfo.damage / hit.attackerBody.damage / (hit.damageInfo.crit ? hit.attackerBody.critMultiplier : 1f);
+
+    /// <summary>The <see cref="Share"/>s (to 3 places) of the attacker's hits on the victim.</summary>
+    public static float[] Shares(CharacterBody attacker, CharacterBody victim) => Hits
+        .Where(h => h.attackerBody == attacker && h.victimBody == victim).Select(h => (float)Math.Round(Share(h), 3)).ToArray();
+
+    /// <summary>The body's state machine of that name.</summary>
+    public static EntityStateMachine Machine(CharacterBody body, string name) => EntityStateMachine.FindByCustomName(body.gameObject, name);
+
     /// <summary>Runs the example in a process of its own, for a load the shared one can't show.</summary>
     public static string RunExample(params string[] args)
     {

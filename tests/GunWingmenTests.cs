@@ -40,7 +40,7 @@ public class GunWingmenTests
     static DamageReport[] By(DamageReport[] hits, CharacterBody attacker, DamageSource source) =>
         hits.Where(h => h.attackerBody == attacker && h.damageInfo.damageType.damageSource == source).ToArray();
 
-    static EntityState State(CharacterBody body, string machine) => EntityStateMachine.FindByCustomName(body.gameObject, machine).state;
+    static EntityState State(CharacterBody body, string machine) => Game.Machine(body, machine).state;
 
     // The drone's new bomblets, each with its damage and where it was dropped.
     static void CollectBombs(CharacterBody drone, List<(GameObject bomb, float damage, Vector3 at)> bombs) =>

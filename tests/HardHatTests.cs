@@ -16,14 +16,6 @@ namespace CommandoDrone.Tests;
 public class HardHatTests
 {
     // A body with health to spare, so the crew's shots never end a test early.
-    static CharacterBody Sturdy(CharacterBody body)
-    {
-        body.baseMaxHealth = 1e6f;
-        body.RecalculateStats();
-        body.healthComponent.ResetHealth();
-        return body;
-    }
-
     static void Steps(float seconds, Action each = null)
     {
         for (var t = 0f; t < seconds - 1e-3f; t += Time.fixedDeltaTime)
@@ -33,13 +25,11 @@ public class HardHatTests
         }
     }
 
-    static EntityStateMachine Machine(CharacterBody body, string name) => EntityStateMachine.FindByCustomName(body.gameObject, name);
-
     // Holds the skill's key (aiming +Z) for `seconds`, releases it and steps `after` more; the states the machine entered meanwhile.
     static List<Type> Hold(CharacterBody body, int skill, string machine, float seconds, float after = 0f)
     {
         var entered = new List<Type>();
-        var esm = Machine(body, machine);
+        var esm = Game.Machine(body, machine);
         var last = esm.state;
         var input = body.inputBank;
         void Push(bool down)
@@ -96,27 +86,27 @@ public class HardHatTests
     public void StunShotHitsFor150PercentAndShocksForTwoSeconds()
     {
         var body = Game.Start("CommandoDrone");
-        var enemy = Sturdy(Game.Enemy(0f, 15f));
+        var enemy = Game.Sturdy(Game.Enemy(0f, 15f));
         var shock = enemy.GetComponent<SetStateOnHurt>();
         Game.Press(body, 1, 0.3f);
         var hit = Assert.Single(Game.Hits, h => h.attackerBody == body && h.victimBody == enemy);
         Assert.Equal(FireStunShot.StunDamageCoefficient * body.damage, hit.damageInfo.damage, 3);
         Assert.Equal(hit.damageInfo.damage * (hit.damageInfo.crit ? 2f : 1f), hit.damageDealt, 3);
         Assert.Equal(FireStunShot.ShockDuration, shock.lastShockDuration, 3);
-        Assert.IsType<ShockState>(Machine(enemy, "Body").state);
+        Assert.IsType<ShockState>(Game.Machine(enemy, "Body").state);
         Steps(shock.shockedUntil - 0.1f - Time.fixedTime);
         Assert.True(shock.isShocked);
         Steps(0.2f);
         Assert.False(shock.isShocked);
-        Assert.IsType<FlyState>(Machine(enemy, "Body").state);
+        Assert.IsType<FlyState>(Game.Machine(enemy, "Body").state);
     }
 
     [Fact]
     public void BlowtorchDeals1200PercentOverTheFlamethrowersDurationAndIgnites()
     {
         var body = Game.Start("CommandoDrone");
-        var enemy = Sturdy(Game.Enemy(0f, 8f));
-        var weapon = Machine(body, "Weapon");
+        var enemy = Game.Sturdy(Game.Enemy(0f, 8f));
+        var weapon = Game.Machine(body, "Weapon");
         var lasted = 0f;
         Tap(body, 2, "Weapon");
         Steps(10f, () => { if (weapon.state is Blowtorch) lasted += Time.fixedDeltaTime; });
@@ -135,7 +125,7 @@ public class HardHatTests
         var body = Game.Start("CommandoDrone");
         var drones = body.GetMinionBodies().Count(b => b.IsDrone);
         Assert.Equal(2, drones);
-        var enemy = Sturdy(Game.Enemy(0f, 30f));
+        var enemy = Game.Sturdy(Game.Enemy(0f, 30f));
         var dashSpeed = body.moveSpeed * BombDash.SpeedCoefficient;
 
         // No move input: along the aim (+Z), at 5x move speed for 0.4 s.
@@ -143,7 +133,7 @@ public class HardHatTests
         Assert.Equal(typeof(RocketRun), Tap(body, 3, "Body", 0.1f)[0]);
         Assert.Equal(dashSpeed, body.GetComponent<RigidbodyMotor>().moveVector.z, 3);
         Steps(0.3f);
-        Assert.IsType<DroneMainState>(Machine(body, "Body").state);
+        Assert.IsType<DroneMainState>(Game.Machine(body, "Body").state);
         Assert.InRange(body.transform.position.z - start.z, dashSpeed * 0.38f, dashSpeed * 0.42f);
         Assert.InRange(body.transform.position.x - start.x, -0.1f, 0.1f);
         Steps(3f);
@@ -203,7 +193,7 @@ public class HardHatTests
     public void AiBodiesWaitHalfACooldownMoreBetweenPacedSkillUsesPlayersNever()
     {
         var player = Game.Start("CommandoDrone");
-        var ai = Sturdy(Run.SpawnMonster(Host.Survivor("CommandoDrone").bodyPrefab, new Vector3(20f, 1f, 0f)));
+        var ai = Game.Sturdy(Run.SpawnMonster(Host.Survivor("CommandoDrone").bodyPrefab, new Vector3(20f, 1f, 0f)));
         World.Step();
         var half = ai.skillLocator.utility.baseRechargeInterval / 2f;
 
@@ -223,7 +213,7 @@ public class HardHatTests
     public void InterruptPrioritiesLetTheBlowtorchCutTheStunShotButNotTheReverse()
     {
         var body = Game.Start("CommandoDrone");
-        var weapon = Machine(body, "Weapon");
+        var weapon = Game.Machine(body, "Weapon");
         Game.Press(body, 1, 0.1f);
         Assert.IsType<FireStunShot>(weapon.state);
         // The stun shot's lockout (priority Skill) gives way to Blowtorch (Skill) at once ...
@@ -236,7 +226,7 @@ public class HardHatTests
         Game.Press(body, 3, 0.04f);
         body.GetComponent<SetStateOnHurt>().SetShock(1f);
         World.Step();
-        Assert.IsType<RocketRun>(Machine(body, "Body").state);
+        Assert.IsType<RocketRun>(Game.Machine(body, "Body").state);
     }
 
     [Fact]
@@ -261,7 +251,7 @@ public class HardHatTests
         Assert.Equal(1, utility.stock);
         // The primary needs no fresh press: held, it fires again after each 1 s lockout.
         Game.Hits.Clear();
-        var enemy = Sturdy(Game.Enemy(body.transform.position.x, body.transform.position.z + 10f, body.transform.position.y));
+        var enemy = Game.Sturdy(Game.Enemy(body.transform.position.x, body.transform.position.z + 10f, body.transform.position.y));
         Game.Press(body, 1, 2.1f);
         Steps(0.5f);
         Assert.Equal(3, Game.Hits.Count(h => h.attackerBody == body && h.victimBody == enemy));
@@ -271,8 +261,8 @@ public class HardHatTests
     public void ShocksAreShortenedOnlyForHardHatsHits()
     {
         var body = Game.Start("CommandoDrone");
-        var victim = Sturdy(Game.Enemy(0f, 15f));
-        var other = Sturdy(Game.Enemy(5f, 15f));
+        var victim = Game.Sturdy(Game.Enemy(0f, 15f));
+        var other = Game.Sturdy(Game.Enemy(5f, 15f));
         var shock = victim.GetComponent<SetStateOnHurt>();
         void Zap(CharacterBody attacker) => victim.healthComponent.TakeDamage(new DamageInfo
         {

@@ -35,8 +35,6 @@ public class PirateTests
     static ProjectileStickOnImpact[] Chests(GameObject owner) =>
         Live<ProjectileStickOnImpact>().Where(c => c.GetComponent<ProjectileController>().owner == owner).ToArray();
 
-    static string State(CharacterBody body, string machine) => EntityStateMachine.FindByCustomName(body.gameObject, machine).state.GetType().Name;
-
     [Fact]
     public void Job11_FlintlockHitsFor200PercentOncePerSecondOverAttackSpeed()
     {
@@ -142,7 +140,7 @@ public class PirateTests
 
         Game.Press(captain, 3, 0.02f);
         var on = new List<bool>();
-        while (State(captain, "Body") == nameof(CutlassDash))
+        while (Game.Machine(captain, "Body").state.GetType().Name == nameof(CutlassDash))
         {
             on.Add(trails.All(t => t.emitting));
             World.Step();

@@ -28,22 +28,9 @@ public class TeamWingmenTests
         body.GetComponent<Rigidbody>().velocity = Vector3.zero;
     }
 
-    static CharacterBody Sturdy(float x, float z, float y = 1f, float health = 1e6f)
-    {
-        var enemy = Game.Enemy(x, z, y);
-        enemy.baseMaxHealth = health;
-        enemy.RecalculateStats();
-        enemy.healthComponent.ResetHealth();
-        return enemy;
-    }
+    static CharacterBody Sturdy(float x, float z, float y = 1f, float health = 1e6f) => Game.Sturdy(Game.Enemy(x, z, y), health);
 
     static void Steps(float seconds) => World.Run(seconds);
-
-    // A hit's damage as a share of the attacker's damage stat, the crit taken out.
-    static float Share(DamageReport h) => (float)System.Math.Round(h.damageInfo.damage / h.attackerBody.damage / (h.damageInfo.crit ? h.attackerBody.critMultiplier : 1f), 3);
-
-    static float[] Shares(CharacterBody attacker, CharacterBody victim) =>
-        Game.Hits.Where(h => h.attackerBody == attacker && h.victimBody == victim).Select(Share).ToArray();
 
     static Vector3 Dir(CharacterBody from, CharacterBody to) => (to.corePosition - from.corePosition).normalized;
 
@@ -76,7 +63,7 @@ public class TeamWingmenTests
         for (var i = 0; i < 150; i++) Game.Press(galley, i == 0 ? 3 : 0, 0.02f, Dir(galley, enemy));
         Assert.True(Vector3.ProjectOnPlane(galley.corePosition - enemy.corePosition, Vector3.up).magnitude < 6f);
         var broadside = FireBroadside.DamageCoefficient;
-        Assert.Equal(new[] { FireHarpoon.DamageCoefficient, broadside, broadside, DropAnchor.DamageCoefficient }, Shares(galley, enemy));
+        Assert.Equal(new[] { FireHarpoon.DamageCoefficient, broadside, broadside, DropAnchor.DamageCoefficient }, Game.Shares(galley, enemy));
 
         // Sailing sideways swings the sail toward the way it goes.
         var sail = Part(galley, "SailPivot");
@@ -120,7 +107,7 @@ public class TeamWingmenTests
         var healthy = Sturdy(0f, 40f, 1f, 1e5f);
         var outOfRange = Sturdy(0f, 80f);
         Game.Press(striker, 1, 0.5f, Dir(striker, weak));
-        Assert.Equal(new[] { SlideTackle.TackleDamageCoefficient }, Shares(striker, weak));
+        Assert.Equal(new[] { SlideTackle.TackleDamageCoefficient }, Game.Shares(striker, weak));
         Put(striker, Vector3.up * 3f);
 
         // Ten passes of 150%, the first at once, every 1.5 s (30% sooner per drone over two); then the 1500% shot (+500% per drone over two).
@@ -129,7 +116,7 @@ public class TeamWingmenTests
         Steps(10f * interval - 0.6f);
         Assert.DoesNotContain(Game.Hits, h => h.victimBody == healthy);
         Steps(1.2f);
-        Assert.Equal(SoccerBall.FullDamage + SoccerBall.ExtraDroneDamage * extra, Share(Assert.Single(Game.Hits, h => h.victimBody == healthy)));
+        Assert.Equal(SoccerBall.FullDamage + SoccerBall.ExtraDroneDamage * extra, (float)System.Math.Round(Game.Share(Assert.Single(Game.Hits, h => h.victimBody == healthy)), 3));
         Assert.DoesNotContain(Game.Hits, h => h.victimBody == outOfRange);
     }
 
@@ -163,7 +150,7 @@ public class TeamWingmenTests
         var farAI = WithAI(far);
         Game.Press(referee, 1, 0.02f, Dir(referee, near));
         Steps(1.5f);
-        Assert.Equal(new[] { FlagOffside.DamageCoefficient }, Shares(referee, near));
+        Assert.Equal(new[] { FlagOffside.DamageCoefficient }, Game.Shares(referee, near));
 
         // The whistle: +100 armor for 4 s, taunting enemies within 35 m; ready again 12 s on.
         var armor = referee.armor;
@@ -187,7 +174,7 @@ public class TeamWingmenTests
         for (var i = 0; i < Referee.FoulsForRedCard; i++) Hit(referee, far, 1f);
         // Cards fly 0.3 s to 1.5 s; then skills are off for 8 s.
         Steps(1.6f);
-        var booked = all.Where(e => Shares(referee, e).SequenceEqual(new[] { Referee.RedCardDamageCoefficient })).ToArray();
+        var booked = all.Where(e => Game.Shares(referee, e).SequenceEqual(new[] { Referee.RedCardDamageCoefficient })).ToArray();
         Assert.Equal(Referee.RedCardTargets, booked.Length);
         Assert.All(bosses, boss => Assert.Contains(boss, booked));
         Steps(Referee.RedCardDisableDuration - 1.4f);
@@ -249,7 +236,7 @@ public class TeamWingmenTests
         Steps(0.5f);
         Assert.True(enemy.transform.position.y > height + 0.3f);
         var punchShare = BoxerPunch.DamageCoefficient;
-        Assert.Equal(new[] { punchShare, punchShare, punchShare * BoxerPunch.UppercutMultiplier }, Shares(boxer, enemy));
+        Assert.Equal(new[] { punchShare, punchShare, punchShare * BoxerPunch.UppercutMultiplier }, Game.Shares(boxer, enemy));
 
         // The guard stops a hit from the front and punches back for twice what it stopped.
         Put(boxer, new Vector3(0f, 3f, 0f));
@@ -300,7 +287,7 @@ public class TeamWingmenTests
         Hit(boxer, front, 1f);
         Assert.Equal(health, boxer.healthComponent.health);
         Steps(BlockStance.Duration);
-        Assert.Equal(new[] { BoxerPunch.DamageCoefficient }, Shares(boxer, front));
-        Assert.Empty(Shares(boxer, back));
+        Assert.Equal(new[] { BoxerPunch.DamageCoefficient }, Game.Shares(boxer, front));
+        Assert.Empty(Game.Shares(boxer, back));
     }
 }
