@@ -27,7 +27,7 @@ public static class Host
 
     public static string Text(string token) => Regex.Replace(Language.GetString(token), "<[^>]+>", "");
 
-    /// <summary>Prints each survivor with its skills and crew rows, then the options and variants.</summary>
+    /// <summary>Prints each survivor with its passive, skills and crew rows, then the options and variants.</summary>
     public static void Describe(TextWriter output)
     {
         foreach (var survivor in SurvivorCatalog.allSurvivorDefs)
@@ -35,6 +35,7 @@ public static class Host
             var body = survivor.bodyPrefab.GetComponent<CharacterBody>();
             output.WriteLine($"{survivor.name}: {Text(survivor.displayNameToken)}, {Text(body.subtitleNameToken)}{(survivor.hidden ? " (hidden)" : "")}");
             var skills = survivor.bodyPrefab.GetComponent<SkillLocator>();
+            output.WriteLine($"  Passive {Text(skills.passiveSkill.skillNameToken)}: {Text(skills.passiveSkill.skillDescriptionToken)}");
             foreach (var (slot, skill) in new[] { ("Primary", skills.primary), ("Secondary", skills.secondary), ("Utility", skills.utility), ("Special", skills.special) })
             {
                 output.WriteLine($"  {slot} {Text(skill.skillFamily.defaultSkillDef.skillNameToken)}: {Text(skill.skillFamily.defaultSkillDef.skillDescriptionToken)}");

@@ -322,10 +322,11 @@ namespace CommandoDrone {
             LanguageAPI.Add(Prefix + "OUTRO_FAILURE", "..and so it vanished, a broken drone among many.");
 
             LanguageAPI.Add(Prefix + "PASSIVE_NAME", "Wingmen");
+            // The third wingman is named only when experimental content is enabled.
             LanguageAPI.Add(Prefix + "PASSIVE_DESCRIPTION", "Start with two <style=cIsUtility>wingmen</style> of your choice, picked in your loadout: " +
-                "<style=cIsUtility>Pvt. P4RTS</style>, " +
-                "<style=cIsUtility>Sgt. SCRAP-SPER</style> or " +
-                "<style=cIsUtility>Lt. W1NG-NUT</style>. " +
+                (CommandoDronePlugin.ExperimentalContent.Value
+                ? "<style=cIsUtility>Pvt. P4RTS</style>, <style=cIsUtility>Sgt. SCRAP-SPER</style> or <style=cIsUtility>Lt. W1NG-NUT</style>. "
+                : "<style=cIsUtility>Pvt. P4RTS</style> or <style=cIsUtility>Sgt. SCRAP-SPER</style>. ") +
                 "Each inherits <style=cIsUtility>one stack of each of your items</style>, plus one per Drone Combiner upgrade. " +
                 "Destroyed wingmen crash into a wreck that <style=cIsHealing>repairs itself</style> over 30 seconds.");
 

@@ -43,6 +43,8 @@ public class LoadTests
             Assert.Contains(name, output.ToString());
             Assert.DoesNotContain(name, Plain.Value);
         }
+        Assert.Contains("picked in your loadout: Pvt. P4RTS, Sgt. SCRAP-SPER or Lt. W1NG-NUT. ", output.ToString());
+        Assert.Contains("picked in your loadout: Pvt. P4RTS or Sgt. SCRAP-SPER. ", Plain.Value);
     }
 
     [Fact]
