@@ -85,9 +85,8 @@ public sealed class Game
     public static CharacterBody Crew(CharacterBody owner, string displayName) =>
         owner.GetMinionBodies().First(b => Host.Text(b.baseNameToken) == displayName);
 
-    /// <summary>A hit's damage as a share of the attacker's damage stat, the crit taken out.</summary>
-    public static float Share(DamageReport hit) =>
-        hit.damageInfo.damage / hit.attackerBody.damage / (hit.damageInfo.crit ? hit.attackerBody.critMultiplier : 1f);
+    /// <summary>A hit's damage (before the crit, which the host applies as it lands) as a share of the attacker's damage stat.</summary>
+    public static float Share(DamageReport hit) => hit.damageInfo.damage / hit.attackerBody.damage;
 
     /// <summary>The <see cref="Share"/>s (to 3 places) of the attacker's hits on the victim.</summary>
     public static float[] Shares(CharacterBody attacker, CharacterBody victim) => Hits
