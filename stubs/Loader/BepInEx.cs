@@ -18,7 +18,6 @@ namespace BepInEx
         ManualLogSource logger;
         ConfigFile config;
 
-        public PluginInfo Info => Bootstrap.Chainloader.InfoFor(GetType());
         public ManualLogSource Logger => logger ??= new ManualLogSource(Metadata.Name);
         public ConfigFile Config => config ??= new ConfigFile(Path.Combine(Paths.ConfigPath, Metadata.GUID + ".cfg"), true, Metadata);
         BepInPlugin Metadata => GetType().GetCustomAttribute<BepInPlugin>()
@@ -88,8 +87,6 @@ namespace BepInEx.Bootstrap
 
         /// R2API's modules are part of the stand-in assembly, so they are always installed.
         static readonly Type[] builtIn = R2API.R2APIModules.PluginTypes;
-
-        internal static PluginInfo InfoFor(Type type) => PluginInfos.Values.FirstOrDefault(i => i.Type == type);
 
         /// Stand-in entry: sets the game root, lists every plug-in, then creates them in dependency order.
         public static void Start(string gameRoot, params Type[] pluginTypes)
@@ -227,9 +224,6 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public IEnumerable<ConfigDefinition> Keys => entries.Keys;
-
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {

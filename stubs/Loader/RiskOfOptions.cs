@@ -40,7 +40,6 @@ namespace RiskOfOptions.Options
         public string ModName;
         public abstract string Category { get; }
         public abstract string Name { get; }
-        public abstract string Description { get; }
         public abstract BaseOptionConfig GetConfig();
     }
 
@@ -48,8 +47,6 @@ namespace RiskOfOptions.Options
     {
         public readonly ConfigEntry<bool> configEntry;
         public readonly CheckBoxConfig config;
-
-        public CheckBoxOption(ConfigEntry<bool> configEntry) : this(configEntry, new CheckBoxConfig()) { }
 
         public CheckBoxOption(ConfigEntry<bool> configEntry, CheckBoxConfig config)
         {
@@ -59,10 +56,7 @@ namespace RiskOfOptions.Options
 
         public override string Category => config.category ?? configEntry.Definition.Section;
         public override string Name => config.name ?? configEntry.Definition.Key;
-        public override string Description => config.description ?? configEntry.Description;
         public override BaseOptionConfig GetConfig() => config;
-        /// What the checkbox shows; ticking it writes the config entry.
-        public bool Value { get => configEntry.Value; set => configEntry.Value = value; }
     }
 }
 
@@ -72,7 +66,6 @@ namespace RiskOfOptions.OptionConfigs
     {
         public string name;
         public string category;
-        public string description;
         public bool restartRequired;
     }
 

@@ -72,8 +72,6 @@ public class BaseAI : MonoBehaviour
     {
         var self = body;
         if (!self || !self.healthComponent || !self.healthComponent.alive) return;
-        // Drivers can be swapped at run time (the plug-in replaces a clone's drivers), so they are read every step.
-        skillDrivers = GetComponents<AISkillDriver>();
         UpdateLeader();
         UpdateEnemy(self);
         skillDriverEvaluation = Evaluate(self);

@@ -67,9 +67,6 @@ public class NamedAssetCollection<T> : IEnumerable<T>
 {
     readonly List<T> assets = new List<T>();
 
-    public int Count => assets.Count;
-    public T this[int index] => assets[index];
-
     public void Add(T[] newAssets)
     {
         if (newAssets != null) assets.AddRange(newAssets);

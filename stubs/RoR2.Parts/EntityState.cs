@@ -28,7 +28,6 @@ public class EntityState
     RigidbodyDirection _rigidbodyDirection;
     SkillLocator _skillLocator;
     TeamComponent _teamComponent;
-    HealthComponent _healthComponent;
     ModelLocator _modelLocator;
 
     public EntityState() { }
@@ -67,7 +66,6 @@ public class EntityState
     public RigidbodyDirection rigidbodyDirection => Cached(ref _rigidbodyDirection);
     public SkillLocator skillLocator => Cached(ref _skillLocator);
     public TeamComponent teamComponent => Cached(ref _teamComponent);
-    public HealthComponent healthComponent => Cached(ref _healthComponent);
     public ModelLocator modelLocator => Cached(ref _modelLocator);
 
     public T GetComponent<T>() where T : Component => outer ? outer.GetComponent<T>() : null;

@@ -109,7 +109,6 @@ public class ProjectileController : MonoBehaviour
     public AssetReferenceT<GameObject> ghostPrefabAddress;
     public ProjectileGhostController ghost;
     public ProcChainMask procChainMask;
-    public float procCoefficient = 1f;
     public bool allowPrediction = true;
     public bool cannotBeDeleted;
     public bool CanBeParried = true;

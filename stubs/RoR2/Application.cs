@@ -86,8 +86,6 @@ public class Language
         onCurrentLanguageChanged?.Invoke();
     }
 
-    public static void SetCurrentLanguage(string languageName) => SetCurrentLanguage(GetOrCreateLanguage(languageName));
-
     public void SetStringByToken(string token, string localizedString)
     {
         if (token != null) stringsByToken[token] = localizedString;

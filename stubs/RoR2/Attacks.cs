@@ -389,7 +389,6 @@ public class BullseyeSearch
     public TeamMask teamMaskFilter = TeamMask.all;
     public bool filterByLoS = true;
     public bool filterByDistinctEntity;
-    public QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal;
     public SortMode sortMode = SortMode.Distance;
 
     List<(HurtBox box, float distance, float angle)> candidates = new List<(HurtBox, float, float)>();

@@ -43,12 +43,6 @@ public static class BodyCatalog
         if (!bodyObject) return BodyIndex.None;
         return indexByName.TryGetValue(StripClone(bodyObject.name), out var index) ? index : Register(bodyObject);
     }
-
-    public static BodyIndex FindBodyIndex(string bodyName) =>
-        bodyName != null && indexByName.TryGetValue(StripClone(bodyName), out var index) ? index : BodyIndex.None;
-
-    public static GameObject GetBodyPrefab(BodyIndex bodyIndex) =>
-        bodyIndex >= 0 && (int)bodyIndex < bodyPrefabs.Count ? bodyPrefabs[(int)bodyIndex] : null;
 }
 
 public struct PickupIndex : System.IEquatable<PickupIndex>
@@ -63,17 +57,12 @@ public struct PickupIndex : System.IEquatable<PickupIndex>
     public bool Equals(PickupIndex other) => value == other.value;
     public override bool Equals(object obj) => obj is PickupIndex other && Equals(other);
     public override int GetHashCode() => value;
-    public static bool operator ==(PickupIndex a, PickupIndex b) => a.value == b.value;
-    public static bool operator !=(PickupIndex a, PickupIndex b) => a.value != b.value;
     public override string ToString() => "PickupIndex(" + value + ")";
 }
 
 // Pickups are items first, then drones, in catalog order.
 public static class PickupCatalog
 {
-    public static PickupIndex FindPickupIndex(ItemIndex itemIndex) =>
-        itemIndex >= 0 && (int)itemIndex < ItemCatalog.itemCount ? new PickupIndex((int)itemIndex) : PickupIndex.none;
-
     public static PickupIndex FindPickupIndex(DroneIndex droneIndex) =>
         droneIndex >= 0 && (int)droneIndex < DroneCatalog.droneCount ? new PickupIndex(ItemCatalog.itemCount + (int)droneIndex) : PickupIndex.none;
 }
@@ -93,8 +82,6 @@ public static class ViewablesCatalog
             this.isFolder = isFolder;
             SetParent(parent);
         }
-
-        public string fullName => parent == null ? name : parent.fullName + (parent.isFolder ? "/" : "") + name;
 
         public void SetParent(Node newParent)
         {

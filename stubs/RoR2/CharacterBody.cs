@@ -66,8 +66,6 @@ public class CharacterBody : MonoBehaviour
     public bool statsDirty { get; set; } = true;
 
     public readonly List<TimedBuff> timedBuffs = new List<TimedBuff>();
-    // Stacks given without a timer (AddBuff/RemoveBuff).
-    public readonly Dictionary<BuffDef, int> permanentBuffs = new Dictionary<BuffDef, int>();
 
     CharacterMaster _master;
     HealthComponent _health;
@@ -196,28 +194,12 @@ public class CharacterBody : MonoBehaviour
     public int GetBuffCount(BuffDef buffDef)
     {
         if (!buffDef) return 0;
-        permanentBuffs.TryGetValue(buffDef, out var count);
+        var count = 0;
         foreach (var timed in timedBuffs) if (timed.buffDef == buffDef) count++;
         return buffDef.canStack ? count : Mathf.Min(count, 1);
     }
 
     public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
-
-    public void AddBuff(BuffDef buffDef)
-    {
-        if (!buffDef) return;
-        permanentBuffs.TryGetValue(buffDef, out var count);
-        if (!buffDef.canStack && count > 0) return;
-        permanentBuffs[buffDef] = count + 1;
-        statsDirty = true;
-    }
-
-    public void RemoveBuff(BuffDef buffDef)
-    {
-        if (!buffDef || !permanentBuffs.TryGetValue(buffDef, out var count)) return;
-        if (count <= 1) permanentBuffs.Remove(buffDef); else permanentBuffs[buffDef] = count - 1;
-        statsDirty = true;
-    }
 
     // A stackable buff gets one more stack with its own timer; a non-stackable one has its timer refreshed.
     public void AddTimedBuff(BuffDef buffDef, float duration)

@@ -11,7 +11,6 @@ public class CharacterMaster : MonoBehaviour
     public GameObject bodyPrefab;
     public bool destroyOnBodyDeath = true;
     public TeamIndex teamIndex = TeamIndex.None;
-    public bool isBoss;
     public GameObject bodyInstanceObject;
     MinionOwnership _minionOwnership;
 
@@ -67,10 +66,7 @@ public class CharacterMaster : MonoBehaviour
 }
 
 // Present only on player-controlled masters.
-public class PlayerCharacterMasterController : MonoBehaviour
-{
-    public CharacterMaster master => GetComponent<CharacterMaster>();
-}
+public class PlayerCharacterMasterController : MonoBehaviour { }
 
 // Links a minion's master to the master that owns it.
 public class MinionOwnership : MonoBehaviour

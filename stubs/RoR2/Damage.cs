@@ -48,7 +48,6 @@ public struct DamageTypeCombo
         this.damageSource = damageSource;
     }
 
-    public static DamageTypeCombo Generic => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
     public static DamageTypeCombo GenericPrimary => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Primary);
     public static DamageTypeCombo GenericSecondary => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Secondary);
     public static DamageTypeCombo GenericUtility => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Utility);
@@ -59,10 +58,7 @@ public struct DamageTypeCombo
     public static implicit operator DamageTypeCombo(DamageType damageType) => new DamageTypeCombo(damageType, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
 }
 
-public struct ProcChainMask
-{
-    public uint mask;
-}
+public struct ProcChainMask { }
 
 public enum AttackerFiltering { Default, AlwaysHit, NeverHitSelf, AlwaysHitSelf }
 

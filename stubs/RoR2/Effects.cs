@@ -8,7 +8,6 @@ public class EffectData
     public Vector3 origin;
     public Quaternion rotation = Quaternion.identity;
     public float scale = 1f;
-    public Color color = Color.white;
     public Vector3 start;
     public float genericFloat;
     public GameObject rootObject;
@@ -16,7 +15,6 @@ public class EffectData
     public HurtBox hurtBox;
 
     public void SetHurtBoxReference(HurtBox hurtBox) => this.hurtBox = hurtBox;
-    public void SetHurtBoxReference(GameObject gameObject) => hurtBox = gameObject ? gameObject.GetComponentInChildren<HurtBox>() : null;
     public HurtBox ResolveHurtBoxReference() => hurtBox ? hurtBox : null;
 
     public EffectData Clone() => (EffectData)MemberwiseClone();

@@ -18,7 +18,6 @@ public class HealthComponent : MonoBehaviour
     public bool alive => health > 0f;
     public float fullHealth => body ? body.maxHealth : health;
     public float fullShield => body ? body.maxShield : 0f;
-    public float fullCombinedHealth => fullHealth + fullShield;
     public float combinedHealth => health + shield;
     public float Networkhealth { get => health; set => health = value; }
 

@@ -17,8 +17,6 @@ public class ItemDef : ScriptableObject
     public ItemTier tier = ItemTier.NoTier;
     public ItemTag[] tags = new ItemTag[0];
     public string nameToken;
-    public string descriptionToken;
-    public bool hidden;
 
     public bool ContainsTag(ItemTag value) => tags != null && Array.IndexOf(tags, value) >= 0;
 }

@@ -21,7 +21,7 @@ public class InputBankTest : MonoBehaviour
     Vector3 _aimDirection = Vector3.forward;
     public Vector3 moveVector;
     public Transform aimOriginTransform;
-    public ButtonState skill1, skill2, skill3, skill4, jump, sprint, rawSprintInput, interact, activateEquipment;
+    public ButtonState skill1, skill2, skill3, skill4, jump, sprint, rawSprintInput;
 
     // Kept unit length; a zero vector leaves the aim as it was.
     public Vector3 aimDirection

@@ -37,7 +37,6 @@ public class GenericSkill : MonoBehaviour
     public bool mustKeyPress => _skillDef && _skillDef.mustKeyPress;
     public bool isCombatSkill => _skillDef && _skillDef.isCombatSkill;
     public Sprite icon => _skillDef ? _skillDef.GetCurrentIcon(this) : null;
-    public string skillNameToken => _skillDef ? _skillDef.skillNameToken : null;
 
     // The machine named by the def's activationStateMachineName on this body.
     public EntityStateMachine stateMachine

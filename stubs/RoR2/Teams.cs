@@ -11,7 +11,6 @@ public struct TeamMask
 {
     public byte a;
 
-    public static TeamMask none => default;
     public static TeamMask all => new TeamMask { a = (byte)((1 << (int)TeamIndex.Count) - 1) };
 
     public bool HasTeam(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count && (a & (1 << (int)teamIndex)) != 0;

@@ -28,7 +28,6 @@ public sealed class GameObject : Object
     }
 
     public Transform transform => m_Transform;
-    public GameObject gameObject => this;
     public int layer { get; set; }
 
     public bool activeInHierarchy
@@ -128,12 +127,6 @@ public sealed class GameObject : Object
         return null;
     }
 
-    public bool TryGetComponent<T>(out T component)
-    {
-        component = GetComponent<T>();
-        return component != null;
-    }
-
     public T[] GetComponents<T>()
     {
         var result = new List<T>();
@@ -144,8 +137,6 @@ public sealed class GameObject : Object
         }
         return result.ToArray();
     }
-
-    public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
     // The object itself first, then its descendants depth-first; inactive objects are skipped unless asked for.
     public T GetComponentInChildren<T>(bool includeInactive)
@@ -163,8 +154,6 @@ public sealed class GameObject : Object
         }
         return default;
     }
-
-    public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
     public T[] GetComponentsInChildren<T>(bool includeInactive)
     {
@@ -185,8 +174,6 @@ public sealed class GameObject : Object
         foreach (Transform child in go.m_Transform.m_Children)
             Collect(child.gameObject, includeInactive, result);
     }
-
-    public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
 
     // The object itself first, then its ancestors.
     public T GetComponentInParent<T>(bool includeInactive)
@@ -226,10 +213,8 @@ public class Component : Object
 
     public T GetComponent<T>() => m_GameObject.GetComponent<T>();
     public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
-    public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
     public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
     public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>(false);
-    public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>(false);
     public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
     public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>(false);
@@ -268,10 +253,4 @@ public sealed class RequireComponent : Attribute
     public Type m_Type0, m_Type1, m_Type2;
 
     public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-    public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) { m_Type1 = requiredComponent2; }
-
-    public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) : this(requiredComponent, requiredComponent2)
-    {
-        m_Type2 = requiredComponent3;
-    }
 }

@@ -59,14 +59,8 @@ public class Object
     public static T Instantiate<T>(T original, Transform parent) where T : Object =>
         (T)Cloner.Instantiate(original, parent, false, null, null, true);
 
-    public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-        (T)Cloner.Instantiate(original, parent, worldPositionStays, null, null, true);
-
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
         (T)Cloner.Instantiate(original, null, true, position, rotation, true);
-
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-        (T)Cloner.Instantiate(original, parent, true, position, rotation, true);
 
     // A field-by-field copy of a non-GameObject asset (used by Instantiate).
     internal Object ShallowCopy()

@@ -27,8 +27,6 @@ public struct Quaternion : IEquatable<Quaternion>
 
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
-    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
 
     public Quaternion normalized
     {
@@ -199,8 +197,6 @@ public struct Quaternion : IEquatable<Quaternion>
         }
         return new Quaternion(wa * a.x + wb * b.x, wa * a.y + wb * b.y, wa * a.z + wb * b.z, wa * a.w + wb * b.w).normalized;
     }
-
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => Slerp(a, b, t);
 
     public bool Equals(Quaternion other) => x == other.x && y == other.y && z == other.z && w == other.w;
     public override bool Equals(object obj) => obj is Quaternion q && Equals(q);

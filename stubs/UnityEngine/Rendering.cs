@@ -7,22 +7,9 @@ namespace UnityEngine;
 public abstract class Renderer : Component
 {
     private bool m_Enabled = true;
-    private Material m_Instance;
 
     public bool enabled { get => m_Enabled; set => m_Enabled = value; }
     public Material sharedMaterial { get; set; }
-
-    // This renderer's own copy of its shared material, made on first use.
-    public Material material
-    {
-        get
-        {
-            if (!m_Instance && sharedMaterial)
-                sharedMaterial = m_Instance = new Material(sharedMaterial) { name = sharedMaterial.name + " (Instance)" };
-            return m_Instance ? m_Instance : sharedMaterial;
-        }
-        set => sharedMaterial = m_Instance = value;
-    }
 
     // The mesh whose bounds this renderer draws, if any.
     internal virtual Mesh DrawnMesh => null;
@@ -74,14 +61,11 @@ public class TrailRenderer : Renderer
     public Color startColor { get; set; } = Color.white;
     public Color endColor { get; set; } = Color.white;
     public bool emitting { get; set; } = true;
-
-    public void Clear() { }
 }
 
 public class MeshFilter : Component
 {
     public Mesh sharedMesh { get; set; }
-    public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
 }
 
 public class Mesh : Object
@@ -120,7 +104,6 @@ public class Material : Object
     }
 
     public string shaderName { get; }
-    public IEnumerable<string> propertyNames => m_Properties;
 
     public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
     public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
@@ -223,7 +206,6 @@ public struct Keyframe
     public Keyframe(float time, float value) { this.time = time; this.value = value; }
 }
 
-// Piecewise-linear between keys (held flat outside them).
 public class AnimationCurve
 {
     public Keyframe[] keys;
@@ -232,21 +214,6 @@ public class AnimationCurve
 
     public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
         new(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-
-    public float Evaluate(float time)
-    {
-        if (keys.Length == 0) return 0f;
-        if (time <= keys[0].time) return keys[0].value;
-        for (int i = 1; i < keys.Length; i++)
-        {
-            if (time <= keys[i].time)
-            {
-                Keyframe a = keys[i - 1], b = keys[i];
-                return b.time > a.time ? Mathf.LerpUnclamped(a.value, b.value, (time - a.time) / (b.time - a.time)) : b.value;
-            }
-        }
-        return keys[keys.Length - 1].value;
-    }
 }
 
 public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, MeshRenderer = 13, SkinnedMeshRenderer = 14 }
@@ -257,10 +224,6 @@ public class ParticleSystem : Component
     internal ParticleSystemShapeType m_ShapeType = ParticleSystemShapeType.Cone;
     internal SkinnedMeshRenderer m_SkinnedMeshRenderer;
     internal MeshRenderer m_MeshRenderer;
-
-    public bool isPlaying { get; private set; } = true;
-    public void Play() => isPlaying = true;
-    public void Stop() => isPlaying = false;
 
     // Module structs are handles: setting through a copy changes the particle system itself.
     public MainModule main => new(this);
@@ -289,7 +252,5 @@ public class ParticleSystem : Component
 
         public MinMaxGradient(Color color) { colorMin = colorMax = color; }
         public MinMaxGradient(Color min, Color max) { colorMin = min; colorMax = max; }
-
-        public Color Evaluate(float lerp) => Color.Lerp(colorMin, colorMax, lerp);
     }
 }

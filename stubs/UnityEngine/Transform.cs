@@ -45,17 +45,6 @@ public class Transform : Component, IEnumerable
         set => SetParent(value, true);
     }
 
-    public Transform root
-    {
-        get
-        {
-            Transform t = this;
-            while (t.m_Parent != null)
-                t = t.m_Parent;
-            return t;
-        }
-    }
-
     public bool IsChildOf(Transform other)
     {
         for (Transform t = this; t != null; t = t.m_Parent)
@@ -65,21 +54,6 @@ public class Transform : Component, IEnumerable
         }
         return false;
     }
-
-    // A direct child by name, or a path of names separated by '/'.
-    public Transform Find(string path)
-    {
-        Transform current = this;
-        foreach (string part in path.Split('/'))
-        {
-            current = current.m_Children.Find(c => c.name == part);
-            if (current == null)
-                return null;
-        }
-        return current;
-    }
-
-    public void SetParent(Transform p) => SetParent(p, true);
 
     // worldPositionStays keeps the world pose and recomputes the local values; otherwise the local values are kept.
     public void SetParent(Transform p, bool worldPositionStays)

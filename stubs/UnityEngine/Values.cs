@@ -12,9 +12,6 @@ public struct Color : IEquatable<Color>
 
     public static Color white => new(1f, 1f, 1f, 1f);
     public static Color black => new(0f, 0f, 0f, 1f);
-    public static Color clear => new(0f, 0f, 0f, 0f);
-    public static Color red => new(1f, 0f, 0f, 1f);
-    public static Color yellow => new(1f, 0.92156863f, 0.015686275f, 1f);
 
     public static Color Lerp(Color a, Color b, float t)
     {
@@ -23,11 +20,6 @@ public struct Color : IEquatable<Color>
     }
 
     public static Color operator *(Color c, float d) => new(c.r * d, c.g * d, c.b * d, c.a * d);
-    public static Color operator *(float d, Color c) => c * d;
-    public static Color operator *(Color x, Color y) => new(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
-    public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-    public static bool operator ==(Color x, Color y) => x.Equals(y);
-    public static bool operator !=(Color x, Color y) => !x.Equals(y);
 
     public bool Equals(Color o) => Math.Abs(r - o.r) < 1e-5f && Math.Abs(g - o.g) < 1e-5f && Math.Abs(b - o.b) < 1e-5f && Math.Abs(a - o.a) < 1e-5f;
     public override bool Equals(object obj) => obj is Color c && Equals(c);
@@ -41,9 +33,6 @@ public struct Rect
 
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
 
-    public Vector2 position => new(x, y);
-    public Vector2 size => new(width, height);
-    public Vector2 center => new(x + width / 2f, y + height / 2f);
     public override string ToString() => FormattableString.Invariant($"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})");
 }
 
@@ -74,14 +63,6 @@ public struct Bounds
         Encapsulate(bounds.max);
     }
 
-    public bool Contains(Vector3 p)
-    {
-        Vector3 lo = min, hi = max;
-        return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z;
-    }
-
-    public Vector3 ClosestPoint(Vector3 p) => Vector3.Min(Vector3.Max(p, min), max);
-
     public override string ToString() => FormattableString.Invariant($"Center: {m_Center}, Extents: {m_Extents}");
 }
 
@@ -102,8 +83,6 @@ public struct LayerMask
 {
     private int m_Mask;
 
-    public int value { get => m_Mask; set => m_Mask = value; }
-
     public static implicit operator int(LayerMask mask) => mask.m_Mask;
     public static implicit operator LayerMask(int mask) => new() { m_Mask = mask };
     public override string ToString() => m_Mask.ToString();
@@ -119,9 +98,6 @@ public static class Random
     public static float value => (float)rng.NextDouble();
 
     public static float Range(float min, float max) => min + (max - min) * (float)rng.NextDouble();
-
-    // Integer range: min inclusive, max exclusive (returns min when max <= min).
-    public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
 
     public static Vector3 onUnitSphere
     {

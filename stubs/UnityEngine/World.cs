@@ -68,7 +68,6 @@ public static class World
             Object.DestroyImmediate(obj);
         s_PendingDestroy.Clear();
         Physics.s_Ignored.Clear();
-        Networking.NetworkServer.s_Spawned.Clear();
         Errors.Clear();
         Warnings.Clear();
         s_Clock = 0;
