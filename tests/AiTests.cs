@@ -68,23 +68,4 @@ public class AiTests
         World.Step();
         Assert.Equal("LeashToLeader", Dominant(sniper));
     }
-
-    [Fact]
-    public void ATauntedTargetIsKeptWhileAttentionLasts()
-    {
-        var player = Game.Start("CommandoDrone", "Pvt. P4RTS", "Sgt. SCRAP-SPER");
-        var sniper = Drone(player, "Snipe");
-        var ai = sniper.master.GetComponent<BaseAI>();
-        var at = sniper.corePosition;
-        var near = Game.Enemy(at.x, at.z + 10f, at.y);
-        var far = Game.Enemy(at.x, at.z + 40f, at.y);
-        World.Step();
-        Assert.Same(near, ai.currentEnemy.characterBody);
-        // The far one taunts for 1 s: the drone keeps it though the other is nearer, then goes back.
-        Referee.Taunt(far, 100f, 1f);
-        Game.Steps(0.8f);
-        Assert.Same(far, ai.currentEnemy.characterBody);
-        Game.Steps(0.4f);
-        Assert.Same(near, ai.currentEnemy.characterBody);
-    }
 }

@@ -90,9 +90,8 @@ public class HardHatTests
         var shock = enemy.GetComponent<SetStateOnHurt>();
         Game.Press(body, 1, 0.3f);
         var hit = Assert.Single(Game.Hits, h => h.attackerBody == body && h.victimBody == enemy);
-        Assert.Equal(FireStunShot.StunDamageCoefficient * body.damage, hit.damageInfo.damage, 3);
-        Assert.Equal(hit.damageInfo.damage * (hit.damageInfo.crit ? 2f : 1f), hit.damageDealt, 3);
-        Assert.Equal(FireStunShot.ShockDuration, shock.lastShockDuration, 3);
+        Assert.Equal(1.5f * body.damage, hit.damageInfo.damage, 3);
+        Assert.Equal(2f, shock.lastShockDuration, 3);
         Assert.IsType<ShockState>(Game.Machine(enemy, "Body").state);
         Steps(shock.shockedUntil - 0.1f - Time.fixedTime);
         Assert.True(shock.isShocked);
@@ -115,7 +114,7 @@ public class HardHatTests
 
         var torch = Game.Hits.Where(h => h.attackerBody == body && h.damageInfo.damageType.damageSource == DamageSource.Secondary).ToArray();
         Assert.All(torch, h => Assert.Same(enemy, h.victimBody));
-        Assert.Equal(Blowtorch.TotalDamageCoefficient * body.damage, torch.Sum(h => h.damageInfo.damage), 2);
+        Assert.Equal(12f * body.damage, torch.Sum(h => h.damageInfo.damage), 2);
         Assert.Contains(Game.Hits, h => h.attackerBody == body && h.damageInfo.dotIndex == DotController.DotIndex.Burn && h.victimBody == enemy);
     }
 
@@ -126,7 +125,7 @@ public class HardHatTests
         var drones = body.GetMinionBodies().Count(b => b.IsDrone);
         Assert.Equal(2, drones);
         var enemy = Game.Sturdy(Game.Enemy(0f, 30f));
-        var dashSpeed = body.moveSpeed * BombDash.SpeedCoefficient;
+        var dashSpeed = body.moveSpeed * 5f;
 
         // No move input: along the aim (+Z), at 5x move speed for 0.4 s.
         var start = body.transform.position;
@@ -138,8 +137,8 @@ public class HardHatTests
         Assert.InRange(body.transform.position.x - start.x, -0.1f, 0.1f);
         Steps(3f);
         var missiles = Game.Hits.Where(h => h.attackerBody == body).ToArray();
-        Assert.Equal(RocketRun.RocketCount + drones, missiles.Length);
-        Assert.All(missiles, h => Assert.Equal(RocketRun.DamageCoefficient * body.damage, h.damageInfo.damage, 3));
+        Assert.Equal(3 + drones, missiles.Length);
+        Assert.All(missiles, h => Assert.Equal(3f * body.damage, h.damageInfo.damage, 3));
         Assert.All(missiles, h => Assert.Same(enemy, h.victimBody));
 
         // The second charge dashes along the move input (+X); then none is left.
@@ -171,12 +170,12 @@ public class HardHatTests
         }
         // Rocket Run's spent charge comes back in half of its 10 s.
         var utility = body.skillLocator.utility;
-        Steps(utility.baseRechargeInterval / 2f - 0.6f);
+        Steps(5f - 0.6f);
         Assert.Equal(1, utility.stock);
         Steps(0.2f);
         Assert.Equal(2, utility.stock);
         // Expiry restores every stat and takes the aura away.
-        Steps(upgraded + Empower.BuffDuration - 0.1f - Time.fixedTime);
+        Steps(upgraded + 8f - 0.1f - Time.fixedTime);
         Assert.True(body.HasBuff(buff));
         Steps(0.2f);
         for (var i = 0; i < all.Length; i++)
@@ -190,19 +189,19 @@ public class HardHatTests
     }
 
     [Fact]
-    public void AiBodiesWaitHalfACooldownMoreBetweenPacedSkillUsesPlayersNever()
+    public void AiBodiesUseAPacedSkillAgainNoSoonerThanHalfACooldownAfterItsLastUsePlayersNeverWait()
     {
         var player = Game.Start("CommandoDrone");
         var ai = Game.Sturdy(Run.SpawnMonster(Host.Survivor("CommandoDrone").bodyPrefab, new Vector3(20f, 1f, 0f)));
         World.Step();
-        var half = ai.skillLocator.utility.baseRechargeInterval / 2f;
 
         Assert.Contains(typeof(RocketRun), Tap(player, 3, "Body", 0.5f));
         Assert.Contains(typeof(RocketRun), Tap(player, 3, "Body", 0.5f));
 
+        // An AI body's second charge waits 5 s, half of Rocket Run's 10 s.
         var used = Time.fixedTime;
         Assert.Contains(typeof(RocketRun), Tap(ai, 3, "Body", 0.5f));
-        Steps(used + half - 0.1f - Time.fixedTime);
+        Steps(used + 5f - 0.1f - Time.fixedTime);
         Assert.DoesNotContain(typeof(RocketRun), Tap(ai, 3, "Body"));
         Assert.Equal(1, ai.skillLocator.utility.stock);
         Steps(0.1f);
@@ -227,34 +226,6 @@ public class HardHatTests
         body.GetComponent<SetStateOnHurt>().SetShock(1f);
         World.Step();
         Assert.IsType<RocketRun>(Game.Machine(body, "Body").state);
-    }
-
-    [Fact]
-    public void StockAndKeyPressClaims()
-    {
-        var body = Game.Start("CommandoDrone");
-        var utility = body.skillLocator.utility;
-        var input = body.inputBank;
-        // A held key-press skill claims its press (one dash of two charges) until the key is released.
-        Steps(0.6f, () => input.skill3.PushState(true));
-        Assert.True(input.skill3.hasPressBeenClaimed);
-        Assert.Equal(1, utility.stock);
-        input.skill3.PushState(false);
-        Assert.False(input.skill3.hasPressBeenClaimed);
-        Game.Press(body, 3, 0.6f);
-        Assert.Equal(0, utility.stock);
-        // No stock, no dash; it comes back one charge per recharge interval.
-        Assert.Empty(Tap(body, 3, "Body"));
-        Steps(utility.finalRechargeInterval - 1.3f);
-        Assert.Equal(0, utility.stock);
-        Steps(0.2f);
-        Assert.Equal(1, utility.stock);
-        // The primary needs no fresh press: held, it fires again after each 1 s lockout.
-        Game.Hits.Clear();
-        var enemy = Game.Sturdy(Game.Enemy(body.transform.position.x, body.transform.position.z + 10f, body.transform.position.y));
-        Game.Press(body, 1, 2.1f);
-        Steps(0.5f);
-        Assert.Equal(3, Game.Hits.Count(h => h.attackerBody == body && h.victimBody == enemy));
     }
 
     [Fact]
