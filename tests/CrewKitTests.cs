@@ -31,7 +31,7 @@ public class CrewKitTests
     static string Served(CharacterBody ally, Stats was)
     {
         var now = Of(ally);
-        var eaten = CookBuffs.Dishes.Where(d => d.buff ? ally.HasBuff(d.buff) : now.Health - was.Health >= CookBuffs.HealFraction * ally.healthComponent.fullHealth).ToArray();
+        var eaten = CookBuffs.Dishes.Where(d => d.buff ? ally.HasBuff(d.buff) : now.Health - was.Health >= 0.6f * ally.healthComponent.fullHealth).ToArray();
         var dish = Assert.Single(eaten).name;
         switch (dish)
         {
@@ -66,18 +66,18 @@ public class CrewKitTests
         var cook = Game.Crew(owner, "Cook Hector");
         var allies = owner.GetMinionBodies().Where(b => b != cook).Append(owner).ToArray();
         var near = Game.Sturdy(Game.Enemy(0f, 25f));
-        var beside = Game.Sturdy(Game.Enemy(4f, 25f));
-        Game.Sturdy(Game.Enemy(0f, 40f));
+        var beside = Game.Sturdy(Game.Enemy(-6.5f, 25f));
+        Game.Sturdy(Game.Enemy(0f, 32.5f));
         DamageReport[] burst = null;
         var serves = Serves(cook, 18.5f, () => burst ??= HitsBy(cook) is { Length: > 0 } hits ? hits : null);
 
-        // The first cask bursts on the pair 4 m apart, not on the one 15 m behind, for 150%, and weakens.
-        Assert.Equal(new[] { near, beside }, burst.Select(h => h.victimBody).OrderBy(b => b.transform.position.x));
-        Assert.All(burst, h => Assert.Equal(cook.damage * FireRumCask.RumDamageCoefficient, h.damageInfo.damage, 3));
+        // The first cask bursts on the near one and, in 7 m, the one 6.5 m beside it, not the one 7.5 m behind, for 150%, and weakens.
+        Assert.Equal(new[] { beside, near }, burst.Select(h => h.victimBody).OrderBy(b => b.transform.position.x));
+        Assert.All(burst, h => Assert.Equal(1.5f, Game.Share(h), 3));
         Assert.True(near.HasBuff(RoR2Content.Buffs.Weak) && beside.HasBuff(RoR2Content.Buffs.Weak));
 
         // The next serve (the first was on the first step) came when the 18 s cooldown was over...
-        Assert.Equal(CookUp.Cooldown, Assert.Single(serves), 1);
+        Assert.Equal(18f, Assert.Single(serves), 1);
         // ...and gave each ally a different dish, showing in its stats (or health).
         foreach (var ally in allies) ally.healthComponent.health = 0.3f * ally.healthComponent.fullHealth;
         var before = allies.ToDictionary(a => a, Of);
@@ -108,9 +108,10 @@ public class CrewKitTests
         var allies = TeamComponent.GetTeamMembers(TeamIndex.Player).Select(t => t.body).Where(b => b != cook).ToArray();
         Assert.Equal(9, allies.Length);
 
-        // The first serve's buffs are gone by the next serve, 18 s on.
-        Game.Steps(CookUp.Cooldown - 0.5f);
-        Assert.DoesNotContain(allies, a => CookBuffs.Dishes.Any(d => d.buff && a.HasBuff(d.buff)));
+        // The first serve's dishes last 10 s, so are gone before the next serve, 18 s on.
+        var fed = allies.ToDictionary(a => a, a => 0f);
+        Game.Steps(17.5f, () => { foreach (var a in allies.Where(a => CookBuffs.Dishes.Any(d => d.buff && a.HasBuff(d.buff)))) fed[a] += Time.fixedDeltaTime; });
+        Assert.Equal(new[] { 10f }, fed.Values.Where(t => t > 0f).Select(t => MathF.Round(t, 1)).Distinct());
         foreach (var ally in allies) ally.healthComponent.health = 0.3f * ally.healthComponent.fullHealth;
         var before = allies.ToDictionary(a => a, Of);
         Game.Steps(2.6f);
@@ -127,7 +128,7 @@ public class CrewKitTests
         var owner = Start();
         var enemy = Game.Sturdy(Game.Enemy(0f, 10f));
         var pepper = CookBuffs.Dishes.First(d => d.name == "Pepper").buff;
-        owner.AddTimedBuff(pepper, CookBuffs.BuffDuration);
+        owner.AddTimedBuff(pepper, 10f);
         IEnumerable<DotController.DotStack> Burns() => enemy.GetComponent<DotController>().dotStackList.Where(s => s.attackerObject == owner.gameObject);
 
         // The captain's Flintlock ignites...
@@ -170,8 +171,8 @@ public class CrewKitTests
         // Alone (no ally within 50 m), he keeps it.
         cook.master.GetComponent<BaseAI>().enabled = false;
         skill.Reset();
-        Assert.Empty(Serves(cook, 11f, () => cook.transform.position = new Vector3(0f, 3f, CookBuffs.Range + 20f)));
-        Assert.Single(Serves(cook, 0.1f, () => cook.transform.position = new Vector3(0f, 3f, CookBuffs.Range - 10f)));
+        Assert.Empty(Serves(cook, 11f, () => cook.transform.position = new Vector3(0f, 3f, 55f)));
+        Assert.Single(Serves(cook, 0.1f, () => cook.transform.position = new Vector3(0f, 3f, 45f)));
     }
 
     [Fact]
@@ -192,8 +193,8 @@ public class CrewKitTests
 
         // Up close every pellet lands, for 100%.
         var close = shots.MaxBy(s => s.pellets.Length).pellets;
-        Assert.Equal(FireBlunderbuss.PelletCount, close.Length);
-        Assert.All(close, h => Assert.Equal(sam.damage * FireBlunderbuss.DamageCoefficient, h.damageInfo.damage, 3));
+        Assert.Equal(8, close.Length);
+        Assert.All(close, h => Assert.Equal(1f, Game.Share(h), 3));
         // Each shot throws him back against his aim.
         Assert.All(shots, s => Assert.InRange(Vector3.Angle(s.kick, -s.aim), 0f, 5f));
         Assert.All(shots, s => Assert.True(s.kick.magnitude > 0.8f * Const(typeof(FireBlunderbuss), "RecoilSpeed")));
@@ -218,10 +219,10 @@ public class CrewKitTests
             Game.Press(sam, 1, 0.02f);
             return HitsBy(sam);
         }
-        var at30 = Pellets(30f);
-        Assert.Equal(FireBlunderbuss.PelletCount, at30.Length);
-        Assert.All(at30, h => Assert.InRange(h.damageInfo.damage, 0.01f, 0.5f * sam.damage * FireBlunderbuss.DamageCoefficient));
-        Assert.Empty(Pellets(45f));
+        var at37 = Pellets(37f);
+        Assert.Equal(8, at37.Length);
+        Assert.All(at37, h => Assert.InRange(Game.Share(h), 0.01f, 0.5f));
+        Assert.Empty(Pellets(42f));
     }
 
     [Fact]
@@ -238,7 +239,7 @@ public class CrewKitTests
             (lunge, aim) = (will.GetComponent<Rigidbody>().velocity, will.inputBank.aimDirection);
         });
 
-        Assert.Equal(will.damage * SwingCutlass.DamageCoefficient, cut.damageInfo.damage, 3);
+        Assert.Equal(3f, Game.Share(cut), 3);
         // As the blade lands he lunges along his aim.
         Assert.InRange(Vector3.Angle(lunge, aim), 0f, 5f);
         Assert.Equal(Const(typeof(SwingCutlass), "LungeSpeed"), lunge.magnitude, 0);

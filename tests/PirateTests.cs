@@ -50,7 +50,7 @@ public class PirateTests
             Game.Press(captain, 1, 0.02f);
             if (Game.Hits.Count > before) shots.Add(Time.fixedTime);
         }
-        Assert.Equal(new[] { 2f * captain.damage }, HitsOn(captain, enemy).Distinct());
+        Assert.Equal(new[] { 2f }, Game.Shares(captain, enemy).Distinct());
         Assert.Empty(HitsOn(captain, behind));
         // Held down, it fires again as soon as the 1 s / 2 lockout is over: at 0, 0.5 and 1 s.
         Assert.Equal(3, shots.Count);
@@ -64,8 +64,6 @@ public class PirateTests
         var slot = captain.skillLocator.secondary;
         slot.bonusStockFromBody = 1;
         slot.Reset();
-        var near = Game.Enemy(6f, 45f);
-        var far = Game.Enemy(20f, 55f);
         var aim = new Vector3(0f, -1f, 45f).normalized;   // at the ground 45 m ahead
         var baseIcon = slot.icon;
 
@@ -92,9 +90,13 @@ public class PirateTests
         Assert.NotEqual(baseIcon, slot.icon);
         Assert.Equal(1, slot.stock);
 
+        // The 14 m blast: full damage (no falloff) 13 m off, nothing 15 m off.
+        var at = chest.transform.position;
+        var near = Game.Enemy(at.x - 13f, at.z);
+        var far = Game.Enemy(at.x + 15f, at.z);
         Game.Press(captain, 2, 0.02f, aim);
         World.Step();
-        Assert.Equal(new[] { FakeTreasure.DamageCoefficient * captain.damage }, HitsOn(captain, near));
+        Assert.Equal(new[] { 4f }, Game.Shares(captain, near));
         Assert.Empty(HitsOn(captain, far));
         Assert.Empty(Chests(captain.gameObject));
         Assert.Equal(1, slot.stock);
@@ -154,8 +156,8 @@ public class PirateTests
         // 0.3 s at 6 x move speed, within a step and the air's drag.
         var travelled = captain.transform.position.z - start.z;
         Assert.InRange(travelled, 0.9f * 1.8f * captain.moveSpeed, 1.1f * 1.8f * captain.moveSpeed);
-        Assert.Equal(new[] { CutlassDash.DamageCoefficient * captain.damage }, HitsOn(captain, first));
-        Assert.Equal(new[] { CutlassDash.DamageCoefficient * captain.damage }, HitsOn(captain, second));
+        Assert.Equal(new[] { 4f }, Game.Shares(captain, first));
+        Assert.Equal(new[] { 4f }, Game.Shares(captain, second));
     }
 
     [Fact]
@@ -186,9 +188,9 @@ public class PirateTests
             if (ball) velocities.Add(ball.velocity);
         }
 
-        Assert.Equal(new[] { FireCannonball.DamageCoefficient * captain.damage }, HitsOn(captain, first));
-        Assert.Equal(new[] { FireCannonball.DamageCoefficient * captain.damage }, HitsOn(captain, second));
-        Assert.InRange(age, Cannonball.Lifetime, Cannonball.Lifetime + 0.05f);
+        Assert.Equal(new[] { 9f }, Game.Shares(captain, first));
+        Assert.Equal(new[] { 9f }, Game.Shares(captain, second));
+        Assert.InRange(age, 3f, 3.05f);
         var bounces = 0;
         foreach (var (was, now) in velocities.Zip(velocities.Skip(1)))
         {
