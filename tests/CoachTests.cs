@@ -14,7 +14,7 @@ namespace CommandoDrone.Tests;
 [Collection("game")]
 public class CoachTests
 {
-    const float Toss = BoardBash.DamageCoefficient, Big = Toss * BoardBash.FinisherMultiplier;
+    const float Toss = 1.5f, Big = 3f;
 
     static BoomerangProjectile Board() =>
         World.SceneObjects.Select(o => o.GetComponent<BoomerangProjectile>()).FirstOrDefault(b => b);
@@ -34,21 +34,19 @@ public class CoachTests
     public void TacticalToss_FliesOutAndBack_HittingEachEnemyOnEachWay()
     {
         var coach = Benched(Game.Start("CoachHatTrick"));
-        var near = Game.Enemy(0f, 10f);
-        var far = Game.Enemy(0.5f, 20f);
+        // 25 m out, then the turn and the board's own size carry its reach past 28 m, short of 30 m.
+        var inside = Game.Enemy(0f, 24f);
+        var outside = Game.Enemy(0.5f, 30f);
         Game.Press(coach, 1, 0.2f);
         var board = Board();
-        var reach = 0f;
         for (var i = 0; i < 150 && board; i++, World.Step())
         {
             if (board.boomerangState == BoomerangProjectile.BoomerangState.FlyOut)
-                Assert.Equal(BoardBash.ThrowSpeed, board.GetComponent<Rigidbody>().velocity.magnitude, 2);
-            reach = Mathf.Max(reach, board.transform.position.z - coach.corePosition.z);
+                Assert.Equal(60f, board.GetComponent<Rigidbody>().velocity.magnitude, 2);
         }
         Assert.False(board, "the board comes back to the Coach and is gone");
-        Assert.InRange(reach, BoardBash.Range, BoardBash.Range + 3f);
-        Assert.Equal(new[] { Toss, Toss }, Game.Shares(coach, near));
-        Assert.Equal(new[] { Toss, Toss }, Game.Shares(coach, far));
+        Assert.Equal(new[] { Toss, Toss }, Game.Shares(coach, inside));
+        Assert.Empty(Game.Shares(coach, outside));
     }
 
     [Fact]
@@ -105,24 +103,27 @@ public class CoachTests
     {
         var coach = Benched(Game.Start("CoachHatTrick", "Referee Drone", "Soccer Drones"));
         var referee = Game.Crew(coach, WingmenPassive.RefereeName);
-        var enemy = Game.Enemy(0f, 30f);
-        // Aimed 90 degrees away: nothing tracked, nothing thrown.
-        Game.Press(coach, 2, 0.3f, Vector3.right);
+        // 58 m away 35 degrees off the aim, and 62 m away straight ahead: nothing tracked, nothing thrown.
+        var enemy = Game.Enemy(58f * Mathf.Sin(35f * Mathf.Deg2Rad), 58f * Mathf.Cos(35f * Mathf.Deg2Rad));
+        Game.Enemy(0f, 62f);
+        Game.Press(coach, 2, 0.3f);
         Assert.False(coach.skillLocator.secondary.IsReady());
         World.Run(2f);
         Assert.Empty(Game.Hits);
 
-        Game.Press(coach, 0, 0.2f);
+        // Turned 10 degrees: the near one is 25 degrees off the aim.
+        var aim = Quaternion.Euler(0f, 10f, 0f) * Vector3.forward;
+        Game.Press(coach, 0, 0.2f, aim);
         Assert.Same(enemy.mainHurtBox, coach.GetComponent<HuntressTracker>().GetTrackingTarget());
-        Game.Press(coach, 2, 0.02f);
+        Game.Press(coach, 2, 0.02f, aim);
         var thrown = World.SceneObjects.Select(o => o.GetComponent<EffectComponent>())
             .Single(e => e && e.name.Contains("YellowCardOrbEffect"));
         Assert.Equal(referee.corePosition, thrown.effectData.origin);
         World.Run(2f);
         var card = Assert.Single(Game.Hits);
         Assert.Same(coach, card.attackerBody);
-        Assert.Equal(ComplainToRef.DamageCoefficient, Game.Share(card), 3);
-        Assert.Equal(Referee.YellowCardHits, enemy.GetBuffCount(Referee.YellowCardDebuff));
+        Assert.Equal(4.5f, Game.Share(card), 3);
+        Assert.Equal(3, enemy.GetBuffCount(Referee.YellowCardDebuff));
 
         // The next 3 hits land doubled, the 4th as dealt.
         var lost = Enumerable.Range(0, 4).Select(_ => Taken(enemy)).ToArray();
@@ -138,7 +139,7 @@ public class CoachTests
         World.Run(0.2f);
         Game.Press(coach, 2, 0.02f);
         World.Run(1f);
-        Assert.Equal(Referee.YellowCardHits, enemy.GetBuffCount(Referee.YellowCardDebuff));
+        Assert.Equal(3, enemy.GetBuffCount(Referee.YellowCardDebuff));
         Game.Hits.Clear();
         var burn = new InflictDotInfo { victimObject = enemy.gameObject, attackerObject = coach.gameObject, dotIndex = DotController.DotIndex.Burn, duration = 1f, damageMultiplier = 1f };
         DotController.InflictDot(ref burn);
@@ -146,7 +147,7 @@ public class CoachTests
         var tick = coach.damage * DotController.damageCoefficientPerSecond[(int)DotController.DotIndex.Burn] * DotController.TickInterval;
         Assert.NotEmpty(Game.Hits);
         Assert.All(Game.Hits, h => Assert.Equal(tick, h.damageDealt, 3));
-        Assert.Equal(Referee.YellowCardHits, enemy.GetBuffCount(Referee.YellowCardDebuff));
+        Assert.Equal(3, enemy.GetBuffCount(Referee.YellowCardDebuff));
     }
 
     [Fact]
@@ -159,7 +160,7 @@ public class CoachTests
         Assert.True(coach.transform.position.z > enemy.transform.position.z + 2f, "the Coach ends past the enemy");
         var hit = Assert.Single(Game.Hits);
         Assert.Same(enemy, hit.victimBody);
-        Assert.Equal(HardTackle.TackleDamageCoefficient, Game.Share(hit), 3);
+        Assert.Equal(3f, Game.Share(hit), 3);
     }
 
     [Fact]
@@ -177,9 +178,9 @@ public class CoachTests
         Game.Press(coach, 4, 0.1f);
         World.Run(1f);
         Assert.All(team, b => Assert.True(b.HasBuff(CoachSurvivor.OffensiveBuff)));
-        Assert.Equal(baseDamage * (1f + TacticalSwitch.OffensiveDamageDealt), coach.damage, 3);
-        Assert.Equal(1f + TacticalSwitch.OffensiveDamageTaken, Taken(coach), 3);
-        Assert.Equal(TacticalSwitch.OffensiveHealingPenalty, Healed(coach), 3);
+        Assert.Equal(baseDamage * 1.25f, coach.damage, 3);
+        Assert.Equal(1.35f, Taken(coach), 3);
+        Assert.Equal(0.5f, Healed(coach), 3);
         Assert.NotSame(offensiveIcon, special.icon);
         Assert.Equal(120f, Driver(soccer, "LeashToLeader").minDistance);
         Assert.Equal(150f, Driver(soccer, "ChaseEnemy").maxDistance);
@@ -189,8 +190,8 @@ public class CoachTests
         World.Run(0.1f);
         Assert.All(team, b => Assert.False(b.HasBuff(CoachSurvivor.OffensiveBuff)));
         Assert.All(team, b => Assert.True(b.HasBuff(CoachSurvivor.DefensiveBuff)));
-        Assert.Equal(baseDamage * (1f - TacticalSwitch.DefensiveDamageDealt), coach.damage, 3);
-        Assert.Equal(1f - TacticalSwitch.DefensiveDamageTaken, Taken(coach), 3);
+        Assert.Equal(baseDamage * 0.7f, coach.damage, 3);
+        Assert.Equal(0.75f, Taken(coach), 3);
         Assert.Same(offensiveIcon, special.icon);
         Assert.All(new[] { soccer, referee }, d => Assert.Equal(20f, Driver(d, "LeashToLeader").minDistance));
 
@@ -211,11 +212,11 @@ public class CoachTests
         coach.AddTimedBuff(CoachSurvivor.OffensiveBuff, 100f);
         coach.AddTimedBuff(CoachSurvivor.DefensiveBuff, 100f);
         World.Step();
-        Assert.Equal(baseDamage * (1f + TacticalSwitch.OffensiveDamageDealt - TacticalSwitch.DefensiveDamageDealt), coach.damage, 3);
-        Assert.Equal((1f + TacticalSwitch.OffensiveDamageTaken) * (1f - TacticalSwitch.DefensiveDamageTaken), Taken(coach), 3);
-        Assert.Equal(TacticalSwitch.OffensiveHealingPenalty, Healed(coach), 3);
+        Assert.Equal(baseDamage * 0.95f, coach.damage, 3);
+        Assert.Equal(1.35f * 0.75f, Taken(coach), 3);
+        Assert.Equal(0.5f, Healed(coach), 3);
         // Regen is halved once, by the stat, and passes the heal hook as regen.
-        Assert.Equal(baseRegen * TacticalSwitch.OffensiveHealingPenalty, coach.regen, 4);
+        Assert.Equal(baseRegen * 0.5f, coach.regen, 4);
         var health = coach.healthComponent;
         health.health = health.fullHealth / 2f;
         var start = health.health;

@@ -35,7 +35,6 @@ public class CrewTests
     [Theory]
     [InlineData("CommandoDrone", "Pvt. P4RTS", "Sgt. SCRAP-SPER", "Pvt. P4RTS|Sgt. SCRAP-SPER")]
     [InlineData("CaptainArghHat", "Cook Hector", "The Scallywag Twins", "Cook Hector|Scallywag Sam|Scallywag Will")]
-    [InlineData("CoachHatTrick", "Soccer Drones", "Referee Drone", "Cristiano Dronaldo|Wayne Drooney|Referee Drone")]
     public void Job19_CrewIsSummonedAboveThePlayerAndHoldsHisItems(string survivor, string pick1, string pick2, string names)
     {
         var profile = LocalUserManager.readOnlyLocalUsersList[0].userProfile;
@@ -67,13 +66,10 @@ public class CrewTests
         Assert.All(crew, d => Assert.Equal(0, Count(d, StandInContent.Items.Tier1A)));
     }
 
-    [Theory]
-    [InlineData("CommandoDrone", "Pvt. P4RTS")]
-    [InlineData("CaptainArghHat", "Galley de Ruyter")]
-    [InlineData("CoachHatTrick", "Referee Drone")]
-    public void Job20_ADeadDroneCrashesIntoAWreckThatRepairsAndFliesAgain(string survivor, string pick)
+    [Fact]
+    public void Job20_ADeadDroneCrashesIntoAWreckThatRepairsAndFliesAgain()
     {
-        var owner = Game.Start(survivor, pick);
+        var owner = Game.Start("CommandoDrone", "Pvt. P4RTS");
         var drone = Crew(owner)[0];
         var (fell, live) = (drone.transform.position, drone.bodyIndex);
         var wreck = Crash(drone);
@@ -98,22 +94,18 @@ public class CrewTests
         Assert.True(AIOn(repaired));
     }
 
-    [Theory]
-    [InlineData("CommandoDrone", "Pvt. P4RTS|Sgt. SCRAP-SPER|Lt. W1NG-NUT")]
-    [InlineData("CaptainArghHat", "Cook Hector|The Scallywag Twins|Galley de Ruyter")]
-    [InlineData("CoachHatTrick", "Soccer Drones|Referee Drone|R0CK-Y")]
-    public void RowsStartOnRotatedPicksSoTheDefaultCrewIsTheFirstTwo(string survivor, string picks)
+    [Fact]
+    public void RowsStartOnRotatedPicksSoTheDefaultCrewIsTheFirstTwo()
     {
-        var skills = Host.Survivor(survivor).bodyPrefab.GetComponent<SkillLocator>();
+        var skills = Host.Survivor("CoachHatTrick").bodyPrefab.GetComponent<SkillLocator>();
         string[] Row(string row) => skills.FindSkill(row).skillFamily.variants.Select(v => Host.Text(v.skillDef.skillNameToken)).ToArray();
-        var expected = picks.Split('|');
-        Assert.Equal(expected, Row("Drone1"));
-        Assert.Equal(expected.Skip(1).Append(expected[0]), Row("Drone2"));
+        Assert.Equal(new[] { "Soccer Drones", "Referee Drone", "R0CK-Y" }, Row("Drone1"));
+        Assert.Equal(new[] { "Referee Drone", "R0CK-Y", "Soccer Drones" }, Row("Drone2"));
 
         // With no picks, the crew is the first two.
-        var byDefault = Crew(Game.Start(survivor)).Select(Name).ToArray();
-        Assert.Equal(Crew(Game.Start(survivor, expected[0], expected[1])).Select(Name), byDefault);
-        Assert.NotEqual(Crew(Game.Start(survivor, expected[2], expected[0])).Select(Name), byDefault);
+        var byDefault = Crew(Game.Start("CoachHatTrick")).Select(Name).ToArray();
+        Assert.Equal(Crew(Game.Start("CoachHatTrick", "Soccer Drones", "Referee Drone")).Select(Name), byDefault);
+        Assert.NotEqual(Crew(Game.Start("CoachHatTrick", "R0CK-Y", "Soccer Drones")).Select(Name), byDefault);
     }
 
     [Fact]

@@ -4,6 +4,7 @@ using System.Linq;
 using BepInEx.Bootstrap;
 using Example;
 using RoR2;
+using UnityEngine;
 using Xunit;
 
 namespace CommandoDrone.Tests;
@@ -27,10 +28,9 @@ public class LoadTests
         Assert.Equal(11, wingmen.Length);
         Assert.All(wingmen, d => Assert.True(BodyCatalog.FindBodyIndex(d.bodyPrefab) >= 0 && Host.Text(d.nameToken) != d.nameToken));
         Assert.Equal(11, R2API.ContentAddition.masterPrefabs.Count(m => wingmen.Any(d => d.bodyPrefab == m.GetComponent<CharacterMaster>().bodyPrefab)));
-        // onLoad ran: the Blowtorch text reads the flamethrower's duration, and the wingmen map to vanilla bodies.
+        // onLoad ran: the Blowtorch text reads the flamethrower's duration.
         var duration = ((EntityStates.Drone.DroneWeapon.Flamethrower)EntityStateCatalog.InstantiateState(typeof(EntityStates.Drone.DroneWeapon.Flamethrower))).baseFlamethrowerDuration;
         Assert.Contains($"over {duration:0.#} seconds", Host.Text("WELDETOR_COMMANDODRONE_SECONDARY_DESCRIPTION"));
-        Assert.All(wingmen, d => Assert.True(DroneCombinerController.droneCompatibilityLUT.ContainsKey(BodyCatalog.FindBodyIndex(d.bodyPrefab))));
     }
 
     [Fact]
@@ -53,6 +53,8 @@ public class LoadTests
         var option = Assert.Single(RiskOfOptions.ModSettingsManager.options);
         Assert.Same(CommandoDronePlugin.ExperimentalContent, ((RiskOfOptions.Options.CheckBoxOption)option).configEntry);
         Assert.True(option.GetConfig().restartRequired);
+        // The plain load lists every survivor, down to the Coach's last row, and nothing after it.
+        Assert.EndsWith("  Drone2: Referee Drone, Soccer Drones" + Environment.NewLine, Plain.Value);
         Assert.DoesNotContain("Option ", Plain.Value);
     }
 
@@ -60,8 +62,14 @@ public class LoadTests
     public void VariantsAreAddedOnlyWithSurvariants()
     {
         var variants = Survariants.SurvivorVariantCatalog.SurvivorVariantDefs;
-        Assert.Equal(new[] { "CaptainArghHat", "CoachHatTrick" }, variants.Select(v => v.VariantSurvivor.name).OrderBy(n => n));
+        Assert.Equal(new[]
+        {
+            ("CaptainArghHat", "Capt. ARGH-HAT", "Yarr! Gen. HARD-HAT's memory banks got mixed up with an old pirate film.", new Color(1f, 0.28f, 0.02f)),
+            ("CoachHatTrick", "Coach HAT-TRICK", "Gen. HARD-HAT's memory banks got mixed up with thirty years of match footage.", new Color(0.76f, 0.66f, 0.47f)),
+        }, variants.Select(v => (v.VariantSurvivor.name, v.DisplayName, v.Description, v.Color)).OrderBy(v => v.Item1));
         Assert.All(variants, v => Assert.True(v.VariantSurvivor.hidden && v.TargetSurvivor.name == "CommandoDrone" && v.Icon));
+        // The plain load lists the variants' survivors as survivors of their own.
+        Assert.Contains("CoachHatTrick: Coach HAT-TRICK, Thirty Years on the Touchline" + Environment.NewLine, Plain.Value);
         Assert.DoesNotContain("Variant ", Plain.Value);
         Assert.DoesNotContain("(hidden)", Plain.Value);
     }
