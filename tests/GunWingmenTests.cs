@@ -64,10 +64,9 @@ public class GunWingmenTests
         });
         // 500% even at 90 m, where a bullet's usual falloff would halve it; once a cooldown (8 s).
         Assert.True(snipes[0].range > 80f);
-        Assert.All(snipes, s => Assert.Equal(gunner.damage * FireSniperShot.DamageCoefficient, s.hit.damageInfo.damage, 3));
-        var cooldown = gunner.skillLocator.secondary.baseRechargeInterval;
+        Assert.All(snipes, s => Assert.Equal(5f, Game.Share(s.hit), 3));
         Assert.Equal(3, snipes.Count);
-        Assert.All(snipes.Skip(1).Zip(snipes, (b, a) => b.t - a.t), gap => Assert.InRange(gap, cooldown, cooldown + 0.1f));
+        Assert.All(snipes.Skip(1).Zip(snipes, (b, a) => b.t - a.t), gap => Assert.InRange(gap, 8f, 8.1f));
         // The game's drone gun: its state, its bullets (falloff allowed).
         Assert.True(turret);
         Assert.True(gun.Count >= FireTurret.bulletCount);
@@ -93,17 +92,16 @@ public class GunWingmenTests
             weapon = State(junk, "Weapon");
         });
         // A ball per lob, once a cooldown (5 s), 300% where the enemy is.
-        var cooldown = junk.skillLocator.primary.baseRechargeInterval;
         Assert.Equal(3, lobs.Count);
-        Assert.All(lobs.Skip(1).Zip(lobs, (b, a) => b - a), gap => Assert.InRange(gap, cooldown, cooldown + 0.1f));
+        Assert.All(lobs.Skip(1).Zip(lobs, (b, a) => b - a), gap => Assert.InRange(gap, 5f, 5.1f));
         Assert.Equal(lobs.Count, junkHits.Count);
-        Assert.All(junkHits, h => Assert.Equal(junk.damage * FireJunkBall.DamageCoefficient, h.damageInfo.damage, 3));
+        Assert.All(junkHits, h => Assert.Equal(3f, Game.Share(h), 3));
         Assert.All(junkHits, h => Assert.True(Vector3.Distance(h.damageInfo.position, enemy.corePosition) < 1.5f));
         // Bombing runs of 10 bombs of 100% each, finding the enemy they flew over.
-        Assert.True(bombs.Count >= BombDash.BombCount && bombs.Count % BombDash.BombCount == 0);
-        Assert.All(bombs, b => Assert.Equal(junk.damage * BombDash.BombDamageCoefficient, b.damage, 3));
+        Assert.True(bombs.Count >= 10 && bombs.Count % 10 == 0);
+        Assert.All(bombs, b => Assert.Equal(1f, b.damage / junk.damage, 3));
         Assert.NotEmpty(bombHits);
-        Assert.All(bombHits, h => Assert.Equal(junk.damage * BombDash.BombDamageCoefficient, h.damageInfo.damage, 3));
+        Assert.All(bombHits, h => Assert.Equal(1f, Game.Share(h), 3));
     }
 
     [Fact]
@@ -118,28 +116,29 @@ public class GunWingmenTests
         {
             CollectBombs(junk, bombs);
             // Each step drops the bombs now due: the count follows the dash's share of its duration.
-            var due = dash.fixedAge / BombDash.Duration * BombDash.BombCount;
+            var due = dash.fixedAge / BombDash.Duration * 10;
             Assert.InRange(bombs.Count, due, due + 1f);
             World.Step();
         }
-        Assert.Equal(BombDash.BombCount, bombs.Count);
+        Assert.Equal(10, bombs.Count);
         // The run heads for a point above the enemy (and as far again): a bomb falls from right above it.
         var over = bombs.Select(b => b.at).OrderBy(at => Vector3.ProjectOnPlane(at - enemy.corePosition, Vector3.up).magnitude).First();
         Assert.True(Vector3.ProjectOnPlane(over - enemy.corePosition, Vector3.up).magnitude < 1f);
         Assert.True(over.y > enemy.corePosition.y + 3f);
     }
 
-    // Each step of the plane, high up with its owner and a monster beside him 45 m ahead: distance to the monster,
-    // angle of the nose off it, speed, speed buffs, roll of its arm aimer (the banking part), weapon state, hits.
+    // Each step of the plane, flying +Z at that height 45 m behind its owner, a monster at x, z (by default beside
+    // the owner): distance to the monster, angle of the nose off it, speed, speed buffs, roll of its arm aimer (the
+    // banking part), weapon state, hits.
     sealed record Flight(float T, float Distance, float Angle, Vector3 Forward, float Speed, int Boost, float Bank, EntityState Weapon, DamageReport[] Hits);
 
-    static (CharacterBody plane, List<Flight> log) Fly(float seconds)
+    static (CharacterBody plane, List<Flight> log) Fly(float seconds, float x = 2f, float z = 0f, float height = 80f)
     {
         var owner = Game.Start("CommandoDrone", "Lt. W1NG-NUT", "Pvt. P4RTS");
         var plane = owner.GetMinionBodies().First();
-        owner.transform.position = new Vector3(0f, 80f, 0f);
-        plane.transform.position = new Vector3(0f, 80f, -45f);
-        var enemy = Tank(2f, 0f, 80f);
+        owner.transform.position = new Vector3(0f, height, 0f);
+        plane.transform.position = new Vector3(0f, height, -45f);
+        var enemy = Tank(x, z, height);
         var log = new List<Flight>();
         var last = plane.transform.position;
         var aimer = plane.modelLocator.modelTransform.GetComponentInChildren<ArmAimer>().transform;
@@ -166,34 +165,49 @@ public class GunWingmenTests
         // Gun bursts start within 60 m and 30 degrees, twice the drone gun's bullets each, held within 30 degrees of the nose.
         var bursts = steps.Where(s => s.now.Weapon is FirePlaneBurst && s.now.Weapon != s.before.Weapon).ToArray();
         Assert.NotEmpty(bursts);
-        Assert.All(bursts, s => Assert.True(s.before.Distance < 61f && s.before.Angle <= PlaneFlyState.GunSwivel + 3f));
+        Assert.All(bursts, s => Assert.True(s.before.Distance < 61f && s.before.Angle <= 30f + 3f));
         var shots = log.Where(f => f.Weapon is FirePlaneBurst).GroupBy(f => f.Weapon).Select(g => g.Sum(f => By(f.Hits, plane, DamageSource.Primary).Length));
-        Assert.Contains(FirePlaneBurst.Multiplier * FireTurret.bulletCount, shots);
+        Assert.Contains(2 * FireTurret.bulletCount, shots);
         // Twin rockets of 300% within 70 m and 15 degrees.
         var rockets = log.SelectMany(f => By(f.Hits, plane, DamageSource.Secondary)).ToArray();
         Assert.True(rockets.Length >= 2 && rockets.Length % 2 == 0);
-        Assert.All(rockets, h => Assert.Equal(plane.damage * FireTwinRockets.DamageCoefficient, h.damageInfo.damage, 3));
+        Assert.All(rockets, h => Assert.Equal(3f, Game.Share(h), 3));
         Assert.All(steps.Where(s => s.now.Weapon is FireTwinRockets && s.now.Weapon != s.before.Weapon), s =>
-            Assert.True(s.before.Distance < 71f && s.before.Angle <= PlaneFlyState.FireAngle + 3f));
+            Assert.True(s.before.Distance < 71f && s.before.Angle <= 15f + 3f));
         // The afterburner beyond 50 m: 4 stacks of the speed buff for 3 s, the plane faster for it.
         var lit = steps.First(s => s.now.Boost > 0);
         Assert.Equal(Afterburner.SpeedStacks, lit.now.Boost);
         Assert.True(lit.before.Distance > 50f);
         var lasting = log.Where(f => f.T >= lit.now.T && f.T < lit.now.T + 4f && f.Boost == Afterburner.SpeedStacks).ToArray();
-        Assert.InRange(lasting.Length * Time.fixedDeltaTime, Afterburner.Duration - 0.03f, Afterburner.Duration + 0.03f);
+        Assert.InRange(lasting.Length * Time.fixedDeltaTime, 3f - 0.03f, 3f + 0.03f);
         Assert.True(lasting.Max(f => f.Speed) > WingmenPassive.PlaneMoveSpeed * 1.5f);
     }
 
-    // The plane's own (private) distances.
-    static float Plane(string name) => (float)typeof(PlaneFlyState).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+    // Each step's turn of the nose (degrees), with the monster's angle off the nose before it.
+    static (float Off, float Turn)[] Turns(List<Flight> log) =>
+        log.Skip(1).Zip(log, (now, before) => (before.Angle, Vector3.Angle(before.Forward, now.Forward))).ToArray();
 
     [Fact]
-    public void ThePlaneBreaksOffClimbingWithin15mAndTurnsBackFrom55mAt65DegreesASecond()
+    public void ThePlaneTurnsAt65DegreesASecondTwiceThatWithin45DegreesOfTheEnemyAndThreeTimesOffTheGround()
+    {
+        // The monster 40 m off the right wing. High up, the nose comes round at 65 degrees a second, twice that within
+        // 45 degrees of it (until the run breaks off); low over the ground, three times 65 while it climbs off it.
+        var high = Turns(Fly(1.6f, 40f, -45f).log);
+        var low = Turns(Fly(0.2f, 40f, -45f, 3f).log);
+        Assert.All(high.Where(t => t.Off > 46f), t => Assert.Equal(65f * Time.fixedDeltaTime, t.Turn, 1));
+        Assert.All(high.Where(t => t.Off is > 5f and < 44f), t => Assert.Equal(2f * 65f * Time.fixedDeltaTime, t.Turn, 1));
+        Assert.All(low, t => Assert.Equal(3f * 65f * Time.fixedDeltaTime, t.Turn, 1));
+        Assert.True(high.Count(t => t.Off > 46f) > 10 && high.Count(t => t.Off is > 5f and < 44f) > 10 && low.Length > 5);
+    }
+
+    [Fact]
+    public void ThePlaneBreaksOffClimbingWithin15mAndTurnsBackFrom55m()
     {
         var (_, log) = Fly(6f);
-        float breakOff = Plane("BreakOffDistance"), reengage = Plane("ReengageDistance");
+        // The plane's own (private) distance for turning back.
+        var reengage = (float)typeof(PlaneFlyState).GetField("ReengageDistance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
         // Level at the monster until within 15 m, then climbing away (seen a step or two later).
-        var near = log.FindIndex(f => f.Distance < breakOff);
+        var near = log.FindIndex(f => f.Distance < 15f);
         var climb = log.FindIndex(10, f => f.Forward.y > 0.01f);
         Assert.InRange(climb, near + 1, near + 3);
         Assert.All(log.Skip(10).Take(near - 10), f => Assert.InRange(f.Forward.y, -0.01f, 0.01f));
@@ -201,10 +215,6 @@ public class GunWingmenTests
         var far = log.FindIndex(near, f => f.Distance >= reengage);
         var back = log.FindIndex(climb + 10, f => f.Angle < log[log.IndexOf(f) - 1].Angle - 0.5f);
         Assert.InRange(back, far + 1, far + 3);
-        // The turn back (the monster far off the nose) goes at 65 degrees a second, no faster.
-        var turn = log.Skip(back).Take(25).Zip(log.Skip(back - 1), (now, before) => Vector3.Angle(before.Forward, now.Forward)).ToArray();
-        Assert.All(turn, a => Assert.True(a <= PlaneFlyState.TurnDegreesPerSecond * Time.fixedDeltaTime + 0.01f));
-        Assert.True(turn.Sum() > PlaneFlyState.TurnDegreesPerSecond * Time.fixedDeltaTime * 24f);
     }
 
     [Fact]

@@ -62,8 +62,7 @@ public class TeamWingmenTests
         // The anchor run, aiming on at the target: over it, the anchor falls and bursts for 800% in 10 m.
         for (var i = 0; i < 150; i++) Game.Press(galley, i == 0 ? 3 : 0, 0.02f, Dir(galley, enemy));
         Assert.True(Vector3.ProjectOnPlane(galley.corePosition - enemy.corePosition, Vector3.up).magnitude < 6f);
-        var broadside = FireBroadside.DamageCoefficient;
-        Assert.Equal(new[] { FireHarpoon.DamageCoefficient, broadside, broadside, DropAnchor.DamageCoefficient }, Game.Shares(galley, enemy));
+        Assert.Equal(new[] { 2f, 5f, 5f, 8f }, Game.Shares(galley, enemy));
 
         // Sailing sideways swings the sail toward the way it goes.
         var sail = Part(galley, "SailPivot");
@@ -91,7 +90,7 @@ public class TeamWingmenTests
                 Assert.Equal(side, Vector3.Dot(galley.transform.right, Vector3.ProjectOnPlane(aim, Vector3.up).normalized), 1);
             }
         }
-        Assert.Equal(FireBroadside.CannonsPerSide, seen.Count);
+        Assert.Equal(2, seen.Count);
     }
 
     [Theory]
@@ -103,20 +102,21 @@ public class TeamWingmenTests
         var players = owner.GetMinionBodies().Where(b => Host.Text(b.baseNameToken) != "Referee Drone").ToArray();
         var striker = Crew(owner, "Cristiano Dronaldo|Wayne Drooney");
         for (var i = 0; i < players.Length; i++) Put(players[i], new Vector3(6f * i, 3f, 0f));
+        // The healthiest in sight within 60 m is the one just inside; a healthier one stands just outside.
         var weak = Sturdy(0f, 12f, 1f, 100f);
-        var healthy = Sturdy(0f, 40f, 1f, 1e5f);
-        var outOfRange = Sturdy(0f, 80f);
+        var healthy = Sturdy(0f, 57f, 1f, 1e5f);
+        var outOfRange = Sturdy(0f, 63f);
         Game.Press(striker, 1, 0.5f, Dir(striker, weak));
-        Assert.Equal(new[] { SlideTackle.TackleDamageCoefficient }, Game.Shares(striker, weak));
+        Assert.Equal(new[] { 2.5f }, Game.Shares(striker, weak));
         Put(striker, Vector3.up * 3f);
 
         // Ten passes of 150%, the first at once, every 1.5 s (30% sooner per drone over two); then the 1500% shot (+500% per drone over two).
         var extra = players.Length - 2;
-        var interval = SoccerBall.PassInterval / (1f + SoccerBall.ExtraDroneSpeed * extra);
+        var interval = 1.5f / (1f + SoccerBall.ExtraDroneSpeed * extra);
         Steps(10f * interval - 0.6f);
         Assert.DoesNotContain(Game.Hits, h => h.victimBody == healthy);
         Steps(1.2f);
-        Assert.Equal(SoccerBall.FullDamage + SoccerBall.ExtraDroneDamage * extra, (float)System.Math.Round(Game.Share(Assert.Single(Game.Hits, h => h.victimBody == healthy)), 3));
+        Assert.Equal(15f + 5f * extra, (float)System.Math.Round(Game.Share(Assert.Single(Game.Hits, h => h.victimBody == healthy)), 3));
         Assert.DoesNotContain(Game.Hits, h => h.victimBody == outOfRange);
     }
 
@@ -132,7 +132,7 @@ public class TeamWingmenTests
         Assert.False(BallAt(players[0]) || BallAt(players[1]));
         Hit(players[1], Sturdy(0f, 50f), 1e7f);
         // Three drones left: 30% sooner.
-        var interval = SoccerBall.PassInterval / (1f + SoccerBall.ExtraDroneSpeed);
+        var interval = 1.5f / (1f + SoccerBall.ExtraDroneSpeed);
         Steps(0.8f * interval);
         Assert.True(BallAt(players[0]));
         // Then on round the living: the third drone next.
@@ -144,56 +144,58 @@ public class TeamWingmenTests
     public void Job29_RefereeFlagsWhistlesAndBooksUpToFourEnemiesInSightBossesFirst()
     {
         var referee = Crew(Game.Start("CoachHatTrick", "Referee Drone"), "Referee Drone");
-        var near = Sturdy(0f, 20f);
-        var far = Sturdy(0f, 45f);
+        var near = Sturdy(0f, 33f);
+        var far = Sturdy(0f, 37f);
         var nearAI = WithAI(near);
         var farAI = WithAI(far);
         Game.Press(referee, 1, 0.02f, Dir(referee, near));
         Steps(1.5f);
-        Assert.Equal(new[] { FlagOffside.DamageCoefficient }, Game.Shares(referee, near));
+        Assert.Equal(new[] { 2.5f }, Game.Shares(referee, near));
 
-        // The whistle: +100 armor for 4 s, taunting enemies within 35 m; ready again 12 s on.
+        // The whistle: +100 armor for 4 s, taunting enemies within 35 m (33 m, not 37 m); ready again 12 s on.
         var armor = referee.armor;
         Game.Press(referee, 2, 0.1f);
-        Assert.Equal(armor + Referee.WhistleArmor, referee.armor);
+        Assert.Equal(armor + 100f, referee.armor);
         Assert.Same(referee, nearAI.currentEnemy.characterBody);
         Assert.Null(farAI.currentEnemy.characterBody);
-        Steps(BlowWhistle.Duration);
+        Steps(4f);
         Assert.Equal(armor, referee.armor);
-        Steps(BlowWhistle.Cooldown - BlowWhistle.Duration - 0.5f);
+        Steps(12f - 4f - 0.5f);
         Assert.False(referee.skillLocator.secondary.IsReady());
         Steps(0.5f);
         Assert.True(referee.skillLocator.secondary.IsReady());
 
-        // Ten hits taken: red cards for 900% to 4 of the enemies in sight within 40 m, the bosses always among them.
-        var bosses = new[] { Sturdy(-10f, 15f), Sturdy(10f, 15f), Sturdy(0f, 30f) };
+        // Ten hits taken: red cards for 900% to 4 of the enemies in sight within 40 m, the bosses always among them
+        // (one at 38 m; one at 42 m is left alone).
+        var bosses = new[] { Sturdy(-10f, 15f), Sturdy(10f, 15f), Sturdy(0f, 38f), Sturdy(0f, -42f) };
         bosses[0].isChampion = true;
-        bosses[1].isBoss = bosses[2].isBoss = true;
-        var all = Enumerable.Range(0, 4).Select(i => Sturdy(-15f + 8f * i, 25f)).Append(near).Concat(bosses).ToArray();
+        bosses[1].isBoss = bosses[2].isBoss = bosses[3].isBoss = true;
+        var all = Enumerable.Range(0, 4).Select(i => Sturdy(-15f + 8f * i, 25f)).Append(near).Append(far).Concat(bosses[..3]).ToArray();
         Game.Hits.Clear();
-        for (var i = 0; i < Referee.FoulsForRedCard; i++) Hit(referee, far, 1f);
+        for (var i = 0; i < 10; i++) Hit(referee, far, 1f);
         // Cards fly 0.3 s to 1.5 s; then skills are off for 8 s.
         Steps(1.6f);
-        var booked = all.Where(e => Game.Shares(referee, e).SequenceEqual(new[] { Referee.RedCardDamageCoefficient })).ToArray();
-        Assert.Equal(Referee.RedCardTargets, booked.Length);
-        Assert.All(bosses, boss => Assert.Contains(boss, booked));
-        Steps(Referee.RedCardDisableDuration - 1.4f);
+        var booked = all.Where(e => Game.Shares(referee, e).SequenceEqual(new[] { 9f })).ToArray();
+        Assert.Equal(4, booked.Length);
+        Assert.All(bosses[..3], boss => Assert.Contains(boss, booked));
+        Assert.Empty(Game.Shares(referee, bosses[3]));
+        Steps(8f - 1.4f);
         Assert.All(booked, e => Assert.False(e.skillLocator.primary.IsReady()));
         Steps(1.5f);
         Assert.All(booked, e => Assert.True(e.skillLocator.primary.IsReady()));
     }
 
-    // He hovers 2.5 m over the ground (sinking to it, so a little under), where he finds it within 60 m.
+    // Higher than 2.5 m over the ground, he sinks to it (settling a little under); lower, he stays.
     [Fact]
-    public void Job29_TheRefereeSinksToHoverOnlyWithGroundWithin60m()
+    public void Job29_TheRefereeSinksTo2Point5mAboveTheGroundOnlyWhenHigher()
     {
         var referee = Crew(Game.Start("CoachHatTrick", "Referee Drone"), "Referee Drone");
         Put(referee, new Vector3(0f, 20f, 0f));
         Steps(4f);
-        Assert.InRange(referee.transform.position.y, 1.5f, 2.5f);
-        Put(referee, new Vector3(0f, 70f, 0f));
-        Steps(1f);
-        Assert.Equal(70f, referee.transform.position.y, 2);
+        Assert.InRange(referee.transform.position.y, 1.75f, 2.5f);
+        Put(referee, new Vector3(0f, 2f, 0f));
+        Steps(2f);
+        Assert.Equal(2f, referee.transform.position.y, 1);
     }
 
     [Fact]
@@ -235,8 +237,7 @@ public class TeamWingmenTests
         Game.Press(boxer, 1, 0.02f);
         Steps(0.5f);
         Assert.True(enemy.transform.position.y > height + 0.3f);
-        var punchShare = BoxerPunch.DamageCoefficient;
-        Assert.Equal(new[] { punchShare, punchShare, punchShare * BoxerPunch.UppercutMultiplier }, Game.Shares(boxer, enemy));
+        Assert.Equal(new[] { 1.5f, 1.5f, 4.5f }, Game.Shares(boxer, enemy));
 
         // The guard stops a hit from the front and punches back for twice what it stopped.
         Put(boxer, new Vector3(0f, 3f, 0f));
@@ -246,26 +247,29 @@ public class TeamWingmenTests
         var health = boxer.healthComponent.health;
         Hit(boxer, enemy, 2f * boxer.damage);
         Assert.Equal(health, boxer.healthComponent.health);
-        Steps(BlockStance.Duration);
-        Assert.Equal(BlockStance.StoredMultiplier * 2f * boxer.damage, Assert.Single(Game.Hits, h => h.attackerBody == boxer).damageInfo.damage, 3);
+        Steps(5f);
+        Assert.Equal(2f * 2f, Game.Share(Assert.Single(Game.Hits, h => h.attackerBody == boxer)), 3);
 
-        // The Ali Shuffle: beside the enemy in the 30 degree cone, taunting those within 40 m for 5 s.
+        // The Ali Shuffle: beside the enemy 15 degrees off in the 30 degree cone at 38 m, not the one dead ahead at
+        // 42 m; then taunting those within 40 m of him (38 m, not 42 m) for 5 s.
         Put(boxer, new Vector3(0f, 3f, 0f));
-        Put(enemy, new Vector3(3f, 3f, 20f));
-        var wideAI = WithAI(Sturdy(18f, 8f, 3f));
-        var behindAI = WithAI(Sturdy(0f, -30f, 3f));
+        Put(enemy, new Vector3(9.8f, 3f, 36.7f));
+        Sturdy(0f, 42f, 3f);
         Game.Press(boxer, 3, 0.5f);
         Assert.True(Vector3.Distance(boxer.corePosition, enemy.corePosition) < boxer.radius + enemy.radius + 1.5f);
-        Assert.Same(boxer, wideAI.currentEnemy.characterBody);
-        Assert.Null(behindAI.currentEnemy.characterBody);
-        Steps(AliShuffle.TauntDuration - 1.5f);
-        wideAI.currentEnemy.Reset();
+        var nearAI = WithAI(Sturdy(boxer.corePosition.x - 38f, boxer.corePosition.z, 3f));
+        var farAI = WithAI(Sturdy(boxer.corePosition.x + 42f, boxer.corePosition.z, 3f));
         Steps(0.6f);
-        Assert.Same(boxer, wideAI.currentEnemy.characterBody);
+        Assert.Same(boxer, nearAI.currentEnemy.characterBody);
+        Assert.Null(farAI.currentEnemy.characterBody);
+        Steps(5f - 2.1f);
+        nearAI.currentEnemy.Reset();
+        Steps(0.6f);
+        Assert.Same(boxer, nearAI.currentEnemy.characterBody);
         Steps(1f);
-        wideAI.currentEnemy.Reset();
+        nearAI.currentEnemy.Reset();
         Steps(1f);
-        Assert.Null(wideAI.currentEnemy.characterBody);
+        Assert.Null(nearAI.currentEnemy.characterBody);
 
         // He keeps facing his aim.
         Game.Press(boxer, 0, 0.3f, Vector3.right);
@@ -286,8 +290,8 @@ public class TeamWingmenTests
         health = boxer.healthComponent.health;
         Hit(boxer, front, 1f);
         Assert.Equal(health, boxer.healthComponent.health);
-        Steps(BlockStance.Duration);
-        Assert.Equal(new[] { BoxerPunch.DamageCoefficient }, Game.Shares(boxer, front));
+        Steps(5f);
+        Assert.Equal(new[] { 1.5f }, Game.Shares(boxer, front));
         Assert.Empty(Game.Shares(boxer, back));
     }
 }
