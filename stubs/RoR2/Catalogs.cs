@@ -10,13 +10,11 @@ public enum BodyIndex { None = -1 }
 // index on first look-up, so the prefab and its instances share one index.
 public static class BodyCatalog
 {
-    static readonly List<GameObject> bodyPrefabs = new List<GameObject>();
     static readonly Dictionary<string, BodyIndex> indexByName = new Dictionary<string, BodyIndex>();
 
     // Stand-in only (the game's load builds it).
     public static void SetBodyPrefabs(IEnumerable<GameObject> prefabs)
     {
-        bodyPrefabs.Clear();
         indexByName.Clear();
         foreach (var prefab in prefabs) Register(prefab);
     }
@@ -26,8 +24,7 @@ public static class BodyCatalog
         if (!prefab || !prefab.GetComponent<CharacterBody>()) return BodyIndex.None;
         var key = StripClone(prefab.name);
         if (indexByName.TryGetValue(key, out var existing)) return existing;
-        var index = (BodyIndex)bodyPrefabs.Count;
-        bodyPrefabs.Add(prefab);
+        var index = (BodyIndex)indexByName.Count;
         indexByName[key] = index;
         return index;
     }
