@@ -95,7 +95,7 @@ namespace CommandoDrone
                 y => new[] { hem.min.z, hem.max.z }.Select(
                 z => body.InverseTransformPoint(coat.TransformPoint(new Vector3(x, y, z)))))).ToArray();
             float low = corners.Min(c => c.y);
-            float front = corners.Min(c => c.z);
+            float front = corners.Max(c => c.z);
             AddPoint(coat, "DashTrailCoatLeft", body.TransformPoint(new Vector3(corners.Min(c => c.x), low, front)));
             AddPoint(coat, "DashTrailCoatRight", body.TransformPoint(new Vector3(corners.Max(c => c.x), low, front)));
         }
