@@ -39,7 +39,7 @@ internal sealed class SoccerBall : MonoBehaviour
     /// <summary>
     /// Primed - the first pass goes out as soon as the ball is spawned.
     /// </summary>
-    private float age = PassInterval;  // Primed - the first pass goes out as soon as the ball is passed.
+    private float age = PassInterval;
     private float stored;
     private bool shooting;
     private HurtBox shotTarget;

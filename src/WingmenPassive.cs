@@ -106,11 +106,11 @@ namespace CommandoDrone
             };
             var coachIntro =
                 $"{DronaldoName} and {DrooneyName}, a pair of drones on one pick. They slide tackle enemies for " +
-                $"<style=cIsDamage>{2.5f:0%} damage</style>, " +
-                $"and pass a ball around, storing <style=cIsDamage>{1.5f:0%} damage</style> per pass. " +
-                $"At <style=cIsDamage>{15f:0%}</style> the ball is shot at the healthiest enemy in sight within {NormalLeash}m. " +
-                $"Every drone over 2 adds <style=cIsUtility>{0.3f:0%} ball speed</style> " +
-                $"and <style=cIsDamage>{5f:0%} shot damage</style>.";
+                $"<style=cIsDamage>{States.SlideTackle.TackleDamageCoefficient:0%} damage</style>, " +
+                $"and pass a ball around, storing <style=cIsDamage>{SoccerBall.DamagePerPass:0%} damage</style> per pass. " +
+                $"At <style=cIsDamage>{SoccerBall.FullDamage:0%}</style> the ball is shot at the healthiest enemy in sight within {SoccerBall.ShotRange}m. " +
+                $"Every drone over 2 adds <style=cIsUtility>{SoccerBall.ExtraDroneSpeed:0%} ball speed</style> " +
+                $"and <style=cIsDamage>{SoccerBall.ExtraDroneDamage:0%} shot damage</style>.";
             var coachLore =
                 "Order: \"Ballon D'rone\" Winners (x2)\n" +
                 "Tracking Number: 07*********\n" +
@@ -132,52 +132,52 @@ namespace CommandoDrone
             {
                 CreateWingmanMaster(GunnerKind, GameAssetPathsBetter.RoR2_Base_Drones.Drone1Master_prefab, GameAssetPathsBetter.RoR2_Base_Drones.Drone1_asset,
                     "CommandoDroneGunnerWingman", "WINGMAN_GUNNER", GunnerName, "texIconPvtP4RTS",
-                    $"Fires bursts from its swivelling gun, and a piercing sniper shot for <style=cIsDamage>{5f:0%} damage</style> every 8 seconds.",
+                    $"Fires bursts from its swivelling gun, and a piercing sniper shot for <style=cIsDamage>{States.FireSniperShot.DamageCoefficient:0%} damage</style> every 8 seconds.",
                     "\"Why did you bolt a monocle to it?\"\n\n\"It was the only optic I could salvage. It seems to like it, though.\"\n\n\"And the rifle?\"\n\n\"Same story. Half of this thing used to be something else.\""),
                 CreateWingmanMaster(JunkKind, GameAssetPathsBetter.RoR2_DLC3_Drones.JunkDroneMaster_prefab, GameAssetPathsBetter.RoR2_DLC3_Drones.JunkDrone_asset,
                     "CommandoDroneJunkWingman", "WINGMAN_JUNK", JunkName, "texIconB3RN13",
-                    $"Lobs a ball of junk for <style=cIsDamage>{3f:0%} damage</style> every 5 seconds, and flies Bombing Runs over enemies, " +
-                    $"dropping <style=cIsDamage>10 bombs</style> for <style=cIsDamage>{1f:0%} damage</style> each.",
+                    $"Lobs a ball of junk for <style=cIsDamage>{States.FireJunkBall.DamageCoefficient:0%} damage</style> every 5 seconds, and flies Bombing Runs over enemies, " +
+                    $"dropping <style=cIsDamage>10 bombs</style> for <style=cIsDamage>{States.BombDash.BombDamageCoefficient:0%} damage</style> each.",
                     "\"That one still rattles when it flies.\"\n\n\"It's carrying half the scrapyard. Every piece it picks up, it throws back at something.\"\n\n\"Did you teach it that?\"\n\n\"No. It figured that out on its own.\""),
                 CreateWingmanMaster(PlaneKind, GameAssetPathsBetter.RoR2_Base_Drones.Drone1Master_prefab, GameAssetPathsBetter.RoR2_Base_Drones.Drone1_asset,
                     "CommandoDronePlaneWingman", "WINGMAN_PLANE", PlaneName, "texIconPlaneWingman",
                     $"Swoops in on enemies, firing bursts from its nose gun and twin rockets for " +
-                    $"<style=cIsDamage>2x{3f:0%} damage</style>, then hits the Afterburner for " +
+                    $"<style=cIsDamage>2x{States.FireTwinRockets.DamageCoefficient:0%} damage</style>, then hits the Afterburner for " +
                     $"<style=cIsUtility>+100% movement speed</style>."),
                 CreateWingmanMaster(CookKind, GameAssetPathsBetter.RoR2_DLC3_Drones.JunkDroneMaster_prefab, GameAssetPathsBetter.RoR2_DLC3_Drones.JunkDrone_asset,
                     "CaptainArghHatCookWingman", "WINGMAN_COOK", CookName, "texIconCookHector",
-                    $"Lobs casks of rum for <style=cIsDamage>{1.5f:0%} damage</style> that <style=cIsDamage>weaken</style> enemies, and every 18 seconds " +
+                    $"Lobs casks of rum for <style=cIsDamage>{States.FireRumCask.RumDamageCoefficient:0%} damage</style> that <style=cIsDamage>weaken</style> enemies, and every 18 seconds " +
                     $"cooks up a different dish for each ally within 50m.",
                     "Rum, beer, porridge or salted pork, Cook Hector makes it all! How, you ask, does a drone make food out of nothing on an alien planet?\n\nYou do NOT want to know."),
                 CreateWingmanMaster(SamKind, GameAssetPathsBetter.RoR2_Base_Drones.Drone1Master_prefab, GameAssetPathsBetter.RoR2_Base_Drones.Drone1_asset,
                     "CaptainArghHatSamWingman", "WINGMAN_SAM", SamName, "texIconScallywagSam",
                     $"Gets up close and blasts enemies with his blunderbuss for " +
-                    $"<style=cIsDamage>8x{1f:0%} damage</style>, " +
+                    $"<style=cIsDamage>8x{States.FireBlunderbuss.DamageCoefficient:0%} damage</style>, " +
                     "knocking himself back with every shot.",
                     "\"Why are there two of them?\"\n\n\"The captain asked for one deckhand. The fabricator misheard.\"\n\n\"And the hats?\"\n\n\"They fought over the hats.\""),
                 CreateWingmanMaster(WillKind, GameAssetPathsBetter.RoR2_Base_Drones.Drone1Master_prefab, GameAssetPathsBetter.RoR2_Base_Drones.Drone1_asset,
                     "CaptainArghHatWillWingman", "WINGMAN_WILL", WillName, "texIconScallywagWill",
-                    $"Charges into melee, lunging in with his cutlass for <style=cIsDamage>{3f:0%} damage</style> to everything in front of him.",
+                    $"Charges into melee, lunging in with his cutlass for <style=cIsDamage>{States.SwingCutlass.DamageCoefficient:0%} damage</style> to everything in front of him.",
                     "\"Is that one tattooed?\"\n\n\"Painted. He did it himself, with a marker and a lot of patience.\"\n\n\"Whose name is in the heart?\"\n\n\"Sam's. Don't tell Sam.\""),
                 CreateWingmanMaster(GalleyKind, GameAssetPathsBetter.RoR2_Base_Drones.Drone1Master_prefab, GameAssetPathsBetter.RoR2_Base_Drones.Drone1_asset,
                     "CaptainArghHatGalleyWingman", "WINGMAN_GALLEY", GalleyName, "texIconGalleyDeRuyter",
-                    $"Fires harpoons from its bow for <style=cIsDamage>{2f:0%} damage</style>, swings about to Loose the Cannons for " +
-                    $"<style=cIsDamage>2x{5f:0%} damage</style>, and makes anchor runs over enemies for " +
-                    $"<style=cIsDamage>{8f:0%} damage</style> in a 10m radius."),
+                    $"Fires harpoons from its bow for <style=cIsDamage>{States.FireHarpoon.DamageCoefficient:0%} damage</style>, swings about to Loose the Cannons for " +
+                    $"<style=cIsDamage>2x{States.FireBroadside.DamageCoefficient:0%} damage</style>, and makes anchor runs over enemies for " +
+                    $"<style=cIsDamage>{States.DropAnchor.DamageCoefficient:0%} damage</style> in a 10m radius."),
                 CreateWingmanMaster(SoccerKind, GameAssetPathsBetter.RoR2_Base_Drones.Drone1Master_prefab, GameAssetPathsBetter.RoR2_Base_Drones.Drone1_asset,
                     "CommandoDroneSoccerWingman", "WINGMAN_SOCCER", DronaldoName, "texIconSoccerDrone", coachIntro, coachLore),
                 CreateWingmanMaster(RefereeKind, GameAssetPathsBetter.RoR2_Base_Drones.Drone2Master_prefab, GameAssetPathsBetter.RoR2_Base_Drones.Drone2_asset,
                     "CommandoDroneRefereeWingman", "WINGMAN_REFEREE", RefereeName, "texIconRefereeDrone",
-                    $"Throws his offside flag at enemies for <style=cIsDamage>{2.5f:0%} damage</style>. " +
+                    $"Throws his offside flag at enemies for <style=cIsDamage>{States.FlagOffside.DamageCoefficient:0%} damage</style>. " +
                     $"Blows his whistle every 12 seconds, gaining <style=cIsUtility>100 armor</style> " +
                     $"and <style=cIsUtility>taunting</style> enemies within 35m for 4 seconds. " +
                     $"Every 10 hits he takes, he shows up to 4 enemies in sight within 40m a red card, bosses first, " +
-                    $"dealing <style=cIsDamage>{9f:0%} damage</style> and <style=cIsUtility>disabling</style> their skills for 8 seconds.",
+                    $"dealing <style=cIsDamage>{Referee.RedCardDamageCoefficient:0%} damage</style> and <style=cIsUtility>disabling</style> their skills for 8 seconds.",
                     "\"Why did you build that thing a referee drone?\"\n\n\"It started shouting at me about cards and refereeing decisions. I thought building it a referee would get it off my back.\"\n\n\"And how has that turned out?\"\n\n\"I've been getting cards thrown at me for two days, I'm being shouted at every second of the day unless I'm exercising, and the coach has tried shoving me into the trash compactor while talking about substituting me.\""),
                 CreateWingmanMaster(BoxerKind, GameAssetPathsBetter.RoR2_DLC3_Drones.JunkDroneMaster_prefab, GameAssetPathsBetter.RoR2_DLC3_Drones.JunkDrone_asset,
                     "CommandoDroneBoxerWingman", "WINGMAN_BOXER", BoxerName, "texIconBoxerDrone",
-                    $"Gets in enemies' faces and punches them for <style=cIsDamage>{1.5f:0%} damage</style>; " +
-                    $"every 3rd punch is an uppercut for <style=cIsDamage>{4.5f:0%} damage</style> that knocks them up. " +
+                    $"Gets in enemies' faces and punches them for <style=cIsDamage>{States.BoxerPunch.DamageCoefficient:0%} damage</style>; " +
+                    $"every 3rd punch is an uppercut for <style=cIsDamage>{States.BoxerPunch.DamageCoefficient * States.BoxerPunch.UppercutMultiplier:0%} damage</style> that knocks them up. " +
                     $"Every 8 seconds he shuffles in front of an enemy up to 40m away, " +
                     $"<style=cIsUtility>taunting</style> enemies within 40m for 5 seconds. " +
                     $"Every 10 seconds he puts his guard up for 5 seconds, " +
@@ -362,7 +362,7 @@ namespace CommandoDrone
         {
             // The wreck is a clone of the broken gunner drone body, named after the wingman with
             // "Body" replaced by "WreckBody".
-            var wreck = PrefabAPI.InstantiateClone(DroneSurvivor.Load<GameObject>(GameAssetPathsBetter.RoR2_DLC3_Drones.DTGunnerDroneBrokenBody_prefab), ((UnityEngine.Object)wingmanBodyPrefabs[kind]).name.Replace("Body", "WreckBody"));
+            var wreck = PrefabAPI.InstantiateClone(DroneSurvivor.Load<GameObject>(GameAssetPathsBetter.RoR2_DLC3_Drones.DTGunnerDroneBrokenBody_prefab), wingmanBodyPrefabs[kind].name.Replace("Body", "WreckBody"));
             // The hologram, purchase and highlight parts are removed so the wreck can't be bought
             // or used like a vanilla broken drone.
             UnityEngine.Object.DestroyImmediate(wreck.GetComponent<RoR2.Hologram.HologramProjector>());
@@ -404,7 +404,7 @@ namespace CommandoDrone
             AddDriver(master, "LeashToLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: NormalLeash, maxDistance: Mathf.Infinity, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: true, sprint: true);
             AddDriver(master, "Snipe", skillSlot: SkillSlot.Secondary, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 100f, movement: AISkillDriver.MovementType.StrafeMovetarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true);
             AddDriver(master, "FleeCloseEnemy", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 8f, movement: AISkillDriver.MovementType.FleeMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true);
-            AddDriver(master, "StrafeEnemyGun", skillSlot: SkillSlot.Primary, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: RepairTime, movement: AISkillDriver.MovementType.StrafeMovetarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true, requireReady: false);
+            AddDriver(master, "StrafeEnemyGun", skillSlot: SkillSlot.Primary, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 30f, movement: AISkillDriver.MovementType.StrafeMovetarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true, requireReady: false);
             // ChaseEnemy and Offside are also looked up by name in ApplyPlayToDrone. Renaming
             // these drivers drops them from the coach's plays.
             AddDriver(master, "ChaseEnemyGun", skillSlot: SkillSlot.Primary, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: NormalChase, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true, requireReady: false);
@@ -426,16 +426,16 @@ namespace CommandoDrone
             skillLocator.primary = DroneSurvivor.AddSkill(body, "Primary", DroneSurvivor.CreateSkillDef("WINGMAN_JUNKBALL", typeof(States.FireJunkBall), "Weapon", 5f, junkIcon));
             // Bombing runs use the Body machine at priority-skill level so they can break into the
             // drone's movement.
-            var bangSkill = DroneSurvivor.CreateSkillDef("WINGMAN_BOMBINGRUN", typeof(States.BombDash), "Body", 7f, junkIcon);
-            bangSkill.interruptPriority = InterruptPriority.PrioritySkill;
-            skillLocator.utility = DroneSurvivor.AddSkill(body, "Utility", bangSkill);
+            var bombingRunSkill = DroneSurvivor.CreateSkillDef("WINGMAN_BOMBINGRUN", typeof(States.BombDash), "Body", 7f, junkIcon);
+            bombingRunSkill.interruptPriority = InterruptPriority.PrioritySkill;
+            skillLocator.utility = DroneSurvivor.AddSkill(body, "Utility", bombingRunSkill);
 
             foreach (var driver in master.GetComponents<AISkillDriver>()) UnityEngine.Object.DestroyImmediate(driver);
             AddDriver(master, "LeashToLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: NormalLeash, maxDistance: Mathf.Infinity, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: true, sprint: true);
-            AddDriver(master, "BombingRun", skillSlot: SkillSlot.Utility, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: BoxerAttentionDuration, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true);
+            AddDriver(master, "BombingRun", skillSlot: SkillSlot.Utility, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 15f, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true);
             AddDriver(master, "FleeCloseEnemy", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 8f, movement: AISkillDriver.MovementType.FleeMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true);
             AddDriver(master, "JunkBall", skillSlot: SkillSlot.Primary, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 45f, movement: AISkillDriver.MovementType.StrafeMovetarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true);
-            AddDriver(master, "StrafeEnemy", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: RepairTime, movement: AISkillDriver.MovementType.StrafeMovetarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true);
+            AddDriver(master, "StrafeEnemy", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 30f, movement: AISkillDriver.MovementType.StrafeMovetarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true);
             AddDriver(master, "ChaseEnemy", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: NormalChase, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true);
             AddDriver(master, "IdleNearLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: 0f, maxDistance: DefensiveLeash, movement: AISkillDriver.MovementType.StrafeMovetarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: false);
             AddDriver(master, "ReturnToLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: 0f, maxDistance: Mathf.Infinity, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: false);
@@ -446,7 +446,7 @@ namespace CommandoDrone
             CustomModel.Apply(body, "Plane Wingman");
             // The plane's arm turns through a limited angle so its nose gun points roughly
             // forward.
-            body.GetComponent<ModelLocator>().modelTransform.GetComponentInChildren<ArmAimer>().maxAimAngle = RepairTime;
+            body.GetComponent<ModelLocator>().modelTransform.GetComponentInChildren<ArmAimer>().maxAimAngle = 30f;
             ContentAddition.AddEntityState<States.PlaneFlyState>(out _);
             ContentAddition.AddEntityState<States.FirePlaneBurst>(out _);
             ContentAddition.AddEntityState<States.FireTwinRockets>(out _);
@@ -489,22 +489,22 @@ namespace CommandoDrone
             body.AddComponent<CookBuffs.AutoServe>();
             var skillLocator = body.GetComponent<SkillLocator>();
             foreach (var skill in body.GetComponents<GenericSkill>()) UnityEngine.Object.DestroyImmediate(skill);
-            var dockIcon = DroneSurvivor.Load<Sprite>(GameAssetPathsBetter.RoR2_DLC3_Drones.texJunkDroneIcon_png_texJunkDroneIcon_);
-            skillLocator.primary = DroneSurvivor.AddSkill(body, "Primary", DroneSurvivor.CreateSkillDef("WINGMAN_RUMCASK", typeof(States.FireRumCask), "Weapon", 4f, dockIcon));
-            var cookSkill = DroneSurvivor.CreateSkillDef("WINGMAN_COOKUP", typeof(States.CookUp), "Cook", 18f, dockIcon);
+            var junkIcon = DroneSurvivor.Load<Sprite>(GameAssetPathsBetter.RoR2_DLC3_Drones.texJunkDroneIcon_png_texJunkDroneIcon_);
+            skillLocator.primary = DroneSurvivor.AddSkill(body, "Primary", DroneSurvivor.CreateSkillDef("WINGMAN_RUMCASK", typeof(States.FireRumCask), "Weapon", 4f, junkIcon));
+            var cookSkill = DroneSurvivor.CreateSkillDef("WINGMAN_COOKUP", typeof(States.CookUp), "Cook", States.CookUp.Cooldown, junkIcon);
             cookSkill.isCombatSkill = false;
             skillLocator.secondary = DroneSurvivor.AddSkill(body, "Secondary", cookSkill);
 
             foreach (var driver in master.GetComponents<AISkillDriver>()) UnityEngine.Object.DestroyImmediate(driver);
             // These leash and chase values are local to the cook and are not changed by
             // ApplyPlayToDrone's constants.
-            const float galleyLeash = 45f;
-            const float galleyChase = 90f;
-            AddDriver(master, "LeashToLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: galleyLeash, maxDistance: Mathf.Infinity, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: true, sprint: true);
+            const float cookLeash = 45f;
+            const float cookChase = 90f;
+            AddDriver(master, "LeashToLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: cookLeash, maxDistance: Mathf.Infinity, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: true, sprint: true);
             AddDriver(master, "FleeCloseEnemy", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 8f, movement: AISkillDriver.MovementType.FleeMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true);
             AddDriver(master, "RumCask", skillSlot: SkillSlot.Primary, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 45f, movement: AISkillDriver.MovementType.StrafeMovetarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true);
-            AddDriver(master, "StrafeEnemy", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: RepairTime, movement: AISkillDriver.MovementType.StrafeMovetarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true);
-            AddDriver(master, "ChaseEnemy", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: galleyChase, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true);
+            AddDriver(master, "StrafeEnemy", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 30f, movement: AISkillDriver.MovementType.StrafeMovetarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true);
+            AddDriver(master, "ChaseEnemy", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: cookChase, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true);
             AddDriver(master, "IdleNearLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: 0f, maxDistance: DefensiveLeash, movement: AISkillDriver.MovementType.StrafeMovetarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: false);
             AddDriver(master, "ReturnToLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: 0f, maxDistance: Mathf.Infinity, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: false);
         }
@@ -518,14 +518,14 @@ namespace CommandoDrone
             DroneSurvivor.EnsureStateMachine(body, "Weapon");
             var skillLocator = body.GetComponent<SkillLocator>();
             foreach (var skill in body.GetComponents<GenericSkill>()) UnityEngine.Object.DestroyImmediate(skill);
-            skillLocator.primary = DroneSurvivor.AddSkill(body, "Primary", DroneSurvivor.CreateSkillDef("WINGMAN_BLUNDERBUSS", typeof(States.FireBlunderbuss), "Weapon", 2.5f, DroneSurvivor.Load<SkillDef>(GameAssetPathsBetter.RoR2_Base_Drones.Drone1BodyGun_asset).icon));
+            skillLocator.primary = DroneSurvivor.AddSkill(body, "Primary", DroneSurvivor.CreateSkillDef("WINGMAN_BLUNDERBUSS", typeof(States.FireBlunderbuss), "Weapon", States.FireBlunderbuss.Cooldown, DroneSurvivor.Load<SkillDef>(GameAssetPathsBetter.RoR2_Base_Drones.Drone1BodyGun_asset).icon));
 
             foreach (var driver in master.GetComponents<AISkillDriver>()) UnityEngine.Object.DestroyImmediate(driver);
-            AddDriver(master, "LeashToLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: 60f, maxDistance: Mathf.Infinity, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: true, sprint: true);
+            AddDriver(master, "LeashToLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: NormalLeash, maxDistance: Mathf.Infinity, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: true, sprint: true);
             AddDriver(master, "Blunderbuss", skillSlot: SkillSlot.Primary, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 12f, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true, direct: true);
             AddDriver(master, "CloseInOnEnemy", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 4f, maxDistance: 25f, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true, sprint: true, direct: true);
             AddDriver(master, "HoverAtEnemy", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 4f, movement: AISkillDriver.MovementType.Stop, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true);
-            AddDriver(master, "ChaseEnemy", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 90f, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true, sprint: true);
+            AddDriver(master, "ChaseEnemy", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: NormalChase, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true, sprint: true);
             AddDriver(master, "IdleNearLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: 0f, maxDistance: DefensiveLeash, movement: AISkillDriver.MovementType.StrafeMovetarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: false);
             AddDriver(master, "ReturnToLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: 0f, maxDistance: Mathf.Infinity, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: false);
         }
@@ -540,13 +540,13 @@ namespace CommandoDrone
             DroneSurvivor.EnsureStateMachine(body, "Weapon");
             var skillLocator = body.GetComponent<SkillLocator>();
             foreach (var skill in body.GetComponents<GenericSkill>()) UnityEngine.Object.DestroyImmediate(skill);
-            skillLocator.primary = DroneSurvivor.AddSkill(body, "Primary", DroneSurvivor.CreateSkillDef("WINGMAN_CUTLASS", typeof(States.SwingCutlass), "Weapon", 1.2f, DroneSurvivor.Load<SkillDef>(GameAssetPathsBetter.RoR2_Base_Merc.MercBodyAssaulter_asset).icon));
+            skillLocator.primary = DroneSurvivor.AddSkill(body, "Primary", DroneSurvivor.CreateSkillDef("WINGMAN_CUTLASS", typeof(States.SwingCutlass), "Weapon", States.SwingCutlass.Cooldown, DroneSurvivor.Load<SkillDef>(GameAssetPathsBetter.RoR2_Base_Merc.MercBodyAssaulter_asset).icon));
 
             foreach (var driver in master.GetComponents<AISkillDriver>()) UnityEngine.Object.DestroyImmediate(driver);
-            AddDriver(master, "LeashToLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: 60f, maxDistance: Mathf.Infinity, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: true, sprint: true);
+            AddDriver(master, "LeashToLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: NormalLeash, maxDistance: Mathf.Infinity, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: true, sprint: true);
             AddDriver(master, "Cutlass", skillSlot: SkillSlot.Primary, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 6f, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true, direct: true);
             AddDriver(master, "StayOnEnemy", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 25f, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true, sprint: true, direct: true);
-            AddDriver(master, "ChaseEnemy", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 90f, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true, sprint: true);
+            AddDriver(master, "ChaseEnemy", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: NormalChase, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true, sprint: true);
             AddDriver(master, "IdleNearLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: 0f, maxDistance: DefensiveLeash, movement: AISkillDriver.MovementType.StrafeMovetarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: false);
             AddDriver(master, "ReturnToLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: 0f, maxDistance: Mathf.Infinity, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: false);
         }
@@ -555,10 +555,10 @@ namespace CommandoDrone
         {
             // The galley model is built at double scale, and its collider is fitted to the hull
             // afterwards.
-            CustomModel.Apply(body, GalleyName, scale: 2f);
-            var kit = body.GetComponent<ModelLocator>().modelTransform;
-            kit.GetComponentInChildren<ArmAimer>().gunKickAngle = 15f;
-            kit.GetComponentInChildren<ArmAimer>().gameObject.AddComponent<SailSway>();
+            CustomModel.Apply(body, GalleyName, scale: GalleyScale);
+            var model = body.GetComponent<ModelLocator>().modelTransform;
+            model.GetComponentInChildren<ArmAimer>().gunKickAngle = 15f;
+            model.GetComponentInChildren<ArmAimer>().gameObject.AddComponent<SailSway>();
             CustomModel.FitBodyCollider(body, "Hull");
             var characterBody = body.GetComponent<CharacterBody>();
             characterBody.baseMoveSpeed = GalleyMoveSpeed;
@@ -580,20 +580,20 @@ namespace CommandoDrone
             // priority-skill level on the same Weapon machine, can cut in.
             harpoonSkill.interruptPriority = InterruptPriority.Any;
             skillLocator.primary = DroneSurvivor.AddSkill(body, "Primary", harpoonSkill);
-            var broadsideSkill = DroneSurvivor.CreateSkillDef("WINGMAN_BROADSIDE", typeof(States.FireBroadside), "Weapon", 8f, DroneSurvivor.Load<SkillDef>(GameAssetPathsBetter.RoR2_Base_Toolbot.ToolbotBodyFireGrenadeLauncher_asset).icon);
+            var broadsideSkill = DroneSurvivor.CreateSkillDef("WINGMAN_BROADSIDE", typeof(States.FireBroadside), "Weapon", States.FireBroadside.Cooldown, DroneSurvivor.Load<SkillDef>(GameAssetPathsBetter.RoR2_Base_Toolbot.ToolbotBodyFireGrenadeLauncher_asset).icon);
             broadsideSkill.interruptPriority = InterruptPriority.PrioritySkill;
             skillLocator.secondary = DroneSurvivor.AddSkill(body, "Secondary", broadsideSkill);
-            skillLocator.utility = DroneSurvivor.AddSkill(body, "Utility", DroneSurvivor.CreateSkillDef("WINGMAN_ANCHOR", typeof(States.DropAnchor), "Anchor", 10f, DroneSurvivor.Load<SkillDef>(GameAssetPathsBetter.RoR2_Base_Toolbot.ToolbotBodyFireGrenadeLauncher_asset).icon));
+            skillLocator.utility = DroneSurvivor.AddSkill(body, "Utility", DroneSurvivor.CreateSkillDef("WINGMAN_ANCHOR", typeof(States.DropAnchor), "Anchor", States.DropAnchor.Cooldown, DroneSurvivor.Load<SkillDef>(GameAssetPathsBetter.RoR2_Base_Toolbot.ToolbotBodyFireGrenadeLauncher_asset).icon));
 
             foreach (var driver in master.GetComponents<AISkillDriver>()) UnityEngine.Object.DestroyImmediate(driver);
-            AddDriver(master, "LeashToLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: 60f, maxDistance: Mathf.Infinity, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: true, sprint: true);
+            AddDriver(master, "LeashToLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: NormalLeash, maxDistance: Mathf.Infinity, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: true, sprint: true);
             AddDriver(master, "AnchorsAway", skillSlot: SkillSlot.Utility, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 40f, movement: AISkillDriver.MovementType.StrafeMovetarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true);
             AddDriver(master, "Broadside", skillSlot: SkillSlot.Secondary, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 40f, movement: AISkillDriver.MovementType.StrafeMovetarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true);
             AddDriver(master, "Harpoon", skillSlot: SkillSlot.Primary, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 60f, movement: AISkillDriver.MovementType.StrafeMovetarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true);
-            AddDriver(master, "ChaseEnemy", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 90f, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true);
+            AddDriver(master, "ChaseEnemy", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: NormalChase, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true);
             // GiveLeaderRoom moves the galley away when it gets too close to the owner, ahead of
             // the idle driver.
-            AddDriver(master, "GiveLeaderRoom", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: 0f, maxDistance: BoxerAttentionDuration, movement: AISkillDriver.MovementType.FleeMoveTarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: false);
+            AddDriver(master, "GiveLeaderRoom", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: 0f, maxDistance: 15f, movement: AISkillDriver.MovementType.FleeMoveTarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: false);
             AddDriver(master, "IdleNearLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: 0f, maxDistance: 40f, movement: AISkillDriver.MovementType.StrafeMovetarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: false);
             AddDriver(master, "ReturnToLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: 0f, maxDistance: Mathf.Infinity, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: false);
         }
@@ -609,11 +609,11 @@ namespace CommandoDrone
             var skillLocator = body.GetComponent<SkillLocator>();
             foreach (var skill in body.GetComponents<GenericSkill>()) UnityEngine.Object.DestroyImmediate(skill);
             // The tackle runs on the Body machine because it moves the drone.
-            skillLocator.primary = DroneSurvivor.AddSkill(body, "Primary", DroneSurvivor.CreateSkillDef(tackleKey, typeof(States.SlideTackle), "Body", 6f, DroneSurvivor.Load<SkillDef>(GameAssetPathsBetter.RoR2_Base_Merc.MercBodyAssaulter_asset).icon));
+            skillLocator.primary = DroneSurvivor.AddSkill(body, "Primary", DroneSurvivor.CreateSkillDef(tackleKey, typeof(States.SlideTackle), "Body", States.SlideTackle.Cooldown, DroneSurvivor.Load<SkillDef>(GameAssetPathsBetter.RoR2_Base_Merc.MercBodyAssaulter_asset).icon));
 
             foreach (var driver in master.GetComponents<AISkillDriver>()) UnityEngine.Object.DestroyImmediate(driver);
             AddDriver(master, "LeashToLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: NormalLeash, maxDistance: Mathf.Infinity, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: true, sprint: true);
-            AddDriver(master, "SlideTackle", skillSlot: SkillSlot.Primary, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: BoxerAttentionDuration, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true, direct: true);
+            AddDriver(master, "SlideTackle", skillSlot: SkillSlot.Primary, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: States.SlideTackle.TriggerRange, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true, direct: true);
             AddDriver(master, "StayOnEnemy", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 25f, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true, sprint: true, direct: true);
             AddDriver(master, "ChaseEnemy", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: NormalChase, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true, sprint: true);
             AddDriver(master, "IdleNearLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: 0f, maxDistance: DefensiveLeash, movement: AISkillDriver.MovementType.StrafeMovetarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: false);
@@ -632,9 +632,9 @@ namespace CommandoDrone
             DroneSurvivor.EnsureStateMachine(body, "Weapon");
             DroneSurvivor.EnsureStateMachine(body, "Whistle");
             ContentAddition.AddEntityState<States.RefereeFlyState>(out _);
-            var flyMachine = EntityStateMachine.FindByCustomName(body, "Body");
+            var bodyMachine = EntityStateMachine.FindByCustomName(body, "Body");
             // The referee's Body machine is replaced the same way as the plane's.
-            flyMachine.initialStateType = flyMachine.mainStateType = new SerializableEntityStateType(typeof(States.RefereeFlyState));
+            bodyMachine.initialStateType = bodyMachine.mainStateType = new SerializableEntityStateType(typeof(States.RefereeFlyState));
             foreach (var skill in body.GetComponents<GenericSkill>()) UnityEngine.Object.DestroyImmediate(skill);
             var refIcon = DroneSurvivor.Load<SkillDef>(GameAssetPathsBetter.RoR2_Base_Drones.Drone1BodyGun_asset).icon;
             var offsideSkill = DroneSurvivor.CreateSkillDef("WINGMAN_OFFSIDE", typeof(States.FlagOffside), "Weapon", 0f, refIcon);
@@ -642,11 +642,11 @@ namespace CommandoDrone
             // held back by it.
             offsideSkill.interruptPriority = InterruptPriority.Any;
             skillLocator.primary = DroneSurvivor.AddSkill(body, "Primary", offsideSkill);
-            skillLocator.secondary = DroneSurvivor.AddSkill(body, "Secondary", DroneSurvivor.CreateSkillDef("WINGMAN_WHISTLE", typeof(States.BlowWhistle), "Whistle", 12f, refIcon));
+            skillLocator.secondary = DroneSurvivor.AddSkill(body, "Secondary", DroneSurvivor.CreateSkillDef("WINGMAN_WHISTLE", typeof(States.BlowWhistle), "Whistle", States.BlowWhistle.Cooldown, refIcon));
 
             foreach (var driver in master.GetComponents<AISkillDriver>()) UnityEngine.Object.DestroyImmediate(driver);
             AddDriver(master, "LeashToLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: NormalLeash, maxDistance: Mathf.Infinity, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: true, sprint: true);
-            AddDriver(master, "Whistle", skillSlot: SkillSlot.Secondary, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 35f, movement: AISkillDriver.MovementType.StrafeMovetarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: false);
+            AddDriver(master, "Whistle", skillSlot: SkillSlot.Secondary, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: States.BlowWhistle.TauntRadius, movement: AISkillDriver.MovementType.StrafeMovetarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: false);
             AddDriver(master, "Offside", skillSlot: SkillSlot.Primary, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 40f, movement: AISkillDriver.MovementType.StrafeMovetarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true);
             AddDriver(master, "ChaseEnemy", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: NormalChase, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true);
             AddDriver(master, "IdleNearLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: 0f, maxDistance: DefensiveLeash, movement: AISkillDriver.MovementType.StrafeMovetarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: false);
@@ -672,14 +672,14 @@ namespace CommandoDrone
             DroneSurvivor.EnsureStateMachine(body, "Weapon");
             var skillLocator = body.GetComponent<SkillLocator>();
             foreach (var skill in body.GetComponents<GenericSkill>()) UnityEngine.Object.DestroyImmediate(skill);
-            var pirateIcon = DroneSurvivor.Load<SkillDef>(GameAssetPathsBetter.RoR2_Base_Merc.MercBodyAssaulter_asset).icon;
-            var punchSkill = DroneSurvivor.CreateSkillDef("WINGMAN_PUNCH", typeof(States.BoxerPunch), "Weapon", 0f, pirateIcon);
+            var mercIcon = DroneSurvivor.Load<SkillDef>(GameAssetPathsBetter.RoR2_Base_Merc.MercBodyAssaulter_asset).icon;
+            var punchSkill = DroneSurvivor.CreateSkillDef("WINGMAN_PUNCH", typeof(States.BoxerPunch), "Weapon", 0f, mercIcon);
             // Punches can be interrupted by anything, so the block stance on the same Weapon
             // machine can cut into a combo.
             punchSkill.interruptPriority = InterruptPriority.Any;
             skillLocator.primary = DroneSurvivor.AddSkill(body, "Primary", punchSkill);
-            skillLocator.secondary = DroneSurvivor.AddSkill(body, "Secondary", DroneSurvivor.CreateSkillDef("WINGMAN_BLOCK", typeof(States.BlockStance), "Weapon", 10f, pirateIcon));
-            var aliSkill = DroneSurvivor.CreateSkillDef("WINGMAN_ALISHUFFLE", typeof(States.AliShuffle), "Body", 8f, pirateIcon);
+            skillLocator.secondary = DroneSurvivor.AddSkill(body, "Secondary", DroneSurvivor.CreateSkillDef("WINGMAN_BLOCK", typeof(States.BlockStance), "Weapon", States.BlockStance.Cooldown, mercIcon));
+            var aliSkill = DroneSurvivor.CreateSkillDef("WINGMAN_ALISHUFFLE", typeof(States.AliShuffle), "Body", States.AliShuffle.Cooldown, mercIcon);
             aliSkill.isCombatSkill = false;
             skillLocator.utility = DroneSurvivor.AddSkill(body, "Utility", aliSkill);
 
@@ -691,11 +691,11 @@ namespace CommandoDrone
             AddDriver(master, "LeashToLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: NormalLeash, maxDistance: Mathf.Infinity, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: true, sprint: true);
             // The shuffle starts only from 8 m out, so it is not used when already in punching
             // range.
-            AddDriver(master, "AliShuffle", skillSlot: SkillSlot.Utility, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 8f, maxDistance: 40f, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true, direct: true);
+            AddDriver(master, "AliShuffle", skillSlot: SkillSlot.Utility, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 8f, maxDistance: States.AliShuffle.Range, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true, direct: true);
             AddDriver(master, "BlockStance", skillSlot: SkillSlot.Secondary, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 12f, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: false, direct: true);
             AddDriver(master, "Punch", skillSlot: SkillSlot.Primary, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 5f, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true, direct: true);
             AddDriver(master, "StayOnEnemy", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 25f, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true, sprint: true, direct: true);
-            AddDriver(master, "ChaseEnemy", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: 90f, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true, sprint: true);
+            AddDriver(master, "ChaseEnemy", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentEnemy, minDistance: 0f, maxDistance: NormalChase, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtCurrentEnemy, needsLoS: true, sprint: true);
             AddDriver(master, "IdleNearLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: 0f, maxDistance: DefensiveLeash, movement: AISkillDriver.MovementType.StrafeMovetarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: false);
             AddDriver(master, "ReturnToLeader", skillSlot: SkillSlot.None, target: AISkillDriver.TargetType.CurrentLeader, minDistance: 0f, maxDistance: Mathf.Infinity, movement: AISkillDriver.MovementType.ChaseMoveTarget, aim: AISkillDriver.AimType.AtMoveTarget, needsLoS: false);
         }
