@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 
 namespace CommandoDrone
@@ -20,7 +21,7 @@ namespace CommandoDrone
         }
 
         private RoR2.CharacterBody body;
-        private Arm gripper;          // sword arm — kicks back at the elbow on recoil
+        private Arm gripper;          // gun arm — kicks back at the elbow on recoil
         private Arm torch;            // off arm — swings forward at the shoulder on a lunge
         private Transform gun;
         private Transform gunMuzzle;
@@ -61,7 +62,7 @@ namespace CommandoDrone
             body = model ? model.body : null;
 
             Transform[] children = GetComponentsInChildren<Transform>(true);
-            Transform Find(string name) => System.Linq.Enumerable.FirstOrDefault(children, t => t.name == name);
+            Transform Find(string name) => children.FirstOrDefault(t => t.name == name);
 
             gripper = MakeArm(Find("ArmPivotRight"), Find("ElbowPivotRight"));
             torch = MakeArm(Find("ArmPivotLeft"), Find("ElbowPivotLeft"));
@@ -72,9 +73,8 @@ namespace CommandoDrone
             flameMuzzle = Find("FlameMuzzle");
             // Every child named FlagHeld or starting with BoardBlade is collected, inactive ones
             // included, for ShowHeld.
-            held = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(
-                System.Linq.Enumerable.Where(children, t => t.name == "FlagHeld" || t.name.StartsWith("BoardBlade")),
-                t => t.gameObject));
+            held = children.Where(t => t.name == "FlagHeld" || t.name.StartsWith("BoardBlade"))
+                .Select(t => t.gameObject).ToArray();
             whistle = Find("WhistlePivot");
             whistleMouth = Find("WhistleMouth");
             if (whistle)
@@ -112,10 +112,10 @@ namespace CommandoDrone
             Vector3 aim = body.inputBank.aimDirection;
             // The aim is taken relative to the body's forward and capped at maxAimAngle degrees,
             // so aiming straight behind still turns the arms at most 70 degrees.
-            Quaternion shared = Quaternion.RotateTowards(Quaternion.identity, Quaternion.FromToRotation(body.transform.forward, aim), maxAimAngle);
+            Quaternion aimTurn = Quaternion.RotateTowards(Quaternion.identity, Quaternion.FromToRotation(body.transform.forward, aim), maxAimAngle);
             // With ShoulderShare 0.4, a capped 70-degree turn puts 28 degrees on the shoulder
             // while the elbow carries the whole 70.
-            Quaternion turn = Quaternion.Slerp(Quaternion.identity, shared, ShoulderShare);
+            Quaternion shoulderTurn = Quaternion.Slerp(Quaternion.identity, aimTurn, ShoulderShare);
 
             // Frame-rate independent decay: after 0.1 s recoil falls to about exp(-1.4), roughly a
             // quarter of its start.
@@ -127,10 +127,10 @@ namespace CommandoDrone
                     continue;
 
                 // The shoulder carries only its share — the visible, shallow part of the turn.
-                arm.shoulder.rotation = turn * transform.rotation * arm.shoulderRest;
+                arm.shoulder.rotation = shoulderTurn * transform.rotation * arm.shoulderRest;
                 // The elbow is put back in place and takes the full turn toward the aim.
                 arm.elbow.localPosition = arm.elbowRestPosition;
-                arm.elbow.rotation = shared * transform.rotation * arm.elbowRest;
+                arm.elbow.rotation = aimTurn * transform.rotation * arm.elbowRest;
             }
 
             // Recoil pushes the gripper elbow back along the aim by up to 0.05 m, applied after
@@ -145,14 +145,14 @@ namespace CommandoDrone
             {
                 // The swing is about the body's right axis turned by the aim, so the arm swings
                 // forward in the aimed frame rather than the world's.
-                torch.shoulder.rotation = Quaternion.AngleAxis(-lunge * lungeAngle, shared * body.transform.right) * torch.shoulder.rotation;
+                torch.shoulder.rotation = Quaternion.AngleAxis(-lunge * lungeAngle, aimTurn * body.transform.right) * torch.shoulder.rotation;
                 // The elbow is rebuilt from its rest pose rather than the current rotation, so the
                 // inward turn does not stack each frame.
-                torch.elbow.rotation = Quaternion.AngleAxis(lunge * LungeInward, shared * body.transform.up) * shared * transform.rotation * torch.elbowRest;
+                torch.elbow.rotation = Quaternion.AngleAxis(lunge * LungeInward, aimTurn * body.transform.up) * aimTurn * transform.rotation * torch.elbowRest;
             }
 
             if (gun)
-                gun.rotation = Quaternion.AngleAxis(-recoil * gunKickAngle, shared * body.transform.right) * shared * transform.rotation * gunRest;
+                gun.rotation = Quaternion.AngleAxis(-recoil * gunKickAngle, aimTurn * body.transform.right) * aimTurn * transform.rotation * gunRest;
 
             if (whistle)
             {

@@ -173,7 +173,7 @@ namespace CommandoDrone
             {
                 // Only the renderer is switched off; the transform keeps moving with the orb
                 // animation and carries the dish with it.
-                can.enabled = false; // hide the can but keep its transform
+                can.enabled = false;
             }
 
             Transform dish = CustomModel.InstantiateModel(modelName).transform;
@@ -250,7 +250,7 @@ namespace CommandoDrone
             {
                 // Flight time is distance over 25 units per second, clamped to between 0.6 and 2
                 // seconds.
-                duration = Mathf.Clamp(distanceToTarget / Speed, HealFraction, 2f);
+                duration = Mathf.Clamp(distanceToTarget / Speed, 0.6f, 2f);
                 // Duration is still set without a target, so the orb expires on schedule even
                 // though no effect is spawned.
                 if (!target)

@@ -34,15 +34,15 @@ internal static class CustomModel
     {
         GameObject prefab = Bundle.LoadAsset<GameObject>(modelName);
         Transform model = UnityEngine.Object.Instantiate(prefab, parent).transform;
-        Transform original = bodyPrefab.transform;
+        Transform bodyRoot = bodyPrefab.transform;
         // The model is turned a half turn about Y on top of its own import rotation, so it faces
         // the body's forward direction.
-        model.rotation = original.rotation * Quaternion.Euler(0f, 180f, 0f) * prefab.transform.localRotation;
+        model.rotation = bodyRoot.rotation * Quaternion.Euler(0f, 180f, 0f) * prefab.transform.localRotation;
         // The scale is divided by the parent's world scale so the model ends up at ExportScale
         // times scale in the world. With scale 1 under a parent of world scale 0.5, the local
         // scale is 4 times the prefab's.
         model.localScale = prefab.transform.localScale * (ExportScale * scale / parent.lossyScale.x);
-        model.position = original.position;
+        model.position = bodyRoot.position;
         return model;
     }
 
@@ -52,7 +52,7 @@ internal static class CustomModel
     internal static void Apply(GameObject bodyPrefab, string modelName, Sprite skinIcon = null, float scale = 1f)
     {
         Transform parent = bodyPrefab.GetComponent<ModelLocator>().modelTransform;
-        Transform oldModel = parent.parent;
+        Transform modelBase = parent.parent;
         CharacterModel characterModel = parent.GetComponent<CharacterModel>();
 
         // Only mesh renderers are removed. Particle and other renderers on the old model stay.
@@ -66,10 +66,10 @@ internal static class CustomModel
 
         Transform model = Place(bodyPrefab, parent, modelName, scale);
 
-        Bounds mesh = MeshBounds(model, oldModel);
+        Bounds mesh = MeshBounds(model, modelBase);
         // Only X and Z are recentred, so the mesh sits above the body's pivot while keeping its
         // height.
-        model.position += oldModel.TransformVector(new Vector3(-mesh.center.x, 0f, -mesh.center.z));
+        model.position += modelBase.TransformVector(new Vector3(-mesh.center.x, 0f, -mesh.center.z));
 
         MeshRenderer[] renderers = model.GetComponentsInChildren<MeshRenderer>(true);
         ModelMaterials materials = new(Bundle);

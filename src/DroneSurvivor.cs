@@ -70,7 +70,6 @@ namespace CommandoDrone {
             bodyComponent.baseDamage = 12;
             bodyComponent.baseAttackSpeed = 1f;
             bodyComponent.baseCrit = 1f;
-            // Kept at zero so the body takes the same damage from every direction.
             bodyComponent.baseArmor = 0f; //drones have front armor, but it's a pain to set up and an unwanted tradeoff
             bodyComponent.baseMoveSpeed = 7f;
             bodyComponent.autoCalculateLevelStats = true;
@@ -173,12 +172,12 @@ namespace CommandoDrone {
                 icon = Load<Sprite>(GameAssetPathsBetter.RoR2_DLC3_Drone_Tech.texDTGunnerDroneIcon_png_texDTGunnerDroneIcon_)
             };
 
-            SkillDef stunShot = Load<SkillDef>(GameAssetPathsBetter.RoR2_Base_Drones.Drone1BodyGun_asset);
+            SkillDef droneGun = Load<SkillDef>(GameAssetPathsBetter.RoR2_Base_Drones.Drone1BodyGun_asset);
             // Read before the primary is built so FireGunBurst paces itself by the stock gun
             // drone's recharge, not by the cooldown of 0 given here.
-            FireGunBurst.DroneGunCooldown = stunShot.baseRechargeInterval;
+            FireGunBurst.DroneGunCooldown = droneGun.baseRechargeInterval;
             SkillDef primary = CreateSkillDef("PRIMARY", typeof(FireStunShot),
-                machine: "Weapon", 0, stunShot.icon);
+                machine: "Weapon", 0, droneGun.icon);
             primary.mustKeyPress = false;
             primary.isCombatSkill = true;
             primary.interruptPriority = InterruptPriority.Any;

@@ -12,11 +12,11 @@ namespace CommandoDrone {
         /// non-stacking BuffDef.
         /// </summary>
         internal static void Init() {
-            BuffDef texture = DroneSurvivor.Load<BuffDef>(GameAssetPathsBetter.RoR2_Base_EnergizedOnEquipmentUse.bdEnergized_asset);
+            BuffDef energized = DroneSurvivor.Load<BuffDef>(GameAssetPathsBetter.RoR2_Base_EnergizedOnEquipmentUse.bdEnergized_asset);
 
             BuffDef = ScriptableObject.CreateInstance<BuffDef>();
             BuffDef.name = "bdCommandoDroneEmpower";
-            BuffDef.iconSprite = texture.iconSprite;
+            BuffDef.iconSprite = energized.iconSprite;
             BuffDef.buffColor = new Color(1f, 0.75f, 0.2f);
             BuffDef.canStack = false;
             BuffDef.isDebuff = false;
