@@ -128,8 +128,8 @@ namespace CommandoDrone.States
 					combo.thrownAt = float.NegativeInfinity;
 				}
 
-				var model = owner.GetComponent<ModelLocator>();
-				arms = model && model.modelTransform ? model.modelTransform.GetComponentInChildren<ArmAimer>() : null;
+				var modelLocator = owner.GetComponent<ModelLocator>();
+				arms = modelLocator && modelLocator.modelTransform ? modelLocator.modelTransform.GetComponentInChildren<ArmAimer>() : null;
 				if (arms)
 				{
 					arms.ShowHeld(false);

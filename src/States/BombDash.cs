@@ -46,7 +46,6 @@ namespace CommandoDrone.States
 			// distance over Duration, so 20 units gives 2*20/0.4 = 100.
 			if (!characterBody.isPlayerControlled && focus)
 			{
-				// Dashes to a point above the focused enemy.
 				var toFocus = focus.corePosition + Vector3.up * AIRunHeight - transform.position;
 				dashDirection = toFocus.normalized;
 				dashSpeed = 2f * toFocus.magnitude / Duration;
@@ -92,7 +91,7 @@ namespace CommandoDrone.States
 				damage = damageStat * BombDamageCoefficient,
 				crit = RollCrit(),
 				damageTypeOverride = new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Utility),
-				speedOverride = SpeedCoefficient
+				speedOverride = 5f
 			});
 		}
 

@@ -24,8 +24,8 @@ namespace CommandoDrone.States
 			{
 				// Thrown by the living referee when there is one, otherwise by this body.
 				var passive = characterBody.master.GetComponent<WingmenPassive>();
-				var netizen = passive ? passive.LivingReferee() : null;
-				Referee.YellowCard.Throw(netizen ? netizen : characterBody, characterBody, target,
+				var referee = passive ? passive.LivingReferee() : null;
+				Referee.YellowCard.Throw(referee ? referee : characterBody, characterBody, target,
 					DamageCoefficient, DamageTypeCombo.GenericSecondary);
 			}
 

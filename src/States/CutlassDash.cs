@@ -56,7 +56,7 @@ namespace CommandoDrone.States
 
             attack = InitMeleeOverlap(AttackDamageCoefficient, merc.hitEffectPrefab, GetModelTransform(), HitBoxGroupName);
             attack.damageType = DamageTypeCombo.GenericUtility;
-            attack.impactSound = (NetworkSoundEventIndex)(merc.impactSound ? (int)merc.impactSound.index : -1);
+            attack.impactSound = merc.impactSound ? merc.impactSound.index : NetworkSoundEventIndex.Invalid;
 
             SetDashVisuals(true);
         }

@@ -27,7 +27,7 @@ namespace CommandoDrone.States
             Util.PlaySound(blast.fireSoundString, gameObject);
             // Flash and sound play on every client, but the bullets are fired only by the
             // authority.
-            if ((bool)blast.muzzleFlashPrefab)
+            if (blast.muzzleFlashPrefab)
             {
                 EffectManager.SimpleMuzzleFlash(blast.muzzleFlashPrefab, gameObject, MuzzleName, false);
             }
@@ -39,7 +39,7 @@ namespace CommandoDrone.States
                 aimer.Recoil();
             }
 
-            if (!base.isAuthority)
+            if (!isAuthority)
             {
                 return;
             }
@@ -75,14 +75,14 @@ namespace CommandoDrone.States
         {
             base.FixedUpdate();
 
-            if (base.isAuthority && rigidbodyMotor && base.fixedAge < RecoilTime)
+            if (isAuthority && rigidbodyMotor && fixedAge < RecoilTime)
             {
                 // Recoil fades linearly from 45 to 0 over 0.3 s; it is 22.5 at 0.15 s.
-                rigidbodyMotor.rigid.velocity = recoilDirection * RecoilSpeed * (1f - base.fixedAge / RecoilTime);
+                rigidbodyMotor.rigid.velocity = recoilDirection * RecoilSpeed * (1f - fixedAge / RecoilTime);
             }
 
             // Attack speed shortens the lockout: 0.6 s at 1.0 and 0.3 s at 2.0.
-            if (base.isAuthority && base.fixedAge >= BaseDuration / attackSpeedStat)
+            if (isAuthority && fixedAge >= BaseDuration / attackSpeedStat)
             {
                 outer.SetNextStateToMain();
             }

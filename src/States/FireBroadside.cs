@@ -31,7 +31,7 @@ namespace CommandoDrone.States
         {
             base.OnEnter();
             if (grenade == null) grenade = (FireGrenadeLauncher)EntityStateCatalog.InstantiateState(typeof(FireGrenadeLauncher));
-            base.characterBody.SetAimTimer(3f);
+            characterBody.SetAimTimer(3f);
             ship = EntityStateMachine.FindByCustomName(gameObject, "Body")?.state as GalleyFlyState;
 
             // Turn the side nearer the aim towards the target.
@@ -85,7 +85,7 @@ namespace CommandoDrone.States
         private void Fire(string muzzleName)
         {
             Util.PlaySound(grenade.attackSoundString, gameObject);
-            if ((bool)grenade.effectPrefab)
+            if (grenade.effectPrefab)
             {
                 EffectManager.SimpleMuzzleFlash(grenade.effectPrefab, gameObject, muzzleName, false);
             }
