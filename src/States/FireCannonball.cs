@@ -21,7 +21,7 @@ namespace CommandoDrone.States
             base.characterBody.SetAimTimer(2f);
 
             Util.PlaySound(grenade.attackSoundString, gameObject);
-            if ((bool)grenade.effectPrefab)
+            if (grenade.effectPrefab)
             {
                 EffectManager.SimpleMuzzleFlash(grenade.effectPrefab, gameObject, MuzzleName, false);
             }

@@ -40,7 +40,7 @@ namespace CommandoDrone.States
             // Lazily created here, inside Fire, so subclasses that override Fire never create it.
             if (revolver == null) revolver = (FireSidearmResetRevolver)EntityStateCatalog.InstantiateState(typeof(FireSidearmResetRevolver));
             Util.PlaySound(revolver.attackSoundString, gameObject);
-            if ((bool)revolver.effectPrefab)
+            if (revolver.effectPrefab)
             {
                 EffectManager.SimpleMuzzleFlash(revolver.effectPrefab, gameObject, MuzzleName, false);
             }

@@ -23,7 +23,7 @@ namespace CommandoDrone.States {
         private bool hasFired;
 
         // Lob payload; subclasses swap in other projectiles and values on the same arc.
-        protected virtual GameObject Projectile => (GameObject)vanilla.projectilePrefab;
+        protected virtual GameObject Projectile => vanilla.projectilePrefab;
         protected virtual float Damage => DamageCoefficient;
         protected virtual DamageTypeCombo DamageType => DamageTypeCombo.GenericPrimary;
         protected virtual float HorizontalSpeed => vanilla.projectileSpeed;
@@ -49,7 +49,7 @@ namespace CommandoDrone.States {
         }
 
         private void Fire() {
-            EffectManager.SimpleMuzzleFlash((GameObject)vanilla.effectPrefab, gameObject, vanilla.muzzleString, false);
+            EffectManager.SimpleMuzzleFlash(vanilla.effectPrefab, gameObject, vanilla.muzzleString, false);
             Util.PlaySound(vanilla.fireSoundString, gameObject);
             if (!isAuthority)
                 return;

@@ -74,7 +74,7 @@ namespace CommandoDrone.States {
             // Sinks only when ground lies within 60 units and farther than the hover height; with
             // no ground in range there is no pull.
             if (Physics.Raycast(transform.position, Vector3.down, out RaycastHit hit, MaxGroundCheck,
-                (int)LayerIndex.world.mask, QueryTriggerInteraction.Ignore) && hit.distance > HoverHeight) {
+                LayerIndex.world.mask, QueryTriggerInteraction.Ignore) && hit.distance > HoverHeight) {
                 // Added to the input move, e.g. a move speed of 10 sinks at 5 units per second.
                 rigidbodyMotor.moveVector += Vector3.down * (characterBody.moveSpeed * SinkShare);
             }

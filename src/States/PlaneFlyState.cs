@@ -144,7 +144,7 @@ namespace CommandoDrone.States {
 
         // Backs out when stuck, steers off surfaces ahead and climbs when close to the ground. True when it changed the heading.
         private bool AvoidTerrain(ref Vector3 wanted) {
-            int floor = LayerIndex.world.mask;
+            int worldMask = LayerIndex.world.mask;
             // Below 30% of move speed counts as stuck; the first second is skipped so the climb to
             // speed from entry is not mistaken for it.
             if (rigidbodyMotor.rigid.velocity.magnitude < characterBody.moveSpeed * StuckSpeedFraction && fixedAge > 1f) {
@@ -154,14 +154,14 @@ namespace CommandoDrone.States {
             // Probe distance is 1.2 s of travel plus the sphere's diameter, e.g. speed 20 gives 27
             // units.
             float ahead = characterBody.moveSpeed * LookAheadSeconds + ProbeRadius * 2f;
-            if (Physics.SphereCast(transform.position, ProbeRadius, heading, out RaycastHit hit, ahead, floor, QueryTriggerInteraction.Ignore)) {
+            if (Physics.SphereCast(transform.position, ProbeRadius, heading, out RaycastHit hit, ahead, worldMask, QueryTriggerInteraction.Ignore)) {
                 // Slides along the surface that was hit and pushes off it along its normal.
                 wanted = (Vector3.ProjectOnPlane(heading, hit.normal).normalized + hit.normal).normalized;
                 return true;
             }
             // Within 6 units of the ground, forces a climb of at least the extend slope unless the
             // plane is already climbing that steeply.
-            if (Physics.Raycast(transform.position, Vector3.down, MinAltitude, floor, QueryTriggerInteraction.Ignore) && wanted.y < ExtendClimb) {
+            if (Physics.Raycast(transform.position, Vector3.down, MinAltitude, worldMask, QueryTriggerInteraction.Ignore) && wanted.y < ExtendClimb) {
                 wanted = (Vector3.ProjectOnPlane(wanted, Vector3.up).normalized + Vector3.up * ExtendClimb).normalized;
                 return true;
             }

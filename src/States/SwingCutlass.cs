@@ -4,7 +4,6 @@ using RoR2;
 using RoR2.Audio;
 using UnityEngine;
 using UnityEngine.Networking;
-using BasicMeleeAttack = EntityStates.BasicMeleeAttack;
 
 namespace CommandoDrone.States {
   public class SwingCutlass : BaseSkillState {

@@ -24,7 +24,7 @@ namespace CommandoDrone.States {
     public override void OnEnter() {
       base.OnEnter();
       // With no offensive buff the switch goes to offensive; otherwise it goes back to defensive.
-      bool swap = !characterBody.HasBuff(CoachSurvivor.OffensiveBuff);
+      bool goOffensive = !characterBody.HasBuff(CoachSurvivor.OffensiveBuff);
       Util.PlaySound(Sound, gameObject);
       Transform model = GetModelTransform();
       arms = model ? model.GetComponentInChildren<ArmAimer>() : null;
@@ -32,7 +32,7 @@ namespace CommandoDrone.States {
       // The last argument sends the effect to other clients, so only the authority spawns it to
       // avoid duplicates.
       if (isAuthority)
-        EffectManager.SpawnEffect(swap ? CoachSurvivor.OffensiveBlast : CoachSurvivor.DefensiveBlast,
+        EffectManager.SpawnEffect(goOffensive ? CoachSurvivor.OffensiveBlast : CoachSurvivor.DefensiveBlast,
           new EffectData {
             origin = characterBody.corePosition,
             scale = BlastSize
@@ -40,7 +40,7 @@ namespace CommandoDrone.States {
       // Only the server sets the play; if the master has no WingmenPassive, nothing is set.
       if (NetworkServer.active)
         characterBody.master.GetComponent<WingmenPassive>()
-          ?.SetPlay(swap ? CoachSurvivor.Play.Offensive : CoachSurvivor.Play.Defensive);
+          ?.SetPlay(goOffensive ? CoachSurvivor.Play.Offensive : CoachSurvivor.Play.Defensive);
     }
 
     public override void FixedUpdate() {

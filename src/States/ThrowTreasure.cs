@@ -17,30 +17,29 @@ namespace CommandoDrone.States {
       Ray aim = GetAimRay();
       // If the ray hits nothing within 60 units, the throw aims at the point at that distance
       // along the aim.
-      Vector3 inaccurateTargetPosition = Util.CharacterRaycast(gameObject, aim, out RaycastHit hit, MaxThrowDistance,
+      Vector3 target = Util.CharacterRaycast(gameObject, aim, out RaycastHit hit, MaxThrowDistance,
         LayerIndex.CommonMasks.bullet, QueryTriggerInteraction.Ignore)
         ? hit.point
         : aim.GetPoint(MaxThrowDistance);
-      Vector3 delta = inaccurateTargetPosition - aim.origin;
-      Vector2 deltaX = new(delta.x, delta.z);
+      Vector3 delta = target - aim.origin;
+      Vector2 flatDelta = new(delta.x, delta.z);
       // The floor on the distance keeps a straight-up or straight-down aim from dividing by zero.
-      float flatDistance = Mathf.Max(deltaX.magnitude, .01f);
+      float flatDistance = Mathf.Max(flatDelta.magnitude, .01f);
       // Flight time is the flat distance over horizontal speed, so 30 units of flat distance gives
       // 1 second.
       float initialYSpeed = Trajectory.CalculateInitialYSpeed(flatDistance / HorizontalSpeed, delta.y);
       // The horizontal speed is always 30, and the vertical part is whatever lands the arc on the
       // target.
-      Vector3 direction = new(deltaX.x / flatDistance * HorizontalSpeed, initialYSpeed, deltaX.y / flatDistance * HorizontalSpeed);
-      Quaternion rotation = Util.QuaternionSafeLookRotation(direction);
+      Vector3 velocity = new(flatDelta.x / flatDistance * HorizontalSpeed, initialYSpeed, flatDelta.y / flatDistance * HorizontalSpeed);
       
       ProjectileManager.instance.FireProjectile(new FireProjectileInfo {
         projectilePrefab = FakeTreasure.Prefab,
         position = aim.origin,
-        rotation = rotation,
+        rotation = Util.QuaternionSafeLookRotation(velocity),
         owner = gameObject,
-        damage = damageStat * 4,
+        damage = damageStat * FakeTreasure.DamageCoefficient,
         crit = RollCrit(),
-        speedOverride = direction.magnitude,
+        speedOverride = velocity.magnitude,
         damageTypeOverride = DamageTypeCombo.GenericSecondary
       });
     }
