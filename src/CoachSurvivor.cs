@@ -50,7 +50,7 @@ namespace CommandoDrone
             // Zero aim angle keeps the arm from tracking the aim direction, while the lunge angle
             // sets how far it swings when attacking.
             BodyPrefab.GetComponent<ModelLocator>().modelTransform.GetComponentInChildren<ArmAimer>().maxAimAngle = 0f;
-            BodyPrefab.GetComponent<ModelLocator>().modelTransform.GetComponentInChildren<ArmAimer>().lungeAngle = 100f;
+            BodyPrefab.GetComponent<ModelLocator>().modelTransform.GetComponentInChildren<ArmAimer>().lungeAngle = States.BoardBash.SwingAngle;
             DroneSurvivor.SetupBody(BodyPrefab, Prefix, "texIconCoachDrone");
             PirateSurvivor.AddCutlassHitBox(BodyPrefab, 3.5f, Vector3.one * 7f);
             AddTrailPoints();
@@ -60,7 +60,7 @@ namespace CommandoDrone
             // The tracker picks the target for the secondary tracking skill, within 60 m and 30
             // degrees of the aim.
             HuntressTracker tracker = BodyPrefab.AddComponent<HuntressTracker>();
-            tracker.maxTrackingDistance = 60f;
+            tracker.maxTrackingDistance = States.ComplainToRef.Range;
             tracker.maxTrackingAngle = 30f;
             CreateBuffs();
             SetupSkills();
@@ -132,12 +132,12 @@ namespace CommandoDrone
             }
 
             RoR2.Projectile.BoomerangProjectile boomerang = board.AddComponent<RoR2.Projectile.BoomerangProjectile>();
-            boomerang.travelSpeed = 60f;
+            boomerang.travelSpeed = States.BoardBash.ThrowSpeed;
             // Charge is fixed at one tenth; the distance multiplier below divides it back out.
             boomerang.charge = 1f / 10f;
             // Distance is scaled by charge, so 60 * 0.1 * (25/60/0.1) = 25 m of outward travel at
             // 60 m/s, which keeps the reach independent of the fixed charge value.
-            boomerang.distanceMultiplier = 25f / 60f / boomerang.charge;
+            boomerang.distanceMultiplier = States.BoardBash.Range / States.BoardBash.ThrowSpeed / boomerang.charge;
             boomerang.transitionDuration = BoardTurnTime;
             boomerang.shouldChargeEffectDamage = false;
             boomerang.canHitWorld = true;
@@ -202,12 +202,12 @@ namespace CommandoDrone
             {
                 if (body.HasBuff(OffensiveBuff))
                 {
-                    args.damageMultAdd += 0.25f;
+                    args.damageMultAdd += States.TacticalSwitch.OffensiveDamageDealt;
                     args.regenTotalMult *= 0.5f;
                 }
                 if (body.HasBuff(DefensiveBuff))
                 {
-                    args.damageMultAdd -= 0.3f;
+                    args.damageMultAdd -= States.TacticalSwitch.DefensiveDamageDealt;
                 }
             };
             // Only non-regen heals are halved here, since regen is already halved through the stat
@@ -297,17 +297,17 @@ namespace CommandoDrone
             locator.primary = DroneSurvivor.AddSkill(BodyPrefab, "Primary", board);
 
             SkillDef complain = DroneSurvivor.CreateSkillDef("COACH_SECONDARY", typeof(CommandoDrone.States.ComplainToRef), "Special",
-                    8f, DroneSurvivor.Load<SkillDef>(GameAssetPathsBetter.RoR2_Base_Drones.Drone1BodyGun_asset).icon,
+                    States.ComplainToRef.Cooldown, DroneSurvivor.Load<SkillDef>(GameAssetPathsBetter.RoR2_Base_Drones.Drone1BodyGun_asset).icon,
                     ScriptableObject.CreateInstance<HuntressTrackingSkillDef>());
             locator.secondary = DroneSurvivor.AddSkill(BodyPrefab, "Secondary", complain);
 
             locator.utility = DroneSurvivor.AddSkill(BodyPrefab, "Utility",
-                    DroneSurvivor.CreateSkillDef("COACH_UTILITY", typeof(CommandoDrone.States.HardTackle), "Body", 6f,
+                    DroneSurvivor.CreateSkillDef("COACH_UTILITY", typeof(CommandoDrone.States.HardTackle), "Body", States.HardTackle.Cooldown,
                         DroneSurvivor.Load<SkillDef>(GameAssetPathsBetter.RoR2_Base_Toolbot.ToolbotBodyToolbotDash_asset).icon));
 
             // The cast only holds because the skill def instance passed in is a TacticsSkillDef.
             TacticsSkillDef tactics = (TacticsSkillDef)DroneSurvivor.CreateSkillDef("COACH_SPECIAL", typeof(CommandoDrone.States.TacticalSwitch), "Special",
-                    10f, IconSprite("texSkillOffensivePlay"), ScriptableObject.CreateInstance<TacticsSkillDef>());
+                    States.TacticalSwitch.Cooldown, IconSprite("texSkillOffensivePlay"), ScriptableObject.CreateInstance<TacticsSkillDef>());
             tactics.defensiveIcon = IconSprite("texSkillDefensivePlay");
             // Not a combat skill, so switching plays does not count as an attack.
             tactics.isCombatSkill = false;
@@ -344,32 +344,27 @@ namespace CommandoDrone
                 : "Field your team: a pair of <style=cIsUtility>Soccer Drones</style> and the <style=cIsUtility>Referee Drone</style>. ") +
                 $"They inherit <style=cIsUtility>one stack of each of your items</style>, plus one per Drone " +
                 $"Combiner upgrade. Destroyed, they crash into a wreck that <style=cIsHealing>repairs itself</style>" +
-                $" over {30f} seconds.");
+                $" over {WingmenPassive.RepairTime} seconds.");
             LanguageAPI.Add(Prefix + "PRIMARY_NAME", "Tactical Toss");
-            // The figures here are written in by hand and do not read the values used by the
-            // skills, so they must be kept in step with those changes by hand; the damage shown
-            // comes from the hit box scale constant, not from the attack coefficient.
-            LanguageAPI.Add(Prefix + "PRIMARY_DESCRIPTION", $"Throw the tactics board up to {25f}m and back, " +
-                    $"<style=cIsDamage>piercing</style> enemies for <style=cIsDamage>{BoardHitBoxScale:0%} damage</style> " +
-                    $"each way. Every {3}rd throw deals <style=cIsDamage>{3f:0%} damage</style>.");
+            LanguageAPI.Add(Prefix + "PRIMARY_DESCRIPTION", $"Throw the tactics board up to {States.BoardBash.Range}m and back, " +
+                    $"<style=cIsDamage>piercing</style> enemies for <style=cIsDamage>{States.BoardBash.DamageCoefficient:0%} damage</style> " +
+                    $"each way. Every {States.BoardBash.FinisherEvery}rd throw deals <style=cIsDamage>{States.BoardBash.DamageCoefficient * States.BoardBash.FinisherMultiplier:0%} damage</style>.");
             LanguageAPI.Add(Prefix + "SECONDARY_NAME", "Complain to the Ref");
             LanguageAPI.Add(Prefix + "SECONDARY_DESCRIPTION", $"Order the Referee to show the targeted enemy a " +
-                    $"yellow card for <style=cIsDamage>{4.5f:0%} damage</style>. " +
-                    $"Their next {3} hits taken deal <style=cIsDamage>{2f}x damage</style>. " +
+                    $"yellow card for <style=cIsDamage>{States.ComplainToRef.DamageCoefficient:0%} damage</style>. " +
+                    $"Their next {Referee.YellowCardHits} hits taken deal <style=cIsDamage>{Referee.YellowCardDamageMultiplier}x damage</style>. " +
                     $"With no Referee around, you throw it yourself.");
             LanguageAPI.Add(Prefix + "UTILITY_NAME", "Hard Tackle");
             LanguageAPI.Add(Prefix + "UTILITY_DESCRIPTION", "Dash forward, " +
                     "<style=cIsUtility>passing through enemies</style> and tackling them for " +
-                    $"<style=cIsDamage>{3f:0%} damage</style>.");
+                    $"<style=cIsDamage>{States.HardTackle.TackleDamageCoefficient:0%} damage</style>.");
             LanguageAPI.Add(Prefix + "SPECIAL_NAME", "Tactical Switch");
-            // These percentages are repeated by hand from the stat and damage hooks in
-            // CreateBuffs.
             LanguageAPI.Add(Prefix + "SPECIAL_DESCRIPTION",
                     "Switch your <style=cIsUtility>whole team's</style> play, which lasts until you switch again. " +
-                    $"<style=cIsDamage>Offensive:</style> +{0.25f:0%} damage dealt and +{0.35f:0%} damage taken, " +
-                    $"and {0.5f:0%} less regen and healing; your drones fly lower and chase further. " +
-                    $"<style=cIsHealing>Defensive:</style> -{0.25f:0%} damage taken, -{0.3f:0%} damage dealt, " +
-                    $"and {0.02f:0%} healing per second; your drones stay close.");
+                    $"<style=cIsDamage>Offensive:</style> +{States.TacticalSwitch.OffensiveDamageDealt:0%} damage dealt and +{States.TacticalSwitch.OffensiveDamageTaken:0%} damage taken, " +
+                    $"and {States.TacticalSwitch.OffensiveHealingPenalty:0%} less regen and healing; your drones fly lower and chase further. " +
+                    $"<style=cIsHealing>Defensive:</style> -{States.TacticalSwitch.DefensiveDamageTaken:0%} damage taken, -{States.TacticalSwitch.DefensiveDamageDealt:0%} damage dealt, " +
+                    $"and {States.TacticalSwitch.HealPerSecond:0%} healing per second; your drones stay close.");
         }
     }
 }
