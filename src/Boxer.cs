@@ -166,14 +166,14 @@ namespace CommandoDrone
                 internal Arm arm;
             }
 
-            // The arm's own bones, for reaching: shoulder and elbow rest rotations, the wrist's place in the
-            // elbow's frame, and the two bone lengths. The guard holds both gloves raised, pulled back toward
-            // the body and in toward the face line.
+            // The guard holds both gloves raised, pulled back toward the body and in toward the face line.
             internal bool guard;
             private const float GuardTuck = 0.3f;     // m, toward the body
             private const float GuardInward = 0.35f;  // m, toward the face line
             private const float GuardRise = 0.3f;
 
+            // The arm's own bones, for reaching: shoulder and elbow rest rotations, the wrist's place in the
+            // elbow's frame, and the two bone lengths.
             private sealed class Arm
             {
                 internal Transform shoulder, elbow, wrist;

@@ -47,7 +47,6 @@ namespace CommandoDrone
                 if (step == Vector3.zero)
                     return;
 
-                // Sweep from a radius behind, so a wall already touched is still found.
                 Vector3 direction = step.normalized;
                 // Starting a radius back means a wall the ball already overlaps is still swept and
                 // found.
@@ -87,10 +86,10 @@ namespace CommandoDrone
             UnityEngine.Object.Destroy(sphere);
             ghost.AddComponent<ProjectileGhostController>();
 
-            ProjectileController ghostSlot = Prefab.GetComponent<ProjectileController>();
+            ProjectileController controller = Prefab.GetComponent<ProjectileController>();
             // The address is emptied so the game uses the ghost assigned directly next.
-            ghostSlot.ghostPrefabAddress = new UnityEngine.AddressableAssets.AssetReferenceT<GameObject>("");
-            ghostSlot.ghostPrefab = ghost;
+            controller.ghostPrefabAddress = new UnityEngine.AddressableAssets.AssetReferenceT<GameObject>("");
+            controller.ghostPrefab = ghost;
             ProjectileSimple motion = Prefab.GetComponent<ProjectileSimple>();
             motion.desiredForwardSpeed = Speed;
             motion.lifetime = Lifetime;
@@ -99,9 +98,8 @@ namespace CommandoDrone
             // it is given.
             motion.enableVelocityOverLifetime = false;
             motion.updateAfterFiring = false;
-            UnityEngine.Rigidbody rigidBody = Prefab.GetComponent<UnityEngine.Rigidbody>();
             // Built-in gravity is off; Bounce adds 20 m/s² itself on the server.
-            rigidBody.useGravity = false;
+            Prefab.GetComponent<Rigidbody>().useGravity = false;
             ProjectileOverlapAttack attack = Prefab.GetComponent<ProjectileOverlapAttack>();
             attack.damageCoefficient = 1f;
             attack.resetInterval = -1f;          // a body can be hit once, and only once

@@ -57,13 +57,13 @@ namespace CommandoDrone {
             // alone decides the flight path.
             foreach (AntiGravityForce forceField in projectile.GetComponents<AntiGravityForce>()) GameObject.DestroyImmediate(forceField);
 
-            var speed = projectile.GetComponent<ProjectileSimple>();
-            if (speed) {
+            var simple = projectile.GetComponent<ProjectileSimple>();
+            if (simple) {
                 // A harpoon keeps its speed every frame and flies straight; an anchor is launched
                 // once and then left to gravity. Both expire after 6 seconds.
-                speed.updateAfterFiring = !gravity;
-                speed.enableVelocityOverLifetime = false;
-                speed.lifetime = 6f;
+                simple.updateAfterFiring = !gravity;
+                simple.enableVelocityOverLifetime = false;
+                simple.lifetime = 6f;
             }
 
             var explosion = projectile.GetComponent<ProjectileImpactExplosion>();

@@ -52,26 +52,26 @@ namespace CommandoDrone {
             Transform hitBox = new GameObject("CutlassHitBox").transform;
             hitBox.SetParent(model, false);
             // The hit box is placed in world space from the body's position and facing, so it sits
-            // 1.5 units ahead whatever offset the model has inside the body.
+            // the given distance ahead whatever offset the model has inside the body.
             hitBox.SetPositionAndRotation(body.position + body.forward * forward, body.rotation);
             // Dividing by the model's lossy scale keeps the world size of the hit box at the
             // requested size, e.g. a model scaled 2 gets a local scale of 2.5 × 2 × 3 for a 5 × 4
             // × 6 box. It assumes uniform scale, since only x is read.
             hitBox.localScale = size / model.lossyScale.x;
-            var hitBoxGroup = ((Component)model).gameObject.AddComponent<HitBoxGroup>();
+            var hitBoxGroup = model.gameObject.AddComponent<HitBoxGroup>();
             hitBoxGroup.groupName = "Cutlass";
-            hitBoxGroup.hitBoxes = new[] { ((Component)hitBox).gameObject.AddComponent<HitBox>() };
+            hitBoxGroup.hitBoxes = new[] { hitBox.gameObject.AddComponent<HitBox>() };
         }
 
         // Trails on the dash fins and the cutlass tip; they start switched off.
         internal static void AddDashTrails(GameObject bodyPrefab) {
             Material mat = DroneSurvivor.Load<Material>(RoR2_Base_Common_VFX.matGenericTrail_mat);
-            foreach (Transform transform in ((Component)bodyPrefab.GetComponent<ModelLocator>().modelTransform).GetComponentsInChildren<Transform>(true).Where(t => ((UnityEngine.Object)t).name.StartsWith("DashTrail") || ((UnityEngine.Object)t).name == "CutlassTip")) {
-                var trail = ((Component)transform).gameObject.AddComponent<TrailRenderer>();
+            foreach (Transform transform in bodyPrefab.GetComponent<ModelLocator>().modelTransform.GetComponentsInChildren<Transform>(true).Where(t => t.name.StartsWith("DashTrail") || t.name == "CutlassTip")) {
+                var trail = transform.gameObject.AddComponent<TrailRenderer>();
                 trail.sharedMaterial = mat;
                 trail.time = 0.3f;
                 // The cutlass tip gets a wider trail than the fins.
-                trail.widthMultiplier = ((UnityEngine.Object)transform).name == "CutlassTip" ? 0.25f : 0.12f;
+                trail.widthMultiplier = transform.name == "CutlassTip" ? 0.25f : 0.12f;
                 trail.widthCurve = AnimationCurve.Linear(0f, 1f, 1f, 0f);
                 trail.startColor = new Color(1f, 1f, 1f, 0.8f);
                 trail.endColor = new Color(1f, 1f, 1f, 0f);
@@ -107,7 +107,7 @@ namespace CommandoDrone {
             skillLocator.primary = DroneSurvivor.AddSkill(BodyPrefab, "Primary", flintlock);
 
             // Fake Treasure: throw it, sticks where it lands (terrain or enemy), press again to blow it up.
-            var fakeTreasure = (FakeTreasureSkillDef)(object)DroneSurvivor.CreateSkillDef("ARGH_SECONDARY", typeof(ThrowTreasure), "Weapon", 8f, IconSprite("texSkillFakeTreasure"), ScriptableObject.CreateInstance<FakeTreasureSkillDef>());
+            var fakeTreasure = (FakeTreasureSkillDef)DroneSurvivor.CreateSkillDef("ARGH_SECONDARY", typeof(ThrowTreasure), "Weapon", 8f, IconSprite("texSkillFakeTreasure"), ScriptableObject.CreateInstance<FakeTreasureSkillDef>());
             fakeTreasure.detonateIcon = IconSprite("texSkillFakeTreasureDetonate");
             skillLocator.secondary = DroneSurvivor.AddSkill(BodyPrefab, "Secondary", fakeTreasure);
 
@@ -216,7 +216,7 @@ namespace CommandoDrone {
             foreach (ProjectileImpactExplosion old in Prefab.GetComponents<ProjectileImpactExplosion>()) UnityEngine.Object.DestroyImmediate(old);
             // Anti-gravity forces from the grenade are removed and gravity is turned on, so the
             // chest falls in an arc instead of flying level.
-            foreach (AntiGravityForce gravity in Prefab.GetComponents<AntiGravityForce>()) UnityEngine.Object.DestroyImmediate(gravity);
+            foreach (AntiGravityForce antiGravity in Prefab.GetComponents<AntiGravityForce>()) UnityEngine.Object.DestroyImmediate(antiGravity);
             Prefab.GetComponent<Rigidbody>().useGravity = true;
             ProjectileSimple simple = Prefab.GetComponent<ProjectileSimple>();
             if (simple) {
@@ -228,7 +228,7 @@ namespace CommandoDrone {
             if (!stick) stick = Prefab.AddComponent<ProjectileStickOnImpact>();
             // Sticking to both characters and world lets the chest ride an enemy as well as sit on
             // terrain.
-            stick.ignoreCharacters = false; // roots into whatever it hits
+            stick.ignoreCharacters = false;
             stick.ignoreWorld = false;
             stick.alignNormals = true;
             Prefab.AddComponent<Chest>();
@@ -340,7 +340,7 @@ namespace CommandoDrone {
             else base.OnExecute(skillSlot);
         }
 
-        public override UnityEngine.Sprite GetCurrentIcon([NotNull] GenericSkill skillSlot) {
+        public override Sprite GetCurrentIcon([NotNull] GenericSkill skillSlot) {
             // The detonate icon shows only while a chest is out and only if one was loaded;
             // otherwise the base icon is used.
             return ChestOut(skillSlot) && detonateIcon ? detonateIcon : base.GetCurrentIcon(skillSlot);

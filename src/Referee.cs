@@ -139,8 +139,8 @@ internal static class Referee
         {
             // Dividing by 63 puts index 0 at black and index 63 at exactly white, e.g. index 21
             // gives 0.33.
-            var dot = i / 63f;
-            ramp.SetPixel(i, 0, new Color(dot, dot, dot, dot));
+            var shade = i / 63f;
+            ramp.SetPixel(i, 0, new Color(shade, shade, shade, shade));
         }
         ramp.Apply();
         return ramp;
@@ -207,9 +207,8 @@ internal static class Referee
             // prefab and the template is destroyed.
             shownEffect = PrefabAPI.InstantiateClone(prefab, name + "Effect", false);
             Object.Destroy(prefab);
-            var attributes = shownEffect.GetComponent<VFXAttributes>();
             // Always, so the booking stays visible however many effects are already on screen.
-            attributes.vfxPriority = VFXAttributes.VFXPriority.Always;
+            shownEffect.GetComponent<VFXAttributes>().vfxPriority = VFXAttributes.VFXPriority.Always;
             shownEffect.GetComponent<DestroyOnTimer>().duration = CardShowTime;
 
             var model = CustomModel.InstantiateModel(modelName);

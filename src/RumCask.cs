@@ -36,7 +36,7 @@ internal static class RumCask
             TumbleDegreesPerSecond, 0f, TumbleDegreesPerSecond * 0.4f);
         ghost.AddComponent<ProjectileGhostController>();
 
-        var controller = Prefab.GetComponent<RoR2.Projectile.ProjectileController>();
+        var controller = Prefab.GetComponent<ProjectileController>();
         controller.ghostPrefab = ghost;
         // The grenade's own ghost prefab is addressable too, and would win out if left set.
         controller.ghostPrefabAddress = new UnityEngine.AddressableAssets.AssetReferenceT<GameObject>("");
