@@ -40,7 +40,7 @@ namespace CommandoDrone.States
 			{
 				EffectManager.SpawnEffect(Referee.WhistleBlast, new EffectData
 				{
-					origin = characterBody.corePosition, scale = 15f
+					origin = characterBody.corePosition, scale = Referee.WhistleBlastSize
 				}, true);
 			}
 		}
